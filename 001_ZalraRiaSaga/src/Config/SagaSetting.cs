@@ -88,11 +88,13 @@ namespace ZalraRia.Saga.Config
 
         /// <summary>
         /// A switch. For a cheat, <paramref name="safe"/> is what the game reads off;
-        /// for any other scope it stays null and the setting behaves as before.
+        /// for any other scope it stays null and the setting behaves as before. A cheat given no
+        /// safe value is safe at its default.
         /// </summary>
         public static SagaSetting<bool> Toggle(string section, string key, bool defaultValue, SettingScope scope,
-            string description, bool? safe = null, bool hidden = false) =>
-            new SagaSetting<bool>(section, key, scope, description, defaultValue, safe, null, v => v, null, hidden);
+            string description, bool? safe = null, bool hidden = false, bool cheatFromConfigFile = true) =>
+            new SagaSetting<bool>(section, key, scope, description, defaultValue,
+                safe ?? (scope == SettingScope.Cheat ? defaultValue : (bool?)null), null, v => v, null, hidden);
 
         /// <summary>A whole number, clamped to <paramref name="min"/>..<paramref name="max"/>.</summary>
         public static SagaSetting<int> Integer(string section, string key, int defaultValue, int min, int max,
@@ -128,11 +130,11 @@ namespace ZalraRia.Saga.Config
 
         /// <summary>Free text; <paramref name="normalize"/> decides what the game ever sees.</summary>
         public static SagaSetting<string> Text(string section, string key, string defaultValue, SettingScope scope,
-            string description, Func<string, string> normalize, bool hidden = false) =>
+            string description, Func<string, string> normalize, bool hidden = false, bool managed = false) =>
             normalize == null
                 ? throw new ArgumentNullException(nameof(normalize))
                 : new SagaSetting<string>(section, key, scope, description, defaultValue, null, null, normalize,
-                    null, hidden);
+                    null, hidden || managed);
 
         /// <summary>
         /// A key bind chord: "" or "None" off, otherwise the named keys. It is local,
