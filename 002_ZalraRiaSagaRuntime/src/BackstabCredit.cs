@@ -210,9 +210,9 @@ namespace ZalraRia.Saga.Runtime
             bool capacity = pending.ContainsKey(receipt.Event) || pending.Count < PendingLimit;
             BackstabAdmission value = receipts.Admit(receipt, Session.WorldId,
                 Session.SessionId, source && capacity, Now, false);
-            // Replay is accepted so a client whose first acknowledgement was lost can resend and
+            // Duplicate is accepted so a client whose first acknowledgement was lost can resend and
             // still get success.
-            if (value != BackstabAdmission.Fresh && value != BackstabAdmission.Replay)
+            if (value != BackstabAdmission.Accepted && value != BackstabAdmission.Duplicate)
             {
                 Diagnose("authority " + value);
                 return false;
@@ -254,9 +254,9 @@ namespace ZalraRia.Saga.Runtime
                 Session.SessionId, true, Now, true);
             // A duplicate command is acknowledged without raising the skill again, so retries from
             // the authority never double-credit.
-            if (admission == BackstabAdmission.Replay)
+            if (admission == BackstabAdmission.Duplicate)
                 return OperationExecution<bool>.Success(true);
-            if (admission != BackstabAdmission.Fresh)
+            if (admission != BackstabAdmission.Accepted)
             {
                 Diagnose("receiver " + admission);
                 return OperationExecution<bool>.Rejected("BackstabCredit" + admission);

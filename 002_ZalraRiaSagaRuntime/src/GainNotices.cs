@@ -45,7 +45,7 @@ namespace ZalraRia.Saga.Runtime
             // Zero, negative or non-finite gains, such as a capped skill, show no notice.
             if (amount <= 0f || float.IsNaN(amount) || float.IsInfinity(amount)) return;
             __instance.m_player.Message(MessageHud.MessageType.TopLeft, SagaText.Format("skill_gain",
-                Localization.instance.Localize("$skill_" + __0.ToString().ToLowerInvariant()),
+                global::Localization.instance.Localize("$skill_" + __0.ToString().ToLowerInvariant()),
                 amount.ToString("0.##")));
         }
     }

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Saga.Runtime.Adopted.Grindstone;
 using Saga.Core;
 using TMPro;
@@ -24,7 +24,7 @@ public static class NativeAngler
             title = KitCanvas.Text(window.Panel, "Saga_angler_title", SagaText.Text("angler_log"), 18, Color.white, TextAlignmentOptions.Left); if (KitCanvas.Heading != null) title.font = KitCanvas.Heading;
             title.rectTransform.pivot = title.rectTransform.anchorMax = title.rectTransform.anchorMin = new(0, 1); title.rectTransform.anchoredPosition = new(16, -12); title.rectTransform.sizeDelta = new(450, 28);
             var tileFrame = KitPanel.Create(window.Panel, "Saga_angler_species", new(225, 335)); tileFrame.pivot = tileFrame.anchorMax = tileFrame.anchorMin = new(0, 1); tileFrame.anchoredPosition = new(12, -50);
-            tiles = KitTileList.For(SheetScroll.Make(tileFrame, 8, 8), 38); tiles.View = ZalraRia.Meadworks.Crucible.KitTileView.Quality;
+            tiles = KitTileList.For(SheetScroll.Make(tileFrame, 8, 8), 38); tiles.View = ZalraRia.Cyribex.Crucible.KitTileView.Quality;
             sheet = KitStatSheet.Create(window.Panel, "Saga_angler_record", new(249, -50), new(355, 335));
             close = KitButton.Create(window.Panel, "Saga_angler_close", SagaText.Text("close"), () => window?.Close(), new(480, -392), new(125, 24)); window.Focusable(close, 1, 20);
         }

@@ -5,6 +5,7 @@ using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Saga.Config;
 using ZalraRia.Saga.Runtime.Adopted.Grindstone;
+using Saga.Core.Ui.Journal;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -14,6 +15,7 @@ using SkillDef = Skills.SkillDef;
 using SkillType = Skills.SkillType;
 
 namespace ZalraRia.Saga.Runtime;
+using Localization = global::Localization;
 
 public static class NativeBook {
   /// <summary>
@@ -276,7 +278,7 @@ public static class NativeBook {
       SkillType type = remembered;
       pageIcon.sprite = skill.m_info.m_icon;
       pageTitle.text = Localization.instance.Localize("$skill_" + type.ToString().ToLowerInvariant());
-      pageLevel.text = SagaText.Format("level_required", skill.m_level.ToString("0.#")) + " - " + (skill.GetLevelPercentage() * 100f).ToString("0.#") + "%";
+      pageLevel.text = SagaText.Format("skill_level", skill.m_level.ToString("0.#")) + " - " + (skill.GetLevelPercentage() * 100f).ToString("0.#") + "%";
       sheet.Show(s => {
         float effective = skill.m_level;
         // Each status effect is applied in turn to a running level, so every line shows only that

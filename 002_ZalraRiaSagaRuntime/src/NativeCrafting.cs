@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Saga.Runtime.Adopted.Grindstone;
 using ZalraRia.Saga.Skills;
 using HarmonyLib;
 using static Skills;
 
 namespace ZalraRia.Saga.Runtime;
+using Localization = global::Localization;
 
 /// Native Crafting's Maker's Mark, Journeyman Bench and Thrifty Hands.
 public static class NativeCrafting
@@ -29,7 +30,7 @@ public static class NativeCrafting
     /// </summary>
     static bool Active(Player player) => NativeDodging.Owned(player) && NativeSaga.Active("crafting");
 
-    static float Level(Player player) => MeadworksSkills.EffectiveLevel(player, SkillType.Crafting);
+    static float Level(Player player) => CyribexSkills.EffectiveLevel(player, SkillType.Crafting);
 
     static bool Refund(Player player, ItemDrop prefab, int quality)
     {

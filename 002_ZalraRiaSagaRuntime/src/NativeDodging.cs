@@ -1,5 +1,5 @@
 using System;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Saga.Skills;
 using HarmonyLib;
 using static Skills;
@@ -14,9 +14,16 @@ namespace ZalraRia.Saga.Runtime;
 public static class NativeDodging
 {
     static Player actor;
+    /// <summary>
+    /// The player whose encumbrance is hidden during a dodge call; restored from Scope on exit
+    /// so nested calls unwind correctly.
+    /// </summary>
     static Player lifted;
     static readonly RollWindow roll = new RollWindow();
     static readonly DodgeCounterWindow counter = new DodgeCounterWindow();
+    /// <summary>
+    /// Lets the callout show once per attack while the bonus still applies to every hit.
+    /// </summary>
     static bool counterCalled;
 
     /// <summary>
@@ -30,7 +37,7 @@ public static class NativeDodging
         && !player.IsDead();
 
     static bool Active(Player player) => Owned(player) && NativeSaga.Active("dodging");
-    static float Level(Player player) => MeadworksSkills.EffectiveLevel(player, SkillType.Dodge);
+    static float Level(Player player) => CyribexSkills.EffectiveLevel(player, SkillType.Dodge);
 
     static bool NativeRoll(Player player) => player != null
         && player.m_animator != null

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Saga.Runtime.Adopted.Grindstone;
 using ZalraRia.Saga.Skills;
 using HarmonyLib;
@@ -26,7 +26,7 @@ namespace ZalraRia.Saga.Runtime
 
         static float Level(Player player)
         {
-            return MeadworksSkills.EffectiveLevel(player, global::Skills.SkillType.Jump);
+            return CyribexSkills.EffectiveLevel(player, global::Skills.SkillType.Jump);
         }
 
         public static void Page(Player player, List<SkillPageLine> result)

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Jotunn.Extensions;
 using Jotunn.Utils;
 using System;
 using System.Collections.Generic;
@@ -13,6 +12,8 @@ using ZalraRia.Saga.Config;
 using ZalraRia.Saga.Powers;
 namespace ZalraRia.Saga.Runtime
 {
+    using Skills = global::Skills;
+    using Localization = global::Localization;
     public static class NativePowers
     {
         static readonly Dictionary<string,string> bosses = new Dictionary<string,string>(StringComparer.Ordinal)
@@ -168,9 +169,9 @@ namespace ZalraRia.Saga.Runtime
             Requirements.NeededNamed(boss,level,Kills(player)).Select(p=>BossDisplay(p.Key)+" "+p.Value));
         static string EffectText(EffectValue effect)
         {
-            if(effect.Effect==PowerEffect.MinionCount&&effect.Target=="Interval")
+            if(effect.Effect==PowerEffect.HealthTick&&effect.Target=="Interval")
                 return SagaText.Format("power_tick_interval",effect.Number);
-            if(effect.Effect==PowerEffect.MinionCount&&effect.Target=="MinHealth")
+            if(effect.Effect==PowerEffect.HealthTick&&effect.Target=="MinHealth")
                 return SagaText.Format("power_min_health",effect.Number*100f);
             var label=SagaText.Text("powerfx_"+effect.Effect.ToString().ToLowerInvariant());
             string target=effect.Target;
@@ -180,8 +181,8 @@ namespace ZalraRia.Saga.Runtime
                 target=Localization.instance.Localize("$skill_"+skill.ToString().ToLowerInvariant());
             if(target.Length>0)label+=" ("+target+")";
             if(effect.Flag)return label;
-            if(effect.Effect==PowerEffect.BlockResistance)return label+": "+SagaText.Text("power_resistance_"+effect.Modifier.ToString().ToLowerInvariant());
-            bool flat=effect.Effect==PowerEffect.BossArmor||effect.Effect==PowerEffect.BossHealth||effect.Effect==PowerEffect.MinionCount||effect.Effect==PowerEffect.MinionHealth||effect.Effect==PowerEffect.SkillGain||effect.Effect==PowerEffect.WishReward;
+            if(effect.Effect==PowerEffect.Resistance)return label+": "+SagaText.Text("power_resistance_"+effect.Modifier.ToString().ToLowerInvariant());
+            bool flat=effect.Effect==PowerEffect.Armor||effect.Effect==PowerEffect.CarryWeight||effect.Effect==PowerEffect.HealthTick||effect.Effect==PowerEffect.SkillLevel||effect.Effect==PowerEffect.BlockCost||effect.Effect==PowerEffect.FallSpeed;
             // Flat effects show their raw value; the rest are fractions shown as percent, for
             // example 0.15 becomes "+15%".
             return label+" "+(effect.Number*(flat?1:100)).ToString("+0.#;-0.#;0",CultureInfo.InvariantCulture)+(flat?"":"%");
@@ -323,7 +324,7 @@ namespace ZalraRia.Saga.Runtime
             // Attuned is oldest-first, so reversing puts the newest power first; Skip(1) drops it
             // because the native guardian power slot already shows it. At most 7 are shown, and
             // none when display is Off.
-            var pool=state.Attuned.Reverse().Skip(1).Take(display==PowerDisplayMode.Off?0:7).ToList();
+            var pool=state.Attuned.Reverse().Skip(1).Take(display==PowerDisplayMode.NewestOnly?0:7).ToList();
             // In Compact mode the newest power is added back at the end, because the native name
             // label is hidden in that mode and this panel shows it instead.
             bool compacted=display==PowerDisplayMode.Compact&&pool.Count>0&&state.Attuned.Count>0;
@@ -399,9 +400,9 @@ namespace ZalraRia.Saga.Runtime
         }
         static void BuildRows(List<Boss> shown,PowerDisplayMode mode,float spacing,int full)
         {
-            // Expanded gives full detail to at most full-1 rows; for example full=3 with 5 shown
-            // gives 2 detailed rows and 3 small ones. All details every row.
-            int detailed=mode==PowerDisplayMode.Expanded?Math.Min(Math.Max(0,full-1),shown.Count):mode==PowerDisplayMode.All?shown.Count:0;
+            // Mixed gives full detail to at most full-1 rows; for example full=3 with 5 shown
+            // gives 2 detailed rows and 3 small ones. Stacked details every row.
+            int detailed=mode==PowerDisplayMode.Mixed?Math.Min(Math.Max(0,full-1),shown.Count):mode==PowerDisplayMode.Stacked?shown.Count:0;
             int icons=mode==PowerDisplayMode.Compact?shown.Count:0;
             int compact=shown.Count-detailed-icons;
             // Example with spacing 4, 2 detailed and 3 small: 16 + 2*(64+4) + 36 = 188. All small
@@ -507,7 +508,7 @@ namespace ZalraRia.Saga.Runtime
             // Preview runs on the state before Use so the message describes the change that is
             // being made.
             Save(player,Attuned(player).Use(Boss.Kall,limit));
-            player.Message(MessageHud.MessageType.Center,preview.Kind==AttuneKind.Reawaken
+            player.Message(MessageHud.MessageType.Center,preview.Kind==AttuneKind.Release
                 ?SagaText.Format("power_release",BossLabel(Boss.Kall))
                 :preview.Kind==AttuneKind.Replace
                 ?SagaText.Format("power_replace",BossLabel(preview.Replaced.Value),BossLabel(Boss.Kall))
@@ -562,7 +563,7 @@ namespace ZalraRia.Saga.Runtime
                 var preview=Attuned(player).Preview(selected,Plugin.Settings.Get(SagaSettings.Powers.MaxAttunedPowers));
                 Save(player,Attuned(player).Use(selected,Plugin.Settings.Get(SagaSettings.Powers.MaxAttunedPowers)));
                 player.SetGuardianPower(__instance.m_guardianPower.name);
-                player.Message(MessageHud.MessageType.Center,preview.Kind==AttuneKind.Reawaken
+                player.Message(MessageHud.MessageType.Center,preview.Kind==AttuneKind.Release
                     ?SagaText.Format("power_release",BossLabel(selected))
                     :preview.Kind==AttuneKind.Replace
                     ?SagaText.Format("power_replace",BossLabel(preview.Replaced.Value),BossLabel(selected))
@@ -577,7 +578,7 @@ namespace ZalraRia.Saga.Runtime
                 var player=Player.m_localPlayer;
                 if(player==null||!Adopted.Grindstone.NativeSaga.Active("powers")||!__instance.HaveAttachment()||!Power(__instance.m_guardianPower?.name??"",out Boss selected))return;
                 var preview=Attuned(player).Preview(selected,Plugin.Settings.Get(SagaSettings.Powers.MaxAttunedPowers));
-                __result+="\n"+(preview.Kind==AttuneKind.Reawaken?SagaText.Format("power_release",BossLabel(selected)):
+                __result+="\n"+(preview.Kind==AttuneKind.Release?SagaText.Format("power_release",BossLabel(selected)):
                     preview.Kind==AttuneKind.Replace?SagaText.Format("power_replace",BossLabel(preview.Replaced.Value),BossLabel(selected)):
                     SagaText.Format("power_attune",BossLabel(selected)))+"\n"+Tooltip(player,selected);
             }
@@ -603,7 +604,7 @@ namespace ZalraRia.Saga.Runtime
                 if(player==null||!Adopted.Grindstone.NativeSaga.Active("powers")||!IsKallAltar(__instance))return;
                 if(!KallUnlocked(player)){__result+="\n"+SagaText.Format("power_altar_locked",BossLabel(Boss.Kall));return;}
                 var preview=Attuned(player).Preview(Boss.Kall,Plugin.Settings.Get(SagaSettings.Powers.MaxAttunedPowers));
-                __result+="\n"+Localization.instance.Localize(AltUse)+(preview.Kind==AttuneKind.Reawaken
+                __result+="\n"+Localization.instance.Localize(AltUse)+(preview.Kind==AttuneKind.Release
                     ?SagaText.Format("power_release",BossLabel(Boss.Kall))
                     :preview.Kind==AttuneKind.Replace
                     ?SagaText.Format("power_replace",BossLabel(preview.Replaced.Value),BossLabel(Boss.Kall))

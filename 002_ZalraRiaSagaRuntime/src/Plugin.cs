@@ -1,7 +1,6 @@
 using System;
 using BepInEx;
 using HarmonyLib;
-using Jotunn.Managers;
 using Jotunn.Utils;
 using ZalraRia.Cyribex.Crucible;
 using CyribexCrucible = ZalraRia.Cyribex.Crucible;

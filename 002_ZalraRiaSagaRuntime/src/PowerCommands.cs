@@ -2,14 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Globalization;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Saga.Config;
 using ZalraRia.Saga.Powers;
 using HarmonyLib;
 using ZalraRia.Saga.Runtime.Adopted.Grindstone;
-using Terminal = global::Terminal;
 
 namespace ZalraRia.Saga.Runtime;
+using Terminal = global::Terminal;
 
 public static class PowerCommands
 {
@@ -20,7 +20,7 @@ public static class PowerCommands
     public static void Initialize(ProductRegistration registration)
     {
         // Registered once; Shutdown disposes the handle.
-        operation = ZalraRia.Meadworks.Crucible.Plugin.Services!.Operations.Register(registration, new(Id, new(1, 0)), new Codec(), Apply);
+        operation = ZalraRia.Cyribex.Crucible.Plugin.Services!.Operations.Register(registration, new(Id, new(1, 0)), new Codec(), Apply);
     }
 
     /// <summary>
@@ -44,7 +44,7 @@ public static class PowerCommands
     {
         // Requires admin rights, the powers feature active and the cheat setting enabled, in that
         // order; any failure gives the same rejection code.
-        if (!context.IsAdmin || !NativeSaga.Active("powers") || !Plugin.Settings.Entry(SagaSettings.Cheats.PowerCommands).Value)
+        if (!context.IsAdmin || !NativeSaga.Active("powers") || !Plugin.Settings.Get(SagaSettings.Cheats.PowerCommands))
             return OperationExecution<bool>.Rejected("PowerCommandsBlocked");
         if (request.Boss != "all" && !NativePowers.BossNames.Contains(request.Boss))
             return OperationExecution<bool>.Rejected("UnknownBoss");
@@ -58,7 +58,7 @@ public static class PowerCommands
         // Marked only after every rejection check, so a rejected request is never recorded as
         // decided.
         context.MarkDecisionMade();
-        if (route == PowerRoute.Local) NativePowers.ApplyCommand(target!, request);
+        if (route == PowerRoute.ThisMachine) NativePowers.ApplyCommand(target!, request);
         else
         {
             var packet = new ZPackage(request.Encode());
@@ -192,7 +192,7 @@ public static class PowerCommands
             var target = words.Length <= targetAt ? player : Player.GetAllPlayers().FirstOrDefault(p => p.GetPlayerID().ToString(CultureInfo.InvariantCulture) == words[targetAt]) ?? (namedPlayers!.Count == 1 ? namedPlayers[0] : null);
             if (target == null) throw new ArgumentException(SagaText.Text("command_player_unavailable"));
             // The reply is read later by Tick, which prints the outcome to this console.
-            pending.Add(new(ZalraRia.Meadworks.Crucible.Plugin.RequestClient.InvokeAsync<PowerCommand, bool>(Id, new PowerCommand(target.GetPlayerID(), boss, reset ? 0 : amount, reset), System.Threading.CancellationToken.None), args));
+            pending.Add(new(ZalraRia.Cyribex.Crucible.Plugin.RequestClient.InvokeAsync<PowerCommand, bool>(Id, new PowerCommand(target.GetPlayerID(), boss, reset ? 0 : amount, reset), System.Threading.CancellationToken.None), args));
         }
         catch (Exception error)
         {

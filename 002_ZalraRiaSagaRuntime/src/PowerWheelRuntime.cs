@@ -108,10 +108,10 @@ namespace ZalraRia.Saga.Runtime {
                 keyHeld || padHeld, cancel, confirm, aimed);
 
             // A fresh opening starts with the cursor clear, wherever it was left.
-            if (result.Signal == PowerWheelSignal.MenuOpened) { aim = Vector2.zero; stepped = null; }
+            if (result.Signal == PowerWheelSignal.Opened) { aim = Vector2.zero; stepped = null; }
             // The index is checked again here because the boss list can change between the frame
             // of aiming and the frame of choosing.
-            if (result.Signal == PowerWheelSignal.Chosen
+            if (result.Signal == PowerWheelSignal.Commit
                 && result.Index is { } index && index >= 0 && index < bosses.Length)
                 NativePowers.TrySelectWheel(player, bosses[index]);
 

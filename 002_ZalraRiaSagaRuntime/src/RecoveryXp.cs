@@ -2,16 +2,14 @@ using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Saga.Runtime.Adopted.Grindstone;
 using ZalraRia.Saga.Config;
 using ZalraRia.Saga.Progression;
-using Jotunn.Configs;
-using Jotunn.Managers;
 using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
 using System;
 using System.Linq;
-using Jotunn.Extensions;
 
 namespace ZalraRia.Saga.Runtime;
+using Skills = global::Skills;
 
 /// <summary>
 /// Remembers the local player's best skill levels and boosts experience for skills below that best.

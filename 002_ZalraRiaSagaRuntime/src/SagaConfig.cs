@@ -264,7 +264,7 @@ namespace ZalraRia.Saga.Runtime
         /// This is true only for a ready client session; before the plugin is ready it is always
         /// false.
         /// </summary>
-        private bool Remote => Plugin.IsReady && Plugin.Session.Role == SessionRole.Client;
+        private bool Remote => Cyribex.Crucible.Plugin.IsReady && Cyribex.Crucible.Plugin.Session.Role == SessionRole.Client;
         private object Read(SagaSetting setting) => config.Entry(setting).BoxedValue;
 
         private void Remember()
@@ -272,8 +272,8 @@ namespace ZalraRia.Saga.Runtime
             // Before the plugin is ready, the generation is -1 and the role is Starting. The first
             // Tick after it becomes ready therefore counts as a change and triggers
             // reconciliation.
-            generation = Plugin.IsReady ? Plugin.Session.Generation : -1;
-            role = Plugin.IsReady ? Plugin.Session.Role : SessionRole.Starting;
+            generation = Cyribex.Crucible.Plugin.IsReady ? Cyribex.Crucible.Plugin.Session.Generation : -1;
+            role = Cyribex.Crucible.Plugin.IsReady ? Cyribex.Crucible.Plugin.Session.Role : SessionRole.Starting;
         }
 
         private void Changed(object sender, SettingChangedEventArgs args)
@@ -366,9 +366,9 @@ namespace ZalraRia.Saga.Runtime
 
         private void Restore(SagaPresetGroup group)
         {
-            // A group never acknowledged falls back to SagaPreset.Normal. The result is then
+            // A group never acknowledged falls back to SagaPreset.CyriBexDefault. The result is then
             // passed through OnLoad so the label agrees with the current values.
-            var restored = acknowledged.TryGetValue(group, out var value) ? value : SagaPreset.Normal;
+            var restored = acknowledged.TryGetValue(group, out var value) ? value : SagaPreset.CyriBexDefault;
             var mapped = group.OnLoad(restored, Read);
             try
             {

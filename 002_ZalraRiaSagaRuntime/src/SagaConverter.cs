@@ -11,15 +11,16 @@ using System.Threading;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Saga.Conversion;
 using ZalraRia.Saga.Config;
+using ZalraRia.Saga.Integration;
 using HarmonyLib;
 
 namespace ZalraRia.Saga.Runtime
 {
     /// <summary>
-    /// Registers Saga Friction as a self-describing Meadworks converter and preserves
+    /// Registers Saga Friction as a self-describing Cyribex converter and preserves
     /// character-owned knowledge when an imported profile loads.
     /// </summary>
     public static class SagaConverter
@@ -30,10 +31,10 @@ namespace ZalraRia.Saga.Runtime
         private static readonly List<IDisposable> leases = new List<IDisposable>();
         private static readonly Dictionary<string, string> identities = new Dictionary<string, string>
         {
-            { "ProgressivePowers", "AuthorA.ProgressivePowers" },
-            { "SNEAKer", "AuthorB.SNEAKer" },
-            { "SecondaryAttacks", "AuthorC.SecondaryAttacks" },
-            { "GrindstoneSkills", "com.GrindstoneSkills" }
+            { "ProgressivePowers", SourceOverlap.Powers },
+            { "SNEAKer", SourceOverlap.Sneaker },
+            { "SecondaryAttacks", SourceOverlap.Secondary },
+            { "GrindstoneSkills", SourceOverlap.Grindstone }
         };
         /// <summary>
         /// Weak keys tie each admission snapshot to its preview object without keeping previews
@@ -54,9 +55,9 @@ namespace ZalraRia.Saga.Runtime
             /// Admission later rejects the snapshot if any of them has moved on.
             /// </summary>
             internal readonly ConfigFile Owner = config;
-            internal readonly long Generation = Meadworks.Crucible.Plugin.Session.Generation;
+            internal readonly long Generation = Cyribex.Crucible.Plugin.Session.Generation;
             internal readonly long Lifecycle = SagaConverter.lifecycle;
-            internal readonly SessionRole Role = Meadworks.Crucible.Plugin.Session.Role;
+            internal readonly SessionRole Role = Cyribex.Crucible.Plugin.Session.Role;
 
             internal ImportSnapshot(string source)
             {
@@ -80,8 +81,8 @@ namespace ZalraRia.Saga.Runtime
             thread = Thread.CurrentThread.ManagedThreadId;
             foreach (string source in identities.Keys)
             {
-                leases.Add(MeadworksConversion.Register(new ConversionRegistration(
-                    "saga." + source.ToLowerInvariant(), "com.meadworks.saga", identities[source], source,
+                leases.Add(CyribexConversion.Register(new ConversionRegistration(
+                    "saga." + source.ToLowerInvariant(), "com.cyribex.saga", identities[source], source,
                     () => File.Exists(Path.Combine(Paths.ConfigPath, identities[source] + ".cfg")),
                     () => Preview(source),
                     (raw, choices, confirmed) => Apply(source, raw, choices, confirmed))));
@@ -152,7 +153,7 @@ namespace ZalraRia.Saga.Runtime
             {
                 Tuple<string, DataFamily, string>[] definitions =
                 {
-                    Tuple.Create("Levels.yaml", DataFamily.Levels, "Level Requirements"),
+                    Tuple.Create("Levels.yaml", DataFamily.PowerLevels, "Level Requirements"),
                     Tuple.Create("Powers.yaml", DataFamily.Powers, "Advanced Powers")
                 };
                 for (int i = 0; i < definitions.Length; i++)
@@ -204,7 +205,7 @@ namespace ZalraRia.Saga.Runtime
             {
                 this.preview = preview;
                 this.snapshot = snapshot;
-                target = MeadworksConversion.Target(config);
+                target = CyribexConversion.Target(config);
             }
 
             public int SchemaVersion { get { return target.SchemaVersion; } }
@@ -223,7 +224,7 @@ namespace ZalraRia.Saga.Runtime
                     ConfigEntryMetadata metadata = default;
                     // Only entries owned by Saga whose authority decision allows a write without
                     // server amendment may be imported.
-                    if (!MeadworksConfig.TryGetMetadata(entry, out metadata) || metadata.ProductId != "com.meadworks.saga" || !metadata.Decision.Allowed
+                    if (!CyribexConfig.TryGetMetadata(entry, out metadata) || metadata.ProductId != "com.cyribex.saga" || !metadata.Decision.Allowed
                         || metadata.Decision.RequiresServerAmendment)
                         throw new InvalidOperationException(SagaText.Text("import_authority"));
                     object converted = entry.SettingType.IsInstanceOfType(value.Value)
@@ -268,7 +269,7 @@ namespace ZalraRia.Saga.Runtime
                     previous.Add(entry.Definition.Section + "." + entry.Definition.Key, entry.BoxedValue);
                 try
                 {
-                    if (!MeadworksConfig.AmendBatch("com.meadworks.saga", protectedEntries, delegate
+                    if (!CyribexConfig.AmendBatch("com.cyribex.saga", protectedEntries, delegate
                     {
                         // Revalidate ownership immediately before committing the raw entries.
                         Admission(preview, snapshot);
@@ -299,7 +300,7 @@ namespace ZalraRia.Saga.Runtime
                 if (protectedEntries.Length == 0) return;
                 try
                 {
-                    if (!MeadworksConfig.AmendBatch("com.meadworks.saga", protectedEntries,
+                    if (!CyribexConfig.AmendBatch("com.cyribex.saga", protectedEntries,
                         delegate { Admission(preview, snapshot); Entries(previous); target.WriteAtomic(previous); snapshot.TargetHash = TargetHash(snapshot); },
                         "Saga import recovery").Applied)
                         throw new InvalidOperationException(SagaText.Text("import_authority"));
@@ -456,7 +457,7 @@ namespace ZalraRia.Saga.Runtime
         {
             // Requires an initialised converter, both plugins ready, and the thread that ran
             // Initialize.
-            if (!active || !Plugin.Ready || !Meadworks.Crucible.Plugin.IsReady || Thread.CurrentThread.ManagedThreadId != thread)
+            if (!active || !Plugin.Ready || !Cyribex.Crucible.Plugin.IsReady || Thread.CurrentThread.ManagedThreadId != thread)
                 throw new InvalidOperationException(SagaText.Text("import_authority"));
         }
 
@@ -477,7 +478,7 @@ namespace ZalraRia.Saga.Runtime
                 foreach (DataFamily family in new[] { DataFamily.Icons, DataFamily.Language, DataFamily.Walkthrough, DataFamily.LearningPoints })
                     yield return Path.Combine(Paths.ConfigPath, SagaDataFiles.BaseName(family));
             if (source == "ProgressivePowers")
-                foreach (DataFamily family in new[] { DataFamily.Levels, DataFamily.Powers })
+                foreach (DataFamily family in new[] { DataFamily.PowerLevels, DataFamily.Powers })
                     yield return Path.Combine(Paths.ConfigPath, SagaDataFiles.BaseName(family));
         }
 
@@ -534,9 +535,9 @@ namespace ZalraRia.Saga.Runtime
         private static void Admission(SagaImportPreview preview, ImportSnapshot snapshot)
         {
             CheckOwner();
-            SessionSnapshot session = Meadworks.Crucible.Plugin.Session;
+            SessionSnapshot session = Cyribex.Crucible.Plugin.Session;
             // Active clients remain read-only, and a changed session must invalidate the prepared state.
-            AuthorityDecision decision = MeadworksAuthority.Decide("com.meadworks.saga", ConfigScope.Shared, true);
+            AuthorityDecision decision = CyribexAuthority.Decide("com.cyribex.saga", ConfigScope.Shared, true);
             if (snapshot.Consumed || snapshot.Lifecycle != lifecycle || !ReferenceEquals(config, snapshot.Owner) || preview.Source != snapshot.Source
                 || session.Role == SessionRole.Client || session.Role != snapshot.Role
                 || session.Generation != snapshot.Generation || !decision.Allowed || decision.RequiresServerAmendment)

@@ -5,6 +5,7 @@ using ZalraRia.Saga.Powers;
 using UnityEngine;
 
 namespace ZalraRia.Saga.Runtime;
+using Skills = global::Skills;
 
 public sealed partial class SagaPowerEffect : SE_Stats
 {
@@ -21,23 +22,23 @@ public sealed partial class SagaPowerEffect : SE_Stats
     public void Apply(IReadOnlyList<EffectValue> effects)
     {
         values = effects;
-        m_runStaminaDrainModifier = Sum(PowerEffect.RunCost);
-        m_jumpStaminaUseModifier = Sum(PowerEffect.JumpCost);
-        m_swimStaminaUseModifier = Sum(PowerEffect.SwimCost);
-        m_dodgeStaminaUseModifier = Sum(PowerEffect.DodgeCost);
-        m_attackStaminaUseModifier = Sum(PowerEffect.AttackCost);
-        m_blockStaminaUseModifier = Sum(PowerEffect.BlockPercentCost);
+        m_runStaminaDrainModifier = Sum(PowerEffect.RunStaminaCost);
+        m_jumpStaminaUseModifier = Sum(PowerEffect.JumpStaminaCost);
+        m_swimStaminaUseModifier = Sum(PowerEffect.SwimStaminaCost);
+        m_dodgeStaminaUseModifier = Sum(PowerEffect.DodgeStaminaCost);
+        m_attackStaminaUseModifier = Sum(PowerEffect.AttackStaminaCost);
+        m_blockStaminaUseModifier = Sum(PowerEffect.BlockStaminaCost);
         m_blockStaminaUseFlatValue = Sum(PowerEffect.BlockCost);
-        m_sneakStaminaUseModifier = Sum(PowerEffect.CrouchCost);
+        m_sneakStaminaUseModifier = Sum(PowerEffect.SneakStaminaCost);
         m_homeItemStaminaUseModifier = Sum(PowerEffect.HomeItemCost);
-        m_speedModifier = Sum(PowerEffect.Speed);
-        m_swimSpeedModifier = Sum(PowerEffect.Swim);
+        m_speedModifier = Sum(PowerEffect.MovementSpeed);
+        m_swimSpeedModifier = Sum(PowerEffect.SwimSpeed);
         // The horizontal sum fills both X and Z, so one JumpHorizontal entry moves both axes
         // together.
         m_jumpModifier = new Vector3(Sum(PowerEffect.JumpHorizontal), Sum(PowerEffect.JumpVertical), Sum(PowerEffect.JumpHorizontal));
         m_maxMaxFallSpeed = Sum(PowerEffect.FallSpeed);
-        m_windMovementModifier = Sum(PowerEffect.Wind);
-        m_windRunStaminaModifier = Sum(PowerEffect.WindCost);
+        m_windMovementModifier = Sum(PowerEffect.WindMovement);
+        m_windRunStaminaModifier = Sum(PowerEffect.WindRunStaminaCost);
         m_fallDamageModifier = Sum(PowerEffect.FallDamage);
         // Regen bonuses are offsets from 1, clamped so a large negative total stops regen instead
         // of reversing it; e.g. -0.3 gives 0.7, -1.5 gives 0.
@@ -51,21 +52,21 @@ public sealed partial class SagaPowerEffect : SE_Stats
         // Stealth is negated before storage, so a positive Stealth entry lowers the stealth
         // modifier.
         m_stealthModifier = -Sum(PowerEffect.Stealth);
-        m_adrenalineModifier = Sum(PowerEffect.Adrenaline);
-        m_staggerModifier = Sum(PowerEffect.FocusCost);
-        m_timedBlockBonus = Sum(PowerEffect.TimedBlock);
+        m_adrenalineModifier = Sum(PowerEffect.AdrenalineGain);
+        m_staggerModifier = Sum(PowerEffect.StaggerTaken);
+        m_timedBlockBonus = Sum(PowerEffect.TimedBlockBonus);
         m_attributes = StatusEffect.StatusAttribute.None;
         // A flag entry counts only when its effect name matches a StatusAttribute name; others are
         // ignored.
         foreach (var flag in values.Where(e => e.Flag))
             if (Enum.TryParse<StatusEffect.StatusAttribute>(flag.Effect.ToString(), out var attribute)) m_attributes |= attribute;
-        m_healthPerTick = Sum(PowerEffect.HealthPerTick);
+        m_healthPerTick = Sum(PowerEffect.HealthTick);
         // Entries tagged Interval or MinHealth configure the tick rather than add to it; the last
         // one wins, with 10 and 0 when none exist.
-        m_tickInterval = values.Where(e => e.Effect == PowerEffect.HealthPerTick && e.Target == "Interval").Select(e => e.Number).DefaultIfEmpty(10f).Last();
-        m_healthPerTickMinHealthPercentage = values.Where(e => e.Effect == PowerEffect.HealthPerTick && e.Target == "MinHealth").Select(e => e.Number).DefaultIfEmpty(0f).Last();
+        m_tickInterval = values.Where(e => e.Effect == PowerEffect.HealthTick && e.Target == "Interval").Select(e => e.Number).DefaultIfEmpty(10f).Last();
+        m_healthPerTickMinHealthPercentage = values.Where(e => e.Effect == PowerEffect.HealthTick && e.Target == "MinHealth").Select(e => e.Number).DefaultIfEmpty(0f).Last();
         m_mods.Clear();
-        foreach (var mod in values.Where(e => e.Effect == PowerEffect.DamageResistance))
+        foreach (var mod in values.Where(e => e.Effect == PowerEffect.Resistance))
             foreach (var type in DamageTypes(mod.Target))
                 if (Enum.TryParse<HitData.DamageModifier>(mod.Modifier.ToString(), out var modifier)) m_mods.Add(new HitData.DamageModPair { m_type = type, m_modifier = modifier });
     }
@@ -85,7 +86,7 @@ public sealed partial class SagaPowerEffect : SE_Stats
 
     public override void ModifyAttack(Skills.SkillType skill, ref HitData hitData)
     {
-        var bonuses = values.Where(e => e.Effect == PowerEffect.DamageBonus).ToArray();
+        var bonuses = values.Where(e => e.Effect == PowerEffect.DamageDealt).ToArray();
         foreach (var type in DamageTypes("All").Concat(new[] { HitData.DamageType.Damage }))
         {
             // The generic Damage slot gets bonuses aimed at "Pure" or "All", besides any whose
@@ -96,7 +97,7 @@ public sealed partial class SagaPowerEffect : SE_Stats
 
         // Level damage multiplies the whole hit after the per-type factors, so the two stack
         // multiplicatively; e.g. 1.2 then 1.1 gives 1.32.
-        hitData.m_damage.Modify(Mathf.Max(0, 1f + Skill(PowerEffect.LevelDamage, skill)));
+        hitData.m_damage.Modify(Mathf.Max(0, 1f + Skill(PowerEffect.AttackDamage, skill)));
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ public static class SagaText
 			return text.StartsWith("~saga1:", StringComparison.Ordinal) ? "" : text;
 		// Each argument is itself run through the game's localization, so arguments may be
 		// translation tokens.
-		return Format(key, args.Select(value => (object)(Localization.instance?.Localize(value) ?? value)).ToArray());
+		return Format(key, args.Select(value => (object)(global::Localization.instance?.Localize(value) ?? value)).ToArray());
 	}
 
 	public static void Tick() => catalog?.Update();

@@ -1,16 +1,14 @@
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Saga.Config;
 using ZalraRia.Saga.Progression;
-using Jotunn.Configs;
 using Jotunn.Utils;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using System.Linq;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
 namespace ZalraRia.Saga.Runtime;
+using Skills = global::Skills;
 
 /// <summary>
 /// Applies per-skill death loss overrides on top of the global rate while armed.

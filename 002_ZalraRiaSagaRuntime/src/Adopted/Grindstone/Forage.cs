@@ -77,7 +77,7 @@ namespace ZalraRia.Saga.Runtime.Adopted.Grindstone {
                 return pickable != null && pickable.m_itemPrefab != null ? pickable.m_itemPrefab.name : "";
             }
             // Without a Localization instance the raw name token is returned.
-            return Localization.instance == null ? name : Localization.instance.Localize(name);
+            return global::Localization.instance == null ? name : global::Localization.instance.Localize(name);
         }
     }
 }

@@ -144,6 +144,6 @@ public static class NativeSaga {
  /// started is cleared and patches removed before modules shut down. Leases are disposed in reverse
  /// order of registration.
  /// </summary>
- public static void Shutdown(){started=false;harmony?.UnpatchSelf();harmony=null;NativeRpcCleanup.Shutdown();NativePowers.Shutdown();NativeAngler.Shutdown();FishLogCommand.Shutdown();NativeBook.Shutdown();RecoveryXp.Shutdown();NativeRunning.Shutdown();NativeSwimming.Shutdown();NativeDodging.Shutdown();NativeMelee.Shutdown();ResetDefense();previousPlayer=null;FishMark.Shutdown();Ticker.Shutdown();Data.Clear();TensionBar.Dispose();for(var i=leases.Count-1;i>=0;i--)leases[i].Dispose();leases.Clear();foreach(var module in yielded)CyribexStepAside.WithdrawModule("com.cyribex.saga",module);yielded.Clear();Unwatch();SagaText.Shutdown();}
+ public static void Shutdown(){started=false;harmony?.UnpatchAll(harmony.Id);harmony=null;NativeRpcCleanup.Shutdown();NativePowers.Shutdown();NativeAngler.Shutdown();FishLogCommand.Shutdown();NativeBook.Shutdown();RecoveryXp.Shutdown();NativeRunning.Shutdown();NativeSwimming.Shutdown();NativeDodging.Shutdown();NativeMelee.Shutdown();ResetDefense();previousPlayer=null;FishMark.Shutdown();Ticker.Shutdown();Data.Clear();TensionBar.Dispose();for(var i=leases.Count-1;i>=0;i--)leases[i].Dispose();leases.Clear();foreach(var module in yielded)CyribexStepAside.WithdrawModule("com.cyribex.saga",module);yielded.Clear();Unwatch();SagaText.Shutdown();}
 }
 }

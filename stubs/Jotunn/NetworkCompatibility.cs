@@ -1,0 +1,23 @@
+// Stand-in for Jotunn's network compatibility attribute, written for Saga; not the real library.
+// The attribute only states what a plug-in declares; nothing here checks peers.
+using System;
+
+namespace Jotunn.Utils
+{
+    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
+
+    public enum VersionStrictness { None, Major, Minor, Patch }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public class NetworkCompatibilityAttribute : Attribute
+    {
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+            EnforceModOnClients = enforceModOnClients;
+            EnforceSameVersion = enforceSameVersion;
+        }
+
+        public CompatibilityLevel EnforceModOnClients { get; }
+        public VersionStrictness EnforceSameVersion { get; }
+    }
+}

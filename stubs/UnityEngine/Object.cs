@@ -1,0 +1,500 @@
+// Stand-in for Unity's UnityEngine core objects (Object, GameObject, Component, Behaviour,
+// MonoBehaviour, ScriptableObject), written for Saga; not the real library. Nothing renders:
+// objects form a plain named hierarchy in this process.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        internal bool destroyed;
+        string objectName = "";
+
+        // A component's name is its object's name, as in Unity.
+        public string name
+        {
+            get => this is Component c && !ReferenceEquals(c.gameObject, null) ? c.gameObject.name : objectName;
+            set
+            {
+                if (this is Component c && !ReferenceEquals(c.gameObject, null)) c.gameObject.name = value;
+                else objectName = value ?? "";
+            }
+        }
+
+        public override string ToString() => name + " (" + GetType().FullName + ")";
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && IsDead(this);
+        public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
+
+        static bool IsDead(Object o) => ReferenceEquals(o, null) || o.destroyed;
+
+        // Unity's null equality: a destroyed object compares equal to null.
+        public static bool operator ==(Object a, Object b)
+        {
+            bool deadA = IsDead(a), deadB = IsDead(b);
+            if (deadA || deadB) return deadA && deadB;
+            return ReferenceEquals(a, b);
+        }
+
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !IsDead(o);
+
+        public int GetInstanceID() => GetHashCode();
+
+        public static void Destroy(Object obj)
+        {
+            if (IsDead(obj)) return;
+            switch (obj)
+            {
+                case GameObject go: go.DestroyTree(); break;
+                case Transform: throw new InvalidOperationException("Destroying the transform component is not permitted.");
+                case Component c: c.gameObject?.RemoveComponent(c); c.OnDestroyed(); break;
+                default: obj.destroyed = true; break;
+            }
+        }
+
+        public static void Destroy(Object obj, float t) => Destroy(obj);
+        public static void DestroyImmediate(Object obj) => Destroy(obj);
+        public static void DontDestroyOnLoad(Object target) { }
+
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
+
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        {
+            if (IsDead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (original is ScriptableObject so)
+            {
+                var copy = (T)so.CloneShallow();
+                copy.name = original.name + "(Clone)";
+                return copy;
+            }
+            GameObject source = original is GameObject g ? g : ((Component)(Object)original).gameObject;
+            GameObject clone = GameObject.CloneTree(source);
+            clone.name = source.name + "(Clone)";
+            if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
+            clone.AwakeTree();
+            if (original is GameObject) return (T)(Object)clone;
+            int index = source.components.IndexOf((Component)(Object)original);
+            return (T)(Object)clone.components[index];
+        }
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+            => Instantiate(original, position, rotation, null);
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            T copy = Instantiate(original, parent, false);
+            Transform t = copy is GameObject go ? go.transform : ((Component)(Object)copy).transform;
+            t.position = position;
+            t.rotation = rotation;
+            return copy;
+        }
+
+        public static T FindObjectOfType<T>() where T : Object
+        {
+            foreach (T found in FindObjectsOfType<T>()) return found;
+            return null;
+        }
+
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            var found = new List<T>();
+            foreach (GameObject go in GameObject.all)
+            {
+                if (!go.activeInHierarchy) continue;
+                if (go is T self) found.Add(self);
+                foreach (Component c in go.components) if (c is T t) found.Add(t);
+            }
+            return found.ToArray();
+        }
+
+        internal Object CloneShallow() => (Object)MemberwiseClone();
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var instance = (ScriptableObject)Activator.CreateInstance(type, true);
+            Messages.Send(instance, "Awake");
+            Messages.Send(instance, "OnEnable");
+            return instance;
+        }
+    }
+
+    /// <summary>Calls Unity's message methods (Awake, OnEnable, ...) by name, as the engine does.</summary>
+    internal static class Messages
+    {
+        internal static bool Send(object target, string method, object[] args = null)
+        {
+            for (Type t = target.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
+            {
+                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (m == null) continue;
+                ParameterInfo[] ps = m.GetParameters();
+                if (ps.Length != (args?.Length ?? 0)) continue;
+                try { m.Invoke(target, args); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                return true;
+            }
+            return false;
+        }
+    }
+
+    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
+    public sealed class GameObject : Object
+    {
+        internal static readonly List<GameObject> all = new List<GameObject>();
+
+        internal readonly List<Component> components = new List<Component>();
+        bool active = true;
+        bool awoken;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            all.Add(this);
+            bool rect = Array.IndexOf(components, typeof(RectTransform)) >= 0;
+            Attach(rect ? new RectTransform(this) : new Transform(this));
+            awoken = true;
+            foreach (Type type in components)
+                if (type != typeof(Transform) && type != typeof(RectTransform)) AddComponent(type);
+        }
+
+        public Transform transform { get; private set; }
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public GameObject gameObject => this;
+        public bool activeSelf => active;
+
+        public bool activeInHierarchy
+        {
+            get
+            {
+                if (destroyed) return false;
+                for (Transform t = transform; t != null; t = t.parent) if (!t.gameObject.active) return false;
+                return true;
+            }
+        }
+
+        public bool CompareTag(string tag) => this.tag == tag;
+
+        public void SetActive(bool value)
+        {
+            if (active == value) return;
+            bool was = activeInHierarchy;
+            active = value;
+            bool now = activeInHierarchy;
+            if (was != now) ActivationChanged(now);
+        }
+
+        void ActivationChanged(bool now)
+        {
+            if (now) AwakeTree();
+            foreach (GameObject go in Tree())
+            {
+                if (go != this && !go.active) continue;
+                foreach (Component c in go.components.ToArray())
+                    if (c is Behaviour b && b.enabled) Messages.Send(c, now ? "OnEnable" : "OnDisable");
+            }
+        }
+
+        internal void AwakeTree()
+        {
+            if (!activeInHierarchy) return;
+            foreach (GameObject go in Tree())
+            {
+                if (go.awoken || !go.activeInHierarchy) continue;
+                go.awoken = true;
+                foreach (Component c in go.components.ToArray()) c.Wake();
+            }
+        }
+
+        List<GameObject> Tree()
+        {
+            var list = new List<GameObject> { this };
+            for (int i = 0; i < list.Count; i++)
+                foreach (Transform child in list[i].transform.children) list.Add(child.gameObject);
+            return list;
+        }
+
+        internal void Attach(Component c)
+        {
+            if (c is Transform t)
+            {
+                if (transform != null)
+                {
+                    // A RectTransform takes the place of the plain Transform.
+                    t.CopyFrom(transform);
+                    components[components.IndexOf(transform)] = t;
+                    transform.destroyed = true;
+                }
+                else components.Insert(0, t);
+                transform = t;
+                return;
+            }
+            components.Add(c);
+        }
+
+        internal void RemoveComponent(Component c) => components.Remove(c);
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
+        {
+            if (componentType == typeof(Transform)) return transform;
+            if (componentType == typeof(RectTransform))
+            {
+                if (transform is RectTransform existing) return existing;
+                var rect = new RectTransform(this);
+                Attach(rect);
+                return rect;
+            }
+            Component c = Component.Create(componentType, this);
+            if (awoken && activeInHierarchy) c.Wake();
+            return c;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in components) if (type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null;
+        }
+
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            foreach (Component c in components) if (c is T t) list.Add(t);
+            return list.ToArray();
+        }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            foreach (GameObject go in Tree())
+            {
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                foreach (Component c in go.components) if (c is T t) return t;
+            }
+            return default;
+        }
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            foreach (GameObject go in Tree())
+            {
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                foreach (Component c in go.components) if (c is T t) list.Add(t);
+            }
+            return list.ToArray();
+        }
+
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
+                foreach (Component c in t.gameObject.components) if (c is T found) return found;
+            }
+            return default;
+        }
+
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
+                foreach (Component c in t.gameObject.components) if (c is T found) list.Add(found);
+            }
+            return list.ToArray();
+        }
+
+        /// <summary>Calls the named method on every MonoBehaviour of this object, as Unity does.</summary>
+        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver)
+        {
+            bool received = false;
+            foreach (Component c in components.ToArray())
+                if (c is MonoBehaviour) received |= Messages.Send(c, methodName);
+            if (!received && options == SendMessageOptions.RequireReceiver)
+                Debug.LogError("SendMessage " + methodName + " has no receiver!");
+        }
+
+        public static GameObject Find(string name)
+        {
+            foreach (GameObject go in all) if (go.name == name && go.activeInHierarchy) return go;
+            return null;
+        }
+
+        internal void DestroyTree()
+        {
+            transform.SetParent(null, false);
+            List<GameObject> tree = Tree();
+            foreach (GameObject go in tree)
+            {
+                foreach (Component c in go.components.ToArray()) c.OnDestroyed();
+                go.destroyed = true;
+                all.Remove(go);
+            }
+        }
+
+        internal static GameObject CloneTree(GameObject source)
+        {
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            GameObject clone = CloneNode(source, null, map);
+            foreach (Object copy in map.Values)
+                if (copy is Component c && !(c is Transform)) Remap(c, map);
+            return clone;
+        }
+
+        static GameObject CloneNode(GameObject source, Transform parent, Dictionary<Object, Object> map)
+        {
+            var go = new GameObject(source.name) { layer = source.layer, tag = source.tag, active = source.active, awoken = false };
+            map[source] = go;
+            if (source.transform is RectTransform) go.Attach(new RectTransform(go));
+            go.transform.CopyFrom(source.transform);
+            map[source.transform] = go.transform;
+            if (parent != null) go.transform.SetParent(parent, false);
+            foreach (Component c in source.components)
+            {
+                if (c is Transform) continue;
+                Component copy = c.CloneInto(go);
+                map[c] = copy;
+            }
+            foreach (Transform child in source.transform.children.ToArray()) CloneNode(child.gameObject, go.transform, map);
+            return go;
+        }
+
+        static void Remap(Component c, Dictionary<Object, Object> map)
+        {
+            for (Type t = c.GetType(); t != null && t != typeof(Component); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object value = f.GetValue(c);
+                    if (value is Object o && map.TryGetValue(o, out Object mapped)) f.SetValue(c, mapped);
+                    else if (value is Events.UnityEventBase) f.SetValue(c, Activator.CreateInstance(value.GetType()));
+                }
+        }
+    }
+
+    public class Component : Object
+    {
+        [ThreadStatic] static GameObject pending;
+
+        protected Component()
+        {
+            if (this is Transform) return;
+            GameObject owner = pending;
+            pending = null;
+            if (ReferenceEquals(owner, null))
+            {
+                // Made with `new` outside AddComponent: it gets an object of its own.
+                owner = new GameObject(GetType().Name);
+                owner.Attach(this);
+            }
+            gameObject = owner;
+        }
+
+        internal static Component Create(Type type, GameObject owner)
+        {
+            pending = owner;
+            Component c;
+            try { c = (Component)Activator.CreateInstance(type, true); }
+            finally { pending = null; }
+            owner.Attach(c);
+            return c;
+        }
+
+        internal Component CloneInto(GameObject owner)
+        {
+            var copy = (Component)CloneShallow();
+            copy.gameObject = owner;
+            copy.woken = false;
+            owner.Attach(copy);
+            return copy;
+        }
+
+        bool woken;
+
+        internal void Wake()
+        {
+            if (woken) return;
+            woken = true;
+            Messages.Send(this, "Awake");
+            if (this is Behaviour b && b.enabled && !destroyed) Messages.Send(this, "OnEnable");
+        }
+
+        internal void OnDestroyed()
+        {
+            if (destroyed) return;
+            if (woken && gameObject != null && gameObject.activeInHierarchy && this is Behaviour b && b.enabled) Messages.Send(this, "OnDisable");
+            if (woken) Messages.Send(this, "OnDestroy");
+            destroyed = true;
+        }
+
+        public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject?.transform;
+        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+        public bool CompareTag(string tag) => gameObject.CompareTag(tag);
+
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
+        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(methodName, options);
+    }
+
+    public class Behaviour : Component
+    {
+        bool isEnabled = true;
+
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                if (isEnabled == value) return;
+                isEnabled = value;
+                if (!destroyed && gameObject != null && gameObject.activeInHierarchy) Messages.Send(this, value ? "OnEnable" : "OnDisable");
+            }
+        }
+
+        public bool isActiveAndEnabled => isEnabled && gameObject != null && gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        public static void print(object message) => Debug.Log(message);
+    }
+}

@@ -1,0 +1,311 @@
+// Stand-in for Unity's Transform and RectTransform, written for Saga; not the real library.
+// A plain parent/child hierarchy with local position, rotation and scale; RectTransform keeps its
+// anchors, pivot and size and works out its rect from its parent as Unity's layout rules say.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum Space { World, Self }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal readonly List<Transform> children = new List<Transform>();
+        Transform parentTransform;
+
+        Vector3 localPos;
+
+        public virtual Vector3 localPosition { get => localPos; set => localPos = value; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
+
+        internal Transform(GameObject owner)
+        {
+            gameObject = owner;
+        }
+
+        internal virtual void CopyFrom(Transform other)
+        {
+            localPosition = other.localPosition;
+            localRotation = other.localRotation;
+            localScale = other.localScale;
+            if (ReferenceEquals(other.gameObject, gameObject))
+            {
+                // Taking the place of `other` on the same object: take over its links too.
+                parentTransform = other.parentTransform;
+                if (parentTransform != null) parentTransform.children[parentTransform.children.IndexOf(other)] = this;
+                foreach (Transform child in other.children) { children.Add(child); child.parentTransform = this; }
+                other.children.Clear();
+                other.parentTransform = null;
+            }
+        }
+
+        public Transform parent
+        {
+            get => parentTransform;
+            set => SetParent(value, true);
+        }
+
+        public Transform root
+        {
+            get
+            {
+                Transform t = this;
+                while (t.parentTransform != null) t = t.parentTransform;
+                return t;
+            }
+        }
+
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (ReferenceEquals(p, parentTransform)) return;
+            for (Transform t = p; t != null; t = t.parentTransform)
+                if (ReferenceEquals(t, this)) throw new InvalidOperationException("A transform cannot be its own ancestor.");
+            Vector3 worldPos = position;
+            Quaternion worldRot = rotation;
+            Vector3 worldScale = lossyScale;
+            bool wasActive = gameObject.activeInHierarchy;
+            parentTransform?.children.Remove(this);
+            parentTransform = p;
+            p?.children.Add(this);
+            if (worldPositionStays)
+            {
+                position = worldPos;
+                rotation = worldRot;
+                Vector3 ps = p != null ? p.lossyScale : Vector3.one;
+                localScale = new Vector3(Div(worldScale.x, ps.x), Div(worldScale.y, ps.y), Div(worldScale.z, ps.z));
+            }
+            bool nowActive = gameObject.activeInHierarchy;
+            if (nowActive && !wasActive) gameObject.AwakeTree();
+        }
+
+        static float Div(float a, float b) => b == 0f ? 0f : a / b;
+
+        public Vector3 position
+        {
+            get => parentTransform == null ? localPosition : parentTransform.TransformPoint(localPosition);
+            set => localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => parentTransform == null ? localRotation : parentTransform.rotation * localRotation;
+            set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
+        }
+
+        public Vector3 eulerAngles
+        {
+            get => rotation.eulerAngles;
+            set => rotation = Quaternion.Euler(value);
+        }
+
+        public Vector3 localEulerAngles
+        {
+            get => localRotation.eulerAngles;
+            set => localRotation = Quaternion.Euler(value);
+        }
+
+        public Vector3 lossyScale
+        {
+            get
+            {
+                Vector3 s = localScale;
+                return parentTransform == null ? s : Vector3.Scale(parentTransform.lossyScale, s);
+            }
+        }
+
+        public Vector3 forward
+        {
+            get => rotation * Vector3.forward;
+            set => rotation = Quaternion.LookRotation(value);
+        }
+
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+
+        public Vector3 TransformPoint(Vector3 point)
+        {
+            Vector3 p = localRotation * Vector3.Scale(localScale, point) + localPosition;
+            return parentTransform == null ? p : parentTransform.TransformPoint(p);
+        }
+
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            Vector3 p = parentTransform == null ? point : parentTransform.InverseTransformPoint(point);
+            p = Quaternion.Inverse(localRotation) * (p - localPosition);
+            return new Vector3(Div(p.x, localScale.x), Div(p.y, localScale.y), Div(p.z, localScale.z));
+        }
+
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+
+        public void Translate(Vector3 translation) => position += rotation * translation;
+
+        public void LookAt(Vector3 worldPosition)
+        {
+            Vector3 d = worldPosition - position;
+            if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d);
+        }
+
+        public int childCount => children.Count;
+
+        public Transform GetChild(int index) => children[index];
+
+        public Transform Find(string n)
+        {
+            Transform t = this;
+            foreach (string part in n.Split('/'))
+            {
+                Transform next = null;
+                foreach (Transform child in t.children) if (child.gameObject.name == part) { next = child; break; }
+                if (next == null) return null;
+                t = next;
+            }
+            return t;
+        }
+
+        public bool IsChildOf(Transform p)
+        {
+            for (Transform t = this; t != null; t = t.parentTransform) if (ReferenceEquals(t, p)) return true;
+            return false;
+        }
+
+        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (parentTransform == null) return;
+            List<Transform> list = parentTransform.children;
+            list.Remove(this);
+            list.Insert(Math.Clamp(index, 0, list.Count), this);
+        }
+
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        public void DetachChildren()
+        {
+            foreach (Transform child in children.ToArray()) child.SetParent(null, true);
+        }
+
+        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+    }
+
+    public sealed class RectTransform : Transform
+    {
+        public enum Edge { Left, Right, Top, Bottom }
+        public enum Axis { Horizontal, Vertical }
+
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchoredPosition { get; set; }
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+
+        internal RectTransform(GameObject owner) : base(owner) { }
+
+        float localZ;
+
+        // Unity places a rect at its anchors' reference point in the parent's rect plus anchoredPosition.
+        Vector2 AnchorReference
+        {
+            get
+            {
+                if (!(parent is RectTransform p)) return Vector2.zero;
+                Rect pr = p.rect;
+                return pr.position + Vector2.Scale(pr.size, anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot));
+            }
+        }
+
+        public override Vector3 localPosition
+        {
+            get { Vector2 at = AnchorReference + anchoredPosition; return new Vector3(at.x, at.y, localZ); }
+            set { anchoredPosition = new Vector2(value.x, value.y) - AnchorReference; localZ = value.z; }
+        }
+
+        internal override void CopyFrom(Transform other)
+        {
+            base.CopyFrom(other);
+            if (other is RectTransform r)
+            {
+                anchorMin = r.anchorMin; anchorMax = r.anchorMax; anchoredPosition = r.anchoredPosition;
+                sizeDelta = r.sizeDelta; pivot = r.pivot;
+            }
+        }
+
+        public Vector3 anchoredPosition3D
+        {
+            get => new Vector3(anchoredPosition.x, anchoredPosition.y, localZ);
+            set { anchoredPosition = new Vector2(value.x, value.y); localZ = value.z; }
+        }
+
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            set
+            {
+                Vector2 offset = value - offsetMin;
+                sizeDelta -= offset;
+                anchoredPosition += Vector2.Scale(offset, Vector2.one - pivot);
+            }
+        }
+
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            set
+            {
+                Vector2 offset = value - offsetMax;
+                sizeDelta += offset;
+                anchoredPosition += Vector2.Scale(offset, pivot);
+            }
+        }
+
+        Vector2 ParentSize => parent is RectTransform p ? p.rect.size : Vector2.zero;
+
+        /// <summary>The rectangle in local space, worked out from the anchors within the parent's rect.</summary>
+        public Rect rect
+        {
+            get
+            {
+                Vector2 size = sizeDelta + Vector2.Scale(anchorMax - anchorMin, ParentSize);
+                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            int i = (int)axis;
+            Vector2 d = sizeDelta;
+            d[i] = size - ParentSize[i] * (anchorMax[i] - anchorMin[i]);
+            sizeDelta = d;
+        }
+
+        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
+        {
+            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
+            bool end = edge == Edge.Top || edge == Edge.Right;
+            float anchor = end ? 1f : 0f;
+            Vector2 min = anchorMin, max = anchorMax, pos = anchoredPosition, d = sizeDelta;
+            min[axis] = anchor; max[axis] = anchor;
+            d[axis] = size;
+            pos[axis] = end ? -inset - size * (1f - pivot[axis]) : inset + size * pivot[axis];
+            anchorMin = min; anchorMax = max; sizeDelta = d; anchoredPosition = pos;
+        }
+
+        /// <summary>The rect's corners in world space: bottom left, top left, top right, bottom right.</summary>
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            Rect r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
+        }
+
+        public void ForceUpdateRectTransforms() { }
+    }
+}
