@@ -16,7 +16,6 @@ public static class EmbeddedIcon
     stream.ReadExactly(bytes);
     var texture = new Texture2D(2, 2);
     texture.LoadImage(bytes);
-    texture.name = name;
     return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
   }
 }
