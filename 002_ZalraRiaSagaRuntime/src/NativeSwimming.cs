@@ -65,7 +65,7 @@ namespace ZalraRia.Saga.Runtime
 
         Player player = __instance.m_character as Player;
         if (player != null && Active(player))
-          __result.m_ttl = SwimmingRules.WetTime(__result.m_ttl, Level(player));
+          __result.m_ttl = SwimmingRules.WetTime(statusEffect.m_ttl, Level(player));
       }
     }
 

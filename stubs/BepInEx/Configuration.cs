@@ -240,15 +240,6 @@ namespace BepInEx.Configuration
             lock (ioLock) return entries.ContainsKey(key);
         }
 
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (ioLock)
-            {
-                entry = entries.TryGetValue(configDefinition, out ConfigEntryBase found) ? found as ConfigEntry<T> : null;
-                return entry != null;
-            }
-        }
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
 
@@ -447,7 +438,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    /// <summary>A main key and the modifier keys to hold with it, checked against UnityEngine.Input.</summary>
+    /// <summary>A main key and the modifier keys to hold with it.</summary>
     public struct KeyboardShortcut
     {
         readonly KeyCode[] allKeys;
@@ -485,21 +476,6 @@ namespace BepInEx.Configuration
                 return Empty;
             }
         }
-
-        bool ModifiersHeld()
-        {
-            foreach (KeyCode m in Modifiers) if (!Input.GetKey(m)) return false;
-            return true;
-        }
-
-        /// <summary>The main key went down this frame with every modifier held.</summary>
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-
-        /// <summary>The main key and every modifier are held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-
-        /// <summary>The main key went up this frame with every modifier held.</summary>
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
 
         public override string ToString()
             => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", Modifiers.Select(k => k.ToString()).Append(MainKey.ToString()));

@@ -210,10 +210,10 @@ public class Character : MonoBehaviour
         float height = Mathf.Max(0f, m_maxAirAltitude - transform.position.y);
         m_onGround = true;
         m_body.velocity = Vector3.zero;
+        float damage = height <= 4f ? 0f : Mathf.Clamp01((height - 4f) / 16f) * 100f;
+        // Effects that change fall damage see the fall's peak until it is judged.
+        if (damage > 0f) m_seman.ModifyFallDamage(damage, ref damage);
         m_maxAirAltitude = transform.position.y;
-        if (height <= 4f) return;
-        float damage = Mathf.Clamp01((height - 4f) / 16f) * 100f;
-        m_seman.ModifyFallDamage(damage, ref damage);
         if (damage <= 0f) return;
         var hit = new HitData { m_point = transform.position, m_dir = Vector3.down, m_hitType = HitData.HitType.Fall };
         hit.m_damage.m_damage = damage;

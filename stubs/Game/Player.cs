@@ -57,6 +57,7 @@ public class Player : Humanoid
     public bool m_beenHitWhileDodging;
     public float m_queuedDodgeTimer;
     public Vector3 m_queuedDodgeDir;
+    /// <summary>Seconds a roll lasts; hits pass through it for its first two thirds.</summary>
     public float m_dodgeTime = 0.6f;
     public EffectList m_dodgeEffects = new EffectList();
     public List<MinorActionData> m_actionQueue = new List<MinorActionData>();
@@ -78,6 +79,7 @@ public class Player : Humanoid
     private float m_lookYaw;
     private float m_lookPitch;
     private float m_dodgeEnd;
+    private float m_dodgeMortal;
     private int m_animHash;
 
     public override void Awake()
@@ -230,6 +232,14 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddAdrenaline(float v) => m_adrenaline = Mathf.Clamp(m_adrenaline + v, 0f, m_maxAdrenaline);
 
+    /// <summary>A block that holds gives a point of adrenaline.</summary>
+    public override bool BlockAttack(HitData hit, Character attacker)
+    {
+        if (!base.BlockAttack(hit, attacker)) return false;
+        AddAdrenaline(1f);
+        return true;
+    }
+
     /// <summary>Stamina drains while over the carry limit and regenerates otherwise; health and eitr regenerate.</summary>
     public void UpdateStats(float dt)
     {
@@ -266,7 +276,7 @@ public class Player : Humanoid
         float drain = m_runStaminaDrain * dt;
         m_seman.ModifyRunStaminaDrain(drain, ref drain);
         UseStamina(drain);
-        return true;
+        return HaveStamina(0f);
     }
 
     /// <summary>A swim step: it pays swim stamina; without stamina the drown timer runs and each full second drowns.</summary>
@@ -326,15 +336,16 @@ public class Player : Humanoid
 
     /// <summary>
     /// Counts the queued dodge down and performs it while it is still queued, unless the player is
-    /// over the carry limit, attacking or out of stamina; ends a roll whose time is up.
+    /// over the carry limit, attacking or out of stamina; ends a roll's protected part, then the roll.
     /// </summary>
     public void UpdateDodge(float dt)
     {
-        if (InDodge() && Time.time >= m_dodgeEnd)
+        if (InDodge() && m_dodgeMortal > 0f && Time.time >= m_dodgeMortal)
         {
+            m_dodgeMortal = 0f;
             OnDodgeMortal();
-            m_animHash = 0;
         }
+        if (InDodge() && Time.time >= m_dodgeEnd) m_animHash = 0;
         m_queuedDodgeTimer -= dt;
         if (m_queuedDodgeTimer <= 0f || IsDead() || InAttack() || InDodge() || IsEncumbered()) return;
         float stamina = GetDodgeStaminaUse();
@@ -350,6 +361,7 @@ public class Player : Humanoid
         m_beenHitWhileDodging = false;
         m_animHash = s_animatorTagDodge;
         m_dodgeEnd = Time.time + m_dodgeTime;
+        m_dodgeMortal = Time.time + m_dodgeTime * 2f / 3f;
         if (m_queuedDodgeDir.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(m_queuedDodgeDir);
         m_zanim.SetTrigger("dodge");
         AddNoise(5f);

@@ -54,9 +54,11 @@ namespace GameHost
                 Time.deltaTime = Time.unscaledDeltaTime = FrameTime;
                 Time.time += FrameTime;
                 Time.unscaledTime += FrameTime;
-                Time.frameCount++;
                 foreach (BaseUnityPlugin plugin in plugins)
                     if (plugin != null && plugin.isActiveAndEnabled) Call(plugin, "Update");
+                // Counted at the frame's end: between frames the count names the coming frame, so
+                // a key pressed there is down in that frame's Update.
+                Time.frameCount++;
             }
         }
 
@@ -99,6 +101,7 @@ namespace GameHost
             var body = new GameObject("Player", typeof(ZNetView));
             body.transform.SetParent(world.transform, false);
             Player = body.AddComponent<Player>();
+            Player.SetPlayerID(1L, "Player");
             Player.SetLocalPlayer();
         }
 

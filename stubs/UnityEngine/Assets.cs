@@ -1,19 +1,10 @@
-// Stand-in for Unity's assets and engine services (Texture2D, Sprite, Animator, Application),
+// Stand-in for Unity's Texture2D, Sprite, Animator and Application,
 // written for Saga; not the real library. Nothing renders or animates: they keep their data and state.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-
-    public class Texture : Object
-    {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
-    }
-
-    public class Texture2D : Texture
+    public class Texture2D : Object
     {
         /// <summary>The encoded image last loaded (PNG/JPG bytes as given).</summary>
         internal byte[] encoded;
@@ -24,7 +15,8 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) { }
+        public int width { get; private set; }
+        public int height { get; private set; }
 
         /// <summary>Keeps the bytes; reads the size from a PNG header. Returns false for data that is no PNG or JPG.</summary>
         public bool LoadImage(byte[] data)
@@ -41,14 +33,6 @@ namespace UnityEngine
             }
             return true;
         }
-
-        public void Apply() { }
-    }
-
-    public static class ImageConversion
-    {
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.LoadImage(data);
-        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.LoadImage(data);
     }
 
     public enum SpriteMeshType { FullRect, Tight }
@@ -58,22 +42,15 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => Create(texture, rect, pivot, pixelsPerUnit, 0u, default);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0u, SpriteMeshType.Tight, default);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
-            => Create(texture, rect, pivot, pixelsPerUnit, extrude, border);
-
-        static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, Vector4 border)
         {
             if (texture == null) return null;
             // Unity takes the pivot as a fraction of the rect and keeps it in pixels.
-            return new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };
+            return new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), border = border };
         }
     }
 
@@ -83,19 +60,11 @@ namespace UnityEngine
         readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         readonly HashSet<string> triggers = new HashSet<string>();
 
-        public float speed { get; set; } = 1f;
-
         public void SetTrigger(string name) => triggers.Add(name);
-        public void ResetTrigger(string name) => triggers.Remove(name);
-        public bool IsTriggerSet(string name) => triggers.Contains(name);
         public void SetBool(string name, bool value) => parameters[name] = value;
         public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && v is bool b && b;
         public void SetBool(int id, bool value) => SetBool(NameOf(id), value);
         public bool GetBool(int id) => GetBool(NameOf(id));
-        public void SetFloat(string name, float value) => parameters[name] = value;
-        public float GetFloat(string name) => parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => parameters[name] = value;
-        public int GetInteger(string name) => parameters.TryGetValue(name, out object v) && v is int i ? i : 0;
         public static int StringToHash(string name) => name.GetHashCode();
 
         // A parameter set by name is found by its hash too.
@@ -106,20 +75,9 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, WindowsServer = 46, LinuxServer = 47 }
-
     public static class Application
     {
-        /// <summary>True: no window exists here. The host may set it.</summary>
+        /// <summary>True (no window) until the host says otherwise.</summary>
         public static bool isBatchMode { get; set; } = true;
-        public static bool isPlaying => true;
-        public static bool isFocused { get; set; } = true;
-        public static string version { get; set; } = "0.0.0";
-        public static string productName { get; set; } = "";
-        public static string persistentDataPath { get; set; } = Environment.CurrentDirectory;
-        public static string dataPath { get; set; } = Environment.CurrentDirectory;
-        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate { get; set; } = -1;
-        public static void Quit() { }
     }
 }

@@ -1,9 +1,7 @@
 // Stand-in for Unity's Input, KeyCode, Cursor and PlayerPrefs, written for Saga; not the real library.
-// No device is read: the host or a test sets the state (SetKey, SetAxis, mousePosition).
-// A key's Down/Up holds during the frame (Time.frameCount) in which SetKey changed it.
-using System;
+// No device is read: the host or a test sets the state (SetKey, SetAxis). GetKeyDown holds
+// during the frame (Time.frameCount) in which SetKey pressed the key.
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -36,83 +34,35 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         static readonly Dictionary<KeyCode, int> downFrame = new Dictionary<KeyCode, int>();
-        static readonly Dictionary<KeyCode, int> upFrame = new Dictionary<KeyCode, int>();
         static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
 
         /// <summary>Host/test side: presses or releases a key in the current frame.</summary>
         public static void SetKey(KeyCode key, bool down)
         {
-            if (down ? !held.Add(key) : !held.Remove(key)) return;
-            (down ? downFrame : upFrame)[key] = Time.frameCount;
+            if (down ? held.Add(key) : held.Remove(key))
+                if (down) downFrame[key] = Time.frameCount;
         }
 
-        /// <summary>Host/test side: sets an axis ("Mouse X", "Horizontal", "JoyAxis 4", ...); GetAxis and GetAxisRaw read it.</summary>
+        /// <summary>Host/test side: sets an axis ("Mouse X", "JoyAxis 4", ...) that GetAxisRaw reads.</summary>
         public static void SetAxis(string axisName, float value) => axes[axisName] = value;
 
-        /// <summary>Host/test side: releases every key and zeroes every axis.</summary>
-        public static void ResetState()
-        {
-            held.Clear(); downFrame.Clear(); upFrame.Clear(); axes.Clear();
-        }
-
-        public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
-
         public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => downFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-        public static bool GetKeyUp(KeyCode key) => upFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-        public static bool GetKey(string name) => GetKey(Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-
-        public static bool anyKey => held.Count > 0;
-
-        public static bool anyKeyDown
-        {
-            get
-            {
-                foreach (int f in downFrame.Values) if (f == Time.frameCount) return true;
-                return false;
-            }
-        }
-
-        public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-
-        static KeyCode Parse(string name)
-        {
-            name = name.Trim();
-            if (name.Length == 1 && char.IsDigit(name[0])) return KeyCode.Alpha0 + (name[0] - '0');
-            if (Enum.TryParse(name.Replace(" ", ""), true, out KeyCode key)) return key;
-            throw new ArgumentException("Input Key named: " + name + " is unknown");
-        }
+        public static bool GetKeyDown(KeyCode key) => downFrame.TryGetValue(key, out int f) && f == Time.frameCount && held.Contains(key);
+        public static float GetAxisRaw(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
     }
-
-    public enum CursorLockMode { None, Locked, Confined }
 
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
 
     /// <summary>Kept in memory for the process; Save keeps nothing on disk.</summary>
     public static class PlayerPrefs
     {
-        static readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        static readonly Dictionary<string, int> values = new Dictionary<string, int>();
 
-        public static int GetInt(string key, int defaultValue = 0) => values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
+        public static int GetInt(string key, int defaultValue = 0) => values.TryGetValue(key, out int v) ? v : defaultValue;
         public static void SetInt(string key, int value) => values[key] = value;
-        public static float GetFloat(string key, float defaultValue = 0f) => values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
-        public static void SetFloat(string key, float value) => values[key] = value;
-        public static string GetString(string key, string defaultValue = "") => values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-        public static void SetString(string key, string value) => values[key] = value;
-        public static bool HasKey(string key) => values.ContainsKey(key);
-        public static void DeleteKey(string key) => values.Remove(key);
-        public static void DeleteAll() => values.Clear();
         public static void Save() { }
     }
 }

@@ -40,8 +40,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !IsDead(o);
 
-        public int GetInstanceID() => GetHashCode();
-
         public static void Destroy(Object obj)
         {
             if (IsDead(obj)) return;
@@ -54,9 +52,27 @@ namespace UnityEngine
             }
         }
 
-        public static void Destroy(Object obj, float t) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object target) { }
+        static readonly List<(Object target, float due)> timed = new List<(Object, float)>();
+
+        /// <summary>Destroys the object once Time.time reaches now + t (checked whenever the host advances Time.time).</summary>
+        public static void Destroy(Object obj, float t)
+        {
+            if (t <= 0f) Destroy(obj);
+            else timed.Add((obj, Time.time + t));
+        }
+
+        internal static void DestroyDue(float now)
+        {
+            for (int i = timed.Count - 1; i >= 0; i--)
+            {
+                if (timed[i].due > now) continue;
+                Object target = timed[i].target;
+                timed.RemoveAt(i);
+                Destroy(target);
+            }
+        }
+
+        public int GetInstanceID() => GetHashCode();
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
@@ -90,24 +106,6 @@ namespace UnityEngine
             t.position = position;
             t.rotation = rotation;
             return copy;
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (T found in FindObjectsOfType<T>()) return found;
-            return null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            var found = new List<T>();
-            foreach (GameObject go in GameObject.all)
-            {
-                if (!go.activeInHierarchy) continue;
-                if (go is T self) found.Add(self);
-                foreach (Component c in go.components) if (c is T t) found.Add(t);
-            }
-            return found.ToArray();
         }
 
         internal Object CloneShallow() => (Object)MemberwiseClone();
@@ -145,17 +143,10 @@ namespace UnityEngine
         }
     }
 
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-
     public sealed class GameObject : Object
     {
-        internal static readonly List<GameObject> all = new List<GameObject>();
-
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
-        bool awoken;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -163,17 +154,13 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            all.Add(this);
             bool rect = Array.IndexOf(components, typeof(RectTransform)) >= 0;
             Attach(rect ? new RectTransform(this) : new Transform(this));
-            awoken = true;
             foreach (Type type in components)
                 if (type != typeof(Transform) && type != typeof(RectTransform)) AddComponent(type);
         }
 
         public Transform transform { get; private set; }
-        public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public GameObject gameObject => this;
         public bool activeSelf => active;
 
@@ -187,8 +174,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string tag) => this.tag == tag;
-
         public void SetActive(bool value)
         {
             if (active == value) return;
@@ -200,24 +185,31 @@ namespace UnityEngine
 
         void ActivationChanged(bool now)
         {
-            if (now) AwakeTree();
             foreach (GameObject go in Tree())
             {
-                if (go != this && !go.active) continue;
+                if (!ActiveBelow(go)) continue;
                 foreach (Component c in go.components.ToArray())
-                    if (c is Behaviour b && b.enabled) Messages.Send(c, now ? "OnEnable" : "OnDisable");
+                {
+                    if (!c.woken) { if (now) c.Wake(); }
+                    else if (c is Behaviour b && b.enabled) Messages.Send(c, now ? "OnEnable" : "OnDisable");
+                }
             }
+        }
+
+        // Whether go is active as far as the objects between it and this one go.
+        bool ActiveBelow(GameObject go)
+        {
+            for (Transform t = go.transform; !ReferenceEquals(t, transform); t = t.parent)
+                if (!t.gameObject.active) return false;
+            return true;
         }
 
         internal void AwakeTree()
         {
             if (!activeInHierarchy) return;
             foreach (GameObject go in Tree())
-            {
-                if (go.awoken || !go.activeInHierarchy) continue;
-                go.awoken = true;
-                foreach (Component c in go.components.ToArray()) c.Wake();
-            }
+                if (go.activeInHierarchy)
+                    foreach (Component c in go.components.ToArray()) c.Wake();
         }
 
         List<GameObject> Tree()
@@ -261,7 +253,7 @@ namespace UnityEngine
                 return rect;
             }
             Component c = Component.Create(componentType, this);
-            if (awoken && activeInHierarchy) c.Wake();
+            if (activeInHierarchy) c.Wake();
             return c;
         }
 
@@ -271,19 +263,6 @@ namespace UnityEngine
         {
             foreach (Component c in components) if (type.IsInstanceOfType(c)) return c;
             return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (Component c in components) if (c is T t) list.Add(t);
-            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -323,33 +302,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                foreach (Component c in t.gameObject.components) if (c is T found) list.Add(found);
-            }
-            return list.ToArray();
-        }
-
-        /// <summary>Calls the named method on every MonoBehaviour of this object, as Unity does.</summary>
-        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool received = false;
-            foreach (Component c in components.ToArray())
-                if (c is MonoBehaviour) received |= Messages.Send(c, methodName);
-            if (!received && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in all) if (go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
-
         internal void DestroyTree()
         {
             transform.SetParent(null, false);
@@ -358,7 +310,6 @@ namespace UnityEngine
             {
                 foreach (Component c in go.components.ToArray()) c.OnDestroyed();
                 go.destroyed = true;
-                all.Remove(go);
             }
         }
 
@@ -373,7 +324,7 @@ namespace UnityEngine
 
         static GameObject CloneNode(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name) { layer = source.layer, tag = source.tag, active = source.active, awoken = false };
+            var go = new GameObject(source.name) { active = source.active };
             map[source] = go;
             if (source.transform is RectTransform) go.Attach(new RectTransform(go));
             go.transform.CopyFrom(source.transform);
@@ -438,7 +389,7 @@ namespace UnityEngine
             return copy;
         }
 
-        bool woken;
+        internal bool woken;
 
         internal void Wake()
         {
@@ -458,21 +409,15 @@ namespace UnityEngine
 
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(methodName, options);
     }
 
     public class Behaviour : Component
@@ -493,8 +438,5 @@ namespace UnityEngine
         public bool isActiveAndEnabled => isEnabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public static void print(object message) => Debug.Log(message);
-    }
+    public class MonoBehaviour : Behaviour { }
 }

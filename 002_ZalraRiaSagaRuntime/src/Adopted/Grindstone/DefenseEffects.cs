@@ -97,7 +97,10 @@ public static class Recovery
     sinceHeal = 0;
     var values = new DefenseValues { RegenerationAt100 = DefenseSettings.Regeneration.Value };
     var outOfCombat = Time.time - lastHurt >= DefenseSettings.OutOfCombatDelay.Value;
-    var heal = DefenseRules.RegenerationHeal(values, DefenseSkill.Of(player), player.GetMaxHealth(), 1, outOfCombat);
+    // Effects that change the game's health regeneration change this one alike.
+    var multiplier = 1f;
+    player.GetSEMan().ModifyHealthRegen(ref multiplier);
+    var heal = DefenseRules.RegenerationHeal(values, DefenseSkill.Of(player), player.GetMaxHealth(), multiplier, outOfCombat);
 
     if (heal > 0 && player.GetHealth() < player.GetMaxHealth())
       player.Heal(heal, true);

@@ -139,7 +139,7 @@ public static class BlockHooks
     var player = (Player)__instance;
     IncomingHit.Blocked = true;
     IncomingHit.Parried = parry;
-    IncomingHit.WithShield = ShieldWall.HoldsShield(player);
+    IncomingHit.WithShield = player.GetCurrentBlocker()?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield;
 
     HookGuard.Run("defense block", () =>
     {

@@ -271,7 +271,7 @@ public static class ShieldWall
       && Vector3.Dot(blocker.transform.forward, offset) < 0;
   }
 
-  internal static bool HoldsShield(Player player)
+  static bool HoldsShield(Player player)
   {
     var visEquipment = player.m_visEquipment;
 
