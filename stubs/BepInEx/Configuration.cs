@@ -41,12 +41,10 @@ namespace BepInEx.Configuration
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
@@ -161,15 +159,8 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
             : base(configFile, definition, typeof(T), defaultValue, configDescription)
         {
-            configFile.SettingChanged += (sender, args) =>
-            {
-                if (ReferenceEquals(args.ChangedSetting, this)) SettingChanged?.Invoke(sender, args);
-            };
             typedValue = ClampValue(defaultValue);
         }
-
-        /// <summary>Raised when Value changes (after the acceptable-value clamp).</summary>
-        public event EventHandler SettingChanged;
 
         public T Value
         {
@@ -361,17 +352,8 @@ namespace BepInEx.Configuration
         {
             [typeof(string)] = new Converter { ToText = (v, _) => Escape((string)v), FromText = (s, _) => Unescape(Unquote(s)) },
             [typeof(bool)] = new Converter { ToText = (v, _) => ((bool)v).ToString().ToLowerInvariant(), FromText = (s, _) => bool.Parse(s) },
-            [typeof(byte)] = Number(s => byte.Parse(s, NumberFormatInfo.InvariantInfo)),
-            [typeof(sbyte)] = Number(s => sbyte.Parse(s, NumberFormatInfo.InvariantInfo)),
-            [typeof(short)] = Number(s => short.Parse(s, NumberFormatInfo.InvariantInfo)),
-            [typeof(ushort)] = Number(s => ushort.Parse(s, NumberFormatInfo.InvariantInfo)),
             [typeof(int)] = Number(s => int.Parse(s, NumberFormatInfo.InvariantInfo)),
-            [typeof(uint)] = Number(s => uint.Parse(s, NumberFormatInfo.InvariantInfo)),
-            [typeof(long)] = Number(s => long.Parse(s, NumberFormatInfo.InvariantInfo)),
-            [typeof(ulong)] = Number(s => ulong.Parse(s, NumberFormatInfo.InvariantInfo)),
             [typeof(float)] = Number(s => float.Parse(s, NumberFormatInfo.InvariantInfo)),
-            [typeof(double)] = Number(s => double.Parse(s, NumberFormatInfo.InvariantInfo)),
-            [typeof(decimal)] = Number(s => decimal.Parse(s, NumberFormatInfo.InvariantInfo)),
             [typeof(KeyboardShortcut)] = new Converter { ToText = (v, _) => ((KeyboardShortcut)v).Serialize(), FromText = (s, _) => KeyboardShortcut.Deserialize(s) },
         };
 
@@ -401,8 +383,6 @@ namespace BepInEx.Configuration
         public static string ConvertToString(object value, Type valueType) => Find(valueType).ToText(value, valueType);
 
         public static object ConvertToValue(string value, Type valueType) => Find(valueType).FromText(value, valueType);
-
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
 
         static string Unquote(string s) => s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"' ? s.Substring(1, s.Length - 2) : s;
 

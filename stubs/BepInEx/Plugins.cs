@@ -24,25 +24,15 @@ namespace BepInEx
         public Version Version { get; }
     }
 
+    /// <summary>A plug-in loaded before this one; the host orders by it and checks no version.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-            MinimumVersion = new Version();
-        }
-
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID)
-            => MinimumVersion = System.Version.Parse(MinimumDependencyVersion);
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID) { }
 
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public Version MinimumVersion { get; }
     }
 
     /// <summary>The loader's folders. The host sets ConfigPath before it loads any plug-in.</summary>
@@ -73,12 +63,10 @@ namespace BepInEx
             if (!Bootstrap.Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
                 Bootstrap.Chainloader.PluginInfos[metadata.GUID] = info = new PluginInfo { Metadata = metadata };
             info.Instance = this;
-            Info = info;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
 
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }

@@ -17,30 +17,22 @@ namespace ZalraRia.Cyribex.Crucible
 
     public enum ConfigBlockReason { None, CrucibleNotReady, ProductNotRegistered }
 
-    /// <summary>A description tag: the entry only matters while Satisfied holds.</summary>
+    /// <summary>A description tag telling when the entry matters; nothing in this process reads it.</summary>
     public sealed class ConfigDependency
     {
         public ConfigDependency(Func<bool> satisfied, Func<string> reason, IEnumerable<ConfigEntryBase> sources)
         {
-            Satisfied = satisfied ?? throw new ArgumentNullException(nameof(satisfied));
-            Reason = reason;
-            Sources = sources?.ToArray() ?? Array.Empty<ConfigEntryBase>();
         }
-
-        public Func<bool> Satisfied { get; }
-        public Func<string> Reason { get; }
-        public IReadOnlyList<ConfigEntryBase> Sources { get; }
     }
 
     public sealed class AuthorityDecision
     {
-        internal AuthorityDecision(bool active, bool allowed, bool amendment, ConfigValueSource source, ConfigBlockReason reason)
+        internal AuthorityDecision(bool active, bool allowed, bool amendment, ConfigValueSource source)
         {
             ProductActive = active;
             Allowed = allowed;
             RequiresServerAmendment = amendment;
             Source = source;
-            Reason = reason;
         }
 
         public bool ProductActive { get; }
@@ -48,7 +40,6 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>True when a write has to go to the server instead of being made here.</summary>
         public bool RequiresServerAmendment { get; }
         public ConfigValueSource Source { get; }
-        public ConfigBlockReason Reason { get; }
     }
 
     public static class CyribexAuthority
@@ -68,26 +59,24 @@ namespace ZalraRia.Cyribex.Crucible
         /// </summary>
         public static AuthorityDecision Decide(string productId, ConfigScope scope, bool write)
         {
-            bool active = ProductActive(productId, out var reason);
+            bool active = ProductActive(productId, out _);
             SessionSnapshot session = Plugin.Session;
             if (scope == ConfigScope.Local || session.Role != SessionRole.Client)
-                return new AuthorityDecision(active, active, false, ConfigValueSource.Local, reason);
-            return new AuthorityDecision(active, active && (!write || session.IsAdmin), write, ConfigValueSource.Server, reason);
+                return new AuthorityDecision(active, active, false, ConfigValueSource.Local);
+            return new AuthorityDecision(active, active && (!write || session.IsAdmin), write, ConfigValueSource.Server);
         }
     }
 
     public readonly struct ConfigEntryMetadata
     {
-        internal ConfigEntryMetadata(string productId, ConfigScope scope, bool hidden)
+        internal ConfigEntryMetadata(string productId, ConfigScope scope)
         {
             ProductId = productId;
             Scope = scope;
-            Hidden = hidden;
         }
 
         public string ProductId { get; }
         public ConfigScope Scope { get; }
-        public bool Hidden { get; }
         /// <summary>The authority decision for writing this entry now.</summary>
         public AuthorityDecision Decision => CyribexAuthority.Decide(ProductId, Scope, true);
     }
@@ -111,19 +100,19 @@ namespace ZalraRia.Cyribex.Crucible
 
         public static ConfigEntry<T> Bind<T>(ConfigFile file, string section, string key, T defaultValue,
             ConfigDescription description, ConfigScope scope)
-            => Track(file, file.Bind(section, key, defaultValue, description), scope, false);
+            => Track(file, file.Bind(section, key, defaultValue, description), scope);
 
         public static ConfigEntry<T> BindHidden<T>(ConfigFile file, string section, string key, T defaultValue,
             string description, ConfigScope scope, AcceptableValueBase acceptable)
-            => Track(file, file.Bind(section, key, defaultValue, new ConfigDescription(description, acceptable)), scope, true);
+            => Track(file, file.Bind(section, key, defaultValue, new ConfigDescription(description, acceptable)), scope);
 
         public static ConfigEntry<T> BindCheat<T>(ConfigFile file, string section, string key, T safeValue,
             string description, AcceptableValueBase acceptable)
-            => Track(file, file.Bind(section, key, safeValue, new ConfigDescription(description, acceptable)), ConfigScope.Cheat, false);
+            => Track(file, file.Bind(section, key, safeValue, new ConfigDescription(description, acceptable)), ConfigScope.Cheat);
 
-        static ConfigEntry<T> Track<T>(ConfigFile file, ConfigEntry<T> entry, ConfigScope scope, bool hidden)
+        static ConfigEntry<T> Track<T>(ConfigFile file, ConfigEntry<T> entry, ConfigScope scope)
         {
-            bound.AddOrUpdate(entry, new Bound { Metadata = new ConfigEntryMetadata(Owner(file), scope, hidden), File = file });
+            bound.AddOrUpdate(entry, new Bound { Metadata = new ConfigEntryMetadata(Owner(file), scope), File = file });
             return entry;
         }
 

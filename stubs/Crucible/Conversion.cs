@@ -18,18 +18,14 @@ namespace ZalraRia.Cyribex.Crucible
             Func<bool> available, Func<object> preview, Func<object, IReadOnlyDictionary<string, string>, bool, object> apply)
         {
             Id = id ?? throw new ArgumentNullException(nameof(id));
-            ProductId = productId;
             SourceId = sourceId;
-            SourceName = sourceName;
             Available = available ?? throw new ArgumentNullException(nameof(available));
             Preview = preview ?? throw new ArgumentNullException(nameof(preview));
             Apply = apply ?? throw new ArgumentNullException(nameof(apply));
         }
 
         public string Id { get; }
-        public string ProductId { get; }
         public string SourceId { get; }
-        public string SourceName { get; }
         /// <summary>Whether the source's settings are there to convert.</summary>
         public Func<bool> Available { get; }
         /// <summary>Builds what the conversion would do, changing nothing.</summary>
@@ -135,8 +131,6 @@ namespace ZalraRia.Cyribex.Crucible
             Target = target ?? throw new ArgumentNullException(nameof(target));
             ValueType = valueType;
             Range = range;
-            Required = required;
-            AsksChoice = asksChoice;
         }
 
         public string Source { get; }
@@ -145,10 +139,6 @@ namespace ZalraRia.Cyribex.Crucible
         public string ValueType { get; }
         /// <summary>The accepted values, as shown to the user.</summary>
         public string Range { get; }
-        /// <summary>A missing source value is an error.</summary>
-        public bool Required { get; }
-        /// <summary>The user's choice for the target, when given, replaces the source value.</summary>
-        public bool AsksChoice { get; }
     }
 
     public sealed class ConversionMapping
@@ -156,15 +146,11 @@ namespace ZalraRia.Cyribex.Crucible
         public ConversionMapping(int schemaVersion, string source, int sourceVersion, IReadOnlyList<ConversionRule> rules)
         {
             SchemaVersion = schemaVersion;
-            Source = source;
-            SourceVersion = sourceVersion;
             Rules = rules ?? throw new ArgumentNullException(nameof(rules));
         }
 
         /// <summary>The target schema the rules write.</summary>
         public int SchemaVersion { get; }
-        public string Source { get; }
-        public int SourceVersion { get; }
         public IReadOnlyList<ConversionRule> Rules { get; }
     }
 
@@ -189,14 +175,7 @@ namespace ZalraRia.Cyribex.Crucible
 
     public sealed class ConversionResult
     {
-        internal ConversionResult(IReadOnlyDictionary<string, object> written, IReadOnlyList<string> unmapped)
-        {
-            Written = written;
-            Unmapped = unmapped;
-        }
-
-        public IReadOnlyDictionary<string, object> Written { get; }
-        public IReadOnlyList<string> Unmapped { get; }
+        internal ConversionResult() { }
     }
 
     public sealed class ConfigConverter
@@ -218,11 +197,7 @@ namespace ZalraRia.Cyribex.Crucible
             var values = new Dictionary<string, object>(StringComparer.Ordinal);
             foreach (ConversionRule rule in mapping.Rules)
             {
-                if (!source.TryGetValue(rule.Source, out string text))
-                {
-                    if (rule.Required) errors.Add(rule.Source + ": missing.");
-                    continue;
-                }
+                if (!source.TryGetValue(rule.Source, out string text)) continue;
                 if (values.ContainsKey(rule.Target)) { errors.Add(rule.Target + ": written by two rules."); continue; }
                 if (!Fits(rule.ValueType, text)) { errors.Add(rule.Source + ": \"" + text + "\" is not a " + rule.ValueType + " (" + rule.Range + ")."); continue; }
                 values.Add(rule.Target, text);
@@ -251,14 +226,10 @@ namespace ZalraRia.Cyribex.Crucible
             if (preview.Errors.Count > 0) throw new InvalidDataException(string.Join("; ", preview.Errors));
             if (target.SchemaVersion != mapping.SchemaVersion)
                 throw new InvalidOperationException("The target's schema " + target.SchemaVersion + " is not " + mapping.SchemaVersion + ".");
-            var values = new Dictionary<string, object>(preview.Values, StringComparer.Ordinal);
-            foreach (ConversionRule rule in mapping.Rules)
-                if (rule.AsksChoice && choices != null && choices.TryGetValue(rule.Target, out string chosen)) values[rule.Target] = chosen;
-            (target as IValidatedConversionTarget)?.Validate(values);
+            (target as IValidatedConversionTarget)?.Validate(preview.Values);
             target.Backup();
-            target.WriteAtomic(values);
-            log?.LogInfo(mapping.Source + ": converted " + values.Count + " settings.");
-            return new ConversionResult(values, preview.Unmapped);
+            target.WriteAtomic(preview.Values);
+            return new ConversionResult();
         }
     }
 }

@@ -40,28 +40,24 @@ namespace ZalraRia.Cyribex.Crucible
         public SourceMod(string id, string name)
         {
             Id = id;
-            Name = name;
         }
 
         public string Id { get; }
-        public string Name { get; }
     }
 
     /// <summary>A product's module that stepped aside for another mod doing the same job.</summary>
     public sealed class SteppedAside
     {
-        internal SteppedAside(string product, string module, SourceMod source, string reason)
+        internal SteppedAside(string product, string module, SourceMod source)
         {
             Product = product;
             Module = module;
             Source = source;
-            Reason = reason;
         }
 
         public string Product { get; }
         public string Module { get; }
         public SourceMod Source { get; }
-        public string Reason { get; }
     }
 
     public static class CyribexStepAside
@@ -74,7 +70,7 @@ namespace ZalraRia.Cyribex.Crucible
         public static void ReportModule(string productId, string module, SourceMod source, string reason)
         {
             WithdrawModule(productId, module);
-            modules.Add(new SteppedAside(productId, module, source, reason));
+            modules.Add(new SteppedAside(productId, module, source));
         }
 
         public static void WithdrawModule(string productId, string module)

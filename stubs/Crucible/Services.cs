@@ -17,36 +17,20 @@ namespace ZalraRia.Cyribex.Crucible
             MultiplayerPolicy policy, string family)
         {
             Id = id ?? throw new ArgumentNullException(nameof(id));
-            Name = name;
-            Version = version;
-            Protocol = protocol;
-            MinimumProtocol = minimumProtocol;
-            Policy = policy;
-            Family = family;
         }
 
         public string Id { get; }
-        public string Name { get; }
-        public Version Version { get; }
-        public Version Protocol { get; }
-        public Version MinimumProtocol { get; }
-        public MultiplayerPolicy Policy { get; }
-        public string Family { get; }
     }
 
     public sealed class ProductCapability
     {
-        internal ProductCapability(string product, string name, Version version, object value)
+        internal ProductCapability(string name, object value)
         {
-            Product = product;
             Name = name;
-            Version = version;
             Value = value;
         }
 
-        public string Product { get; }
         public string Name { get; }
-        public Version Version { get; }
         public object Value { get; }
     }
 
@@ -105,7 +89,7 @@ namespace ZalraRia.Cyribex.Crucible
         public void AddCapability(string name, Version version, object value)
         {
             if (Disposed) throw new ObjectDisposedException(Metadata.Id);
-            services.Add(new ProductCapability(Metadata.Id, name, version, value));
+            services.Add(new ProductCapability(name, value));
             capabilities.Add(name);
         }
 
@@ -122,11 +106,9 @@ namespace ZalraRia.Cyribex.Crucible
         public OperationDescriptor(string id, Version version)
         {
             Id = id ?? throw new ArgumentNullException(nameof(id));
-            Version = version;
         }
 
         public string Id { get; }
-        public Version Version { get; }
     }
 
     public interface IOperationCodec<TRequest, TReply>
@@ -146,27 +128,8 @@ namespace ZalraRia.Cyribex.Crucible
         Failed
     }
 
-    /// <summary>What a handler returns.</summary>
-    public sealed class OperationExecution<T>
-    {
-        OperationExecution(OperationState state, string code, T reply)
-        {
-            State = state;
-            Code = code;
-            Reply = reply;
-        }
-
-        public OperationState State { get; }
-        public string Code { get; }
-        public T Reply { get; }
-
-        public static OperationExecution<T> Success(T reply) => new OperationExecution<T>(OperationState.Success, "", reply);
-        public static OperationExecution<T> Rejected(string code) => new OperationExecution<T>(OperationState.Rejected, code, default);
-        public static OperationExecution<T> RecoveryRequired() => new OperationExecution<T>(OperationState.RecoveryRequired, "RecoveryRequired", default);
-    }
-
     /// <summary>What the caller gets back, after the reply's round trip through the codec.</summary>
-    public sealed class OperationResult<T>
+    public class OperationResult<T>
     {
         internal OperationResult(OperationState state, string code, T reply)
         {
@@ -178,6 +141,16 @@ namespace ZalraRia.Cyribex.Crucible
         public OperationState State { get; }
         public string Code { get; }
         public T Reply { get; }
+    }
+
+    /// <summary>What a handler returns.</summary>
+    public sealed class OperationExecution<T> : OperationResult<T>
+    {
+        OperationExecution(OperationState state, string code, T reply) : base(state, code, reply) { }
+
+        public static OperationExecution<T> Success(T reply) => new OperationExecution<T>(OperationState.Success, "", reply);
+        public static OperationExecution<T> Rejected(string code) => new OperationExecution<T>(OperationState.Rejected, code, default);
+        public static OperationExecution<T> RecoveryRequired() => new OperationExecution<T>(OperationState.RecoveryRequired, "RecoveryRequired", default);
     }
 
     public abstract class OperationContext
@@ -230,7 +203,6 @@ namespace ZalraRia.Cyribex.Crucible
         {
             internal object Codec;
             internal Delegate Handler;
-            internal Delegate Admit;
         }
 
         public IDisposable Register<TRequest, TReply>(ProductRegistration registration, OperationDescriptor descriptor,
@@ -240,7 +212,7 @@ namespace ZalraRia.Cyribex.Crucible
             if (registration == null || registration.Disposed) throw new InvalidOperationException("The product is not registered.");
             if (descriptor == null || codec == null || handler == null) throw new ArgumentNullException(descriptor == null ? nameof(descriptor) : codec == null ? nameof(codec) : nameof(handler));
             if (handlers.ContainsKey(descriptor.Id)) throw new InvalidOperationException("Operation already registered: " + descriptor.Id);
-            var entry = new Entry { Codec = codec, Handler = handler, Admit = admit };
+            var entry = new Entry { Codec = codec, Handler = handler };
             handlers.Add(descriptor.Id, entry);
             return new Lease(() => { if (handlers.TryGetValue(descriptor.Id, out var e) && e == entry) handlers.Remove(descriptor.Id); });
         }
@@ -258,10 +230,7 @@ namespace ZalraRia.Cyribex.Crucible
             try
             {
                 TRequest received = codec.DecodeRequest(wire);
-                var admit = (Func<TContext, TRequest, bool>)entry.Admit;
-                execution = admit != null && !admit(context, received)
-                    ? OperationExecution<TReply>.Rejected("NotAdmitted")
-                    : ((Func<TContext, TRequest, OperationExecution<TReply>>)entry.Handler)(context, received);
+                execution = ((Func<TContext, TRequest, OperationExecution<TReply>>)entry.Handler)(context, received);
             }
             catch (Exception)
             {
@@ -287,7 +256,7 @@ namespace ZalraRia.Cyribex.Crucible
         public void Dispose() { release?.Invoke(); release = null; }
     }
 
-    public enum SessionRole { Starting, Host, Server, Client }
+    public enum SessionRole { Starting, Host, Client }
 
     public sealed class SessionSnapshot
     {
@@ -305,7 +274,7 @@ namespace ZalraRia.Cyribex.Crucible
         public long WorldId { get; }
         public string SessionId { get; }
         public string LocalPeerId { get; }
-        public bool IsAuthority => Role == SessionRole.Host || Role == SessionRole.Server;
+        public bool IsAuthority => Role == SessionRole.Host;
         public bool AuthorityReady => Role != SessionRole.Starting;
         /// <summary>The host of a local world is an admin.</summary>
         public bool IsAdmin => IsAuthority;

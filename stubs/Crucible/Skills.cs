@@ -70,11 +70,10 @@ namespace ZalraRia.Cyribex.Crucible
     /// <summary>A registered custom skill and what the game knows it by.</summary>
     public sealed class CyribexSkill
     {
-        internal CyribexSkill(SkillDefinition definition, Func<Sprite> icon, ProductTranslations catalog)
+        internal CyribexSkill(SkillDefinition definition, Func<Sprite> icon)
         {
             Definition = definition;
             Icon = icon;
-            Catalog = catalog;
             GameDefinition = new Skills.SkillDef
             {
                 m_skill = definition.Type,
@@ -85,7 +84,6 @@ namespace ZalraRia.Cyribex.Crucible
 
         public SkillDefinition Definition { get; }
         public Func<Sprite> Icon { get; }
-        public ProductTranslations Catalog { get; }
         public Skills.SkillDef GameDefinition { get; }
     }
 
@@ -95,14 +93,11 @@ namespace ZalraRia.Cyribex.Crucible
         {
             Text = text ?? "";
             Heading = heading;
-            Term = term ?? "";
             Tooltip = tooltip ?? "";
         }
 
         public string Text { get; }
         public bool Heading { get; }
-        /// <summary>The word the tooltip explains.</summary>
-        public string Term { get; }
         public string Tooltip { get; }
     }
 
@@ -150,7 +145,6 @@ namespace ZalraRia.Cyribex.Crucible
     {
         sealed class Hook<T>
         {
-            internal string Product;
             internal Skills.SkillType Type;
             internal T Value;
         }
@@ -163,10 +157,10 @@ namespace ZalraRia.Cyribex.Crucible
         public static SkillRegistry Registry { get; } = new SkillRegistry();
         public static SkillModifiers Modifiers { get; } = new SkillModifiers();
 
-        static IDisposable Add<T>(List<Hook<T>> list, string product, Skills.SkillType type, T value)
+        static IDisposable Add<T>(List<Hook<T>> list, Skills.SkillType type, T value)
         {
             if (value == null) throw new ArgumentNullException(nameof(value));
-            var hook = new Hook<T> { Product = product, Type = type, Value = value };
+            var hook = new Hook<T> { Type = type, Value = value };
             list.Add(hook);
             return new Lease(() => list.Remove(hook));
         }
@@ -180,7 +174,7 @@ namespace ZalraRia.Cyribex.Crucible
             if (definition == null) throw new ArgumentNullException(nameof(definition));
             if (Enum.IsDefined(typeof(Skills.SkillType), definition.Type) || Registry.skills.Any(s => s.Definition.Id == definition.Id))
                 throw new InvalidOperationException("Skill number already taken: " + definition.Identity);
-            var skill = new CyribexSkill(definition, icon, catalog);
+            var skill = new CyribexSkill(definition, icon);
             Registry.skills.Add(skill);
             Registry.Revision++;
             Localization.instance?.AddWord("skill_" + definition.Id.Value,
@@ -214,7 +208,7 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>Gives a game skill the product's icon.</summary>
         public static IDisposable RegisterIcon(string productId, Skills.SkillType type, Func<Sprite> icon)
         {
-            var lease = Add(icons, productId, type, icon);
+            var lease = Add(icons, type, icon);
             foreach (Player player in Player.GetAllPlayers()) ApplyIcons(player.GetSkills());
             return lease;
         }
@@ -234,7 +228,7 @@ namespace ZalraRia.Cyribex.Crucible
         public static IDisposable RegisterPublishedLevel(string productId, Skills.SkillType type, string key)
         {
             if (string.IsNullOrEmpty(key)) throw new ArgumentException("A key is required.", nameof(key));
-            var lease = Add(published, productId, type, key);
+            var lease = Add(published, type, key);
             if (Player.m_localPlayer != null) Publish(Player.m_localPlayer, type);
             return lease;
         }
@@ -251,10 +245,10 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>Scales the experience of each raise of the skill; providers run in the order
         /// they were registered, each given the factor so far.</summary>
         public static IDisposable RegisterExperience(string productId, Skills.SkillType type, Func<Player, float, float> provider)
-            => Add(experience, productId, type, provider);
+            => Add(experience, type, provider);
 
         public static IDisposable RegisterPage(string productId, Skills.SkillType type, Func<Player, float, IReadOnlyList<SkillPageLine>> writer)
-            => Add(pages, productId, type, writer);
+            => Add(pages, type, writer);
 
         /// <summary>Every page line written for the skill, in registration order.</summary>
         public static IReadOnlyList<SkillPageLine> PagesFor(Player player, Skills.SkillType type)
@@ -294,15 +288,6 @@ namespace ZalraRia.Cyribex.Crucible
             static void Postfix(Skills __instance, Skills.SkillType __0)
             {
                 if (__instance.m_player != null) Publish(__instance.m_player, __0);
-            }
-        }
-
-        [HarmonyPatch(typeof(Skills), nameof(Skills.IsSkillValid))]
-        static class Valid
-        {
-            static void Postfix(Skills.SkillType __0, ref bool __result)
-            {
-                if (!__result) __result = TryGet(__0, out _);
             }
         }
 

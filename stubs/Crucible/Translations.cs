@@ -25,7 +25,6 @@ namespace ZalraRia.Cyribex.Crucible
 
         public ProductTranslations(string product, IReadOnlyDictionary<string, string> json)
         {
-            Product = product ?? throw new ArgumentNullException(nameof(product));
             if (json == null) throw new ArgumentNullException(nameof(json));
             foreach (var language in json)
             {
@@ -48,7 +47,6 @@ namespace ZalraRia.Cyribex.Crucible
         }
 
         internal const string Fallback = "English";
-        public string Product { get; }
         /// <summary>Different for every catalog made, so a new catalog is seen as a change.</summary>
         public long Revision { get; }
 

@@ -9,13 +9,11 @@ public class BaseAI : MonoBehaviour
     public static List<BaseAI> BaseAIInstances => s_instances;
 
     public Character m_character;
-    public ZNetView m_nview;
     protected bool m_alerted;
 
     protected virtual void Awake()
     {
         m_character = GetComponent<Character>();
-        m_nview = GetComponent<ZNetView>();
         if (m_character != null) m_character.m_baseAI = this;
         s_instances.Add(this);
     }

@@ -1,7 +1,6 @@
 // Stand-in for the game's classes Piece, PieceTable, WearNTear, Ship and CraftingStation, written
 // for Saga: built pieces, their health and the stations crafting happens at.
 using System;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -14,7 +13,6 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
     }
 
-    public string m_name = "";
     public Requirement[] m_resources = new Requirement[0];
     public ZNetView m_nview;
 
@@ -28,10 +26,9 @@ public class Piece : MonoBehaviour
     }
 }
 
-/// <summary>The pieces a build tool can place and the skill building with it trains.</summary>
+/// <summary>The skill building with a build tool trains.</summary>
 public class PieceTable : ScriptableObject
 {
-    public List<GameObject> m_pieces = new List<GameObject>();
     public Skills.SkillType m_skill = Skills.SkillType.None;
 }
 
@@ -55,8 +52,6 @@ public class WearNTear : MonoBehaviour
         if (m_nview == null || !m_nview.IsValid() || m_health <= 0f) return;
         m_healthPercentage = Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health);
     }
-
-    public float GetHealthPercentage() => m_healthPercentage;
 }
 
 /// <summary>A ship; nothing sails here, the component marks the piece as one.</summary>

@@ -17,7 +17,6 @@ public class Character : MonoBehaviour
     /// <summary>Every character that exists.</summary>
     public static readonly List<Character> s_characters = new List<Character>();
 
-    public string m_name = "";
     public Faction m_faction = Faction.Monsters;
     public bool m_boss;
     public bool m_tamed;
@@ -64,7 +63,7 @@ public class Character : MonoBehaviour
         m_animator = GetComponentInChildren<Animator>() ?? gameObject.AddComponent<Animator>();
         m_body = GetComponent<Rigidbody>() ?? gameObject.AddComponent<Rigidbody>();
         m_baseAI = GetComponent<BaseAI>();
-        m_seman = new SEMan(this, m_nview);
+        m_seman = new SEMan(this);
         s_characters.Add(this);
     }
 
@@ -79,7 +78,6 @@ public class Character : MonoBehaviour
     public bool IsTamed() => m_tamed;
     public bool HaveRider() => m_rider != null;
     public bool IsDead() => m_dead;
-    public bool IsOnGround() => m_onGround;
     public bool IsSwimming() => m_waterLevel - transform.position.y > m_swimDepth;
     public virtual bool IsCrouching() => false;
     public virtual void SetCrouch(bool crouch) { }

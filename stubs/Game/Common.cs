@@ -60,11 +60,8 @@ public class Localization
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
     /// <summary>The world's carry weight rate (1 is the normal world).</summary>
     public static float m_carryWeightRate = 1f;
-
-    private void Awake() => instance = this;
 }
 
 /// <summary>The effects played at a point; nothing renders here, so none are made.</summary>
@@ -80,14 +77,12 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetTrigger(string name) => GetComponent<Animator>()?.SetTrigger(name);
 }
 
-/// <summary>The hashes of the items shown in the character's hands.</summary>
+/// <summary>The hash of the item shown in the character's left hand.</summary>
 public class VisEquipment : MonoBehaviour
 {
     public int m_currentLeftItemHash;
-    public int m_currentRightItemHash;
 
     public void SetLeftItem(string name) => m_currentLeftItemHash = string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
-    public void SetRightItem(string name) => m_currentRightItemHash = string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
 }
 
 /// <summary>Input through the engine's keys and axes; gamepad and touch state is set by the host.</summary>
@@ -99,7 +94,6 @@ public static class ZInput
     public static readonly HashSet<string> s_buttons = new HashSet<string>();
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetButton(string name) => s_buttons.Contains(name);
     /// <summary>Clears the button so it reads as not pressed for the rest of the frame.</summary>
     public static void ResetButtonStatus(string name) => s_buttons.Remove(name);
     public static float GetJoyRightStickX() => Input.GetAxisRaw("JoyRightStickX");

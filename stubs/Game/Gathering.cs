@@ -20,38 +20,36 @@ internal static class ToolHit
     }
 }
 
-/// <summary>A standing tree; chopping damage fells it.</summary>
-public class TreeBase : MonoBehaviour
+/// <summary>Wood that chopping damage fells or splits: a standing tree or a felled log.</summary>
+public abstract class ChoppableWood : MonoBehaviour
 {
-    public float m_health = 100f;
+    public float m_health;
     public int m_minToolTier;
     public ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
-    public void Damage(HitData hit) => RPC_Damage(ZNet.GetUID(), hit);
-
-    public void RPC_Damage(long sender, HitData hit)
+    /// <summary>Trains WoodCutting and takes the chop damage; at no health left the wood is gone.</summary>
+    protected void Chop(HitData hit)
     {
         if (ToolHit.Apply(m_nview, hit, Skills.SkillType.WoodCutting, hit.m_damage.m_chop, m_minToolTier, m_health)) Destroy(gameObject);
     }
 }
 
-/// <summary>A felled log; chopping damage splits it.</summary>
-public class TreeLog : MonoBehaviour
+/// <summary>A standing tree; chopping damage fells it.</summary>
+public class TreeBase : ChoppableWood
 {
-    public float m_health = 60f;
-    public int m_minToolTier;
-    public ZNetView m_nview;
+    public TreeBase() => m_health = 100f;
 
-    private void Awake() => m_nview = GetComponent<ZNetView>();
+    public void RPC_Damage(long sender, HitData hit) => Chop(hit);
+}
 
-    public void Damage(HitData hit) => RPC_Damage(ZNet.GetUID(), hit);
+/// <summary>A felled log; chopping damage splits it.</summary>
+public class TreeLog : ChoppableWood
+{
+    public TreeLog() => m_health = 60f;
 
-    public void RPC_Damage(long sender, HitData hit)
-    {
-        if (ToolHit.Apply(m_nview, hit, Skills.SkillType.WoodCutting, hit.m_damage.m_chop, m_minToolTier, m_health)) Destroy(gameObject);
-    }
+    public void RPC_Damage(long sender, HitData hit) => Chop(hit);
 }
 
 /// <summary>The items something leaves behind.</summary>
@@ -91,8 +89,6 @@ public class MineRock : MonoBehaviour
     public ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
-
-    public void Damage(HitData hit) => RPC_Hit(ZNet.GetUID(), hit);
 
     public void RPC_Hit(long sender, HitData hit)
     {

@@ -51,11 +51,6 @@ public class Hud : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    private void Update()
-    {
-        if (Player.m_localPlayer != null) UpdateGuardianPower(Player.m_localPlayer);
-    }
-
     public bool InRadial() => m_radialMenu != null && m_radialMenu.gameObject.activeSelf;
 
     /// <summary>Shows the player's guardian power: its name and icon, and its recharge time or that it is ready.</summary>

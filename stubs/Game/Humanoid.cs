@@ -46,17 +46,10 @@ public class Humanoid : Character
         string name = item.m_dropPrefab != null ? Utils.GetPrefabName(item.m_dropPrefab) : "";
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield)
         {
-            if (m_leftItem != null) m_leftItem.m_equipped = false;
             m_leftItem = item;
             m_visEquipment.SetLeftItem(name);
         }
-        else
-        {
-            if (m_rightItem != null) m_rightItem.m_equipped = false;
-            m_rightItem = item;
-            m_visEquipment.SetRightItem(name);
-        }
-        item.m_equipped = true;
+        else m_rightItem = item;
         return true;
     }
 

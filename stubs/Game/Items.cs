@@ -62,11 +62,9 @@ public class ItemDrop : MonoBehaviour
         public float m_durability = 100f;
         public int m_quality = 1;
         public int m_variant;
-        public long m_crafterID;
         public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public GameObject m_dropPrefab;
-        public bool m_equipped;
 
         /// <summary>A copy with its own custom data; the shared data stays shared.</summary>
         public ItemData Clone()
@@ -156,14 +154,12 @@ public class ItemDrop : MonoBehaviour
 
 public class Inventory
 {
-    public string m_name;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -220,7 +216,6 @@ public class Inventory
         item.m_stack = stack;
         item.m_quality = quality;
         item.m_variant = variant;
-        item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         item.m_durability = item.GetMaxDurability();
         return AddItem(item) ? item : null;
@@ -255,8 +250,6 @@ public class Inventory
         }
     }
 
-    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Exists(item => item.m_shared.m_name == name);
-
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
         int count = 0;
@@ -276,7 +269,6 @@ public class ObjectDB : MonoBehaviour
     /// <summary>Item prefabs, found by the hash of their name.</summary>
     public List<GameObject> m_items = new List<GameObject>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
-    public List<Recipe> m_recipes = new List<Recipe>();
 
     private void Awake() => instance = this;
 

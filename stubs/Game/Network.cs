@@ -10,7 +10,6 @@ public class ZNet : MonoBehaviour
 {
     public struct PlayerInfo
     {
-        public string m_name;
         public ZDOID m_characterID;
     }
 
@@ -40,7 +39,6 @@ public class ZNet : MonoBehaviour
     public static long GetUID() => s_uid;
     public long GetWorldUID() => m_worldUID;
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
     public List<ZNetPeer> GetConnectedPeers() => m_peers.FindAll(peer => peer.IsReady());
     /// <summary>The server's peer, which a server does not have.</summary>
@@ -51,7 +49,7 @@ public class ZNet : MonoBehaviour
     {
         var list = new List<PlayerInfo>();
         foreach (Player player in Player.GetAllPlayers())
-            list.Add(new PlayerInfo { m_name = player.GetPlayerName(), m_characterID = player.GetZDOID() });
+            list.Add(new PlayerInfo { m_characterID = player.GetZDOID() });
         return list;
     }
 }
@@ -65,7 +63,6 @@ public class ZNetPeer
 {
     public long m_uid;
     public long m_playerID;
-    public string m_playerName = "";
     public ZDOID m_characterID = ZDOID.None;
     public ZRpc m_rpc = new ZRpc();
 
@@ -85,25 +82,11 @@ public abstract class RoutedMethodBase
     }
 }
 
-public sealed class RoutedMethod : RoutedMethodBase
-{
-    private readonly Action<long> m_action;
-    public RoutedMethod(Action<long> action) => m_action = action;
-    public override void Invoke(long sender, object[] parameters) => m_action(sender);
-}
-
 public sealed class RoutedMethod<T> : RoutedMethodBase
 {
     private readonly Action<long, T> m_action;
     public RoutedMethod(Action<long, T> action) => m_action = action;
     public override void Invoke(long sender, object[] parameters) => m_action(sender, Arg<T>(parameters, 0));
-}
-
-public sealed class RoutedMethod<T, U> : RoutedMethodBase
-{
-    private readonly Action<long, T, U> m_action;
-    public RoutedMethod(Action<long, T, U> action) => m_action = action;
-    public override void Invoke(long sender, object[] parameters) => m_action(sender, Arg<T>(parameters, 0), Arg<U>(parameters, 1));
 }
 
 public class ZRoutedRpc
@@ -114,11 +97,8 @@ public class ZRoutedRpc
 
     public ZRoutedRpc() => instance = this;
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZNet.GetUID(), ZDOID.None, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
     /// <summary>
@@ -166,9 +146,7 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => IsValid() && m_zdo.GetOwner() == ZNet.GetUID();
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>Calls the named handler of this view when the target is everybody or this process.</summary>
@@ -177,9 +155,6 @@ public class ZNetView : MonoBehaviour
         if (!IsValid() || targetID != Everybody && targetID != ZNet.GetUID()) return;
         HandleRPC(ZNet.GetUID(), method, parameters);
     }
-
-    /// <summary>Calls the named handler on the object's owner, which is this process.</summary>
-    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(IsValid() ? m_zdo.GetOwner() : Everybody, method, parameters);
 
     internal void HandleRPC(long sender, string method, object[] parameters)
     {
@@ -202,14 +177,10 @@ public class ZNetScene : MonoBehaviour
     }
 
     public GameObject GetPrefab(int hash) => m_prefabs.Find(prefab => prefab != null && prefab.name.GetStableHashCode() == hash);
-    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) ? view : null;
     public ZNetView FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
-
-    /// <summary>Removes the object and its ZDO from the world.</summary>
-    public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
 }

@@ -9,7 +9,6 @@ public class Player : Humanoid
 {
     public class Food
     {
-        public string m_name = "";
         public float m_health;
         public float m_stamina;
         public float m_eitr;
@@ -105,12 +104,6 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
-    {
-        foreach (Player player in s_players)
-            if (Vector3.Distance(player.transform.position, point) < range) players.Add(player);
-    }
 
     /// <summary>Makes this the player this process controls.</summary>
     public void SetLocalPlayer() => m_localPlayer = this;
@@ -224,7 +217,6 @@ public class Player : Humanoid
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public override void UseStamina(float stamina) => m_stamina = Mathf.Max(0f, m_stamina - stamina);
     public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, GetMaxStamina());
-    public float GetEitr() => m_eitr;
     public bool HaveEitr(float amount = 0f) => m_eitr > amount;
     public void UseEitr(float eitr) => m_eitr = Mathf.Max(0f, m_eitr - eitr);
     public void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, GetMaxEitr());
@@ -505,20 +497,7 @@ public class Player : Humanoid
         return placed;
     }
 
-    // Saving.
-
-    public void Save(ZPackage pkg)
-    {
-        pkg.Write(m_customData.Count);
-        foreach (KeyValuePair<string, string> pair in m_customData)
-        {
-            pkg.Write(pair.Key);
-            pkg.Write(pair.Value);
-        }
-        m_skills.Save(pkg);
-        pkg.Write(m_guardianPower);
-        pkg.Write(m_guardianPowerCooldown);
-    }
+    // Loading.
 
     public void Load(ZPackage pkg)
     {

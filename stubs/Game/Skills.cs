@@ -173,17 +173,6 @@ public class Skills : MonoBehaviour
 
     public void Clear() => m_skillData.Clear();
 
-    public void Save(ZPackage pkg)
-    {
-        pkg.Write(m_skillData.Count);
-        foreach (KeyValuePair<SkillType, Skill> pair in m_skillData)
-        {
-            pkg.Write((int)pair.Key);
-            pkg.Write(pair.Value.m_level);
-            pkg.Write(pair.Value.m_accumulator);
-        }
-    }
-
     public void Load(ZPackage pkg)
     {
         m_skillData.Clear();

@@ -164,58 +164,45 @@ public class SE_Shield : StatusEffect
     public override bool IsDone() => base.IsDone() || m_damage >= m_totalAbsorbDamage;
 }
 
-/// <summary>Deals fire damage every interval.</summary>
-public class SE_Burning : StatusEffect
+/// <summary>An effect that hits its character every interval (burning, poison).</summary>
+public abstract class DamageOverTimeEffect : StatusEffect
 {
     public float m_damageInterval = 1f;
     public float m_damagePerHit = 1f;
     private float m_timer;
 
-    public override void UpdateStatusEffect(float dt)
+    /// <summary>Runs the effect's time; each full interval the character takes a hit of these damages.</summary>
+    protected void Tick(float dt, HitData.HitType type, HitData.DamageTypes damage)
     {
         base.UpdateStatusEffect(dt);
         m_timer += dt;
         if (m_timer < m_damageInterval || m_character == null) return;
         m_timer -= m_damageInterval;
-        var hit = new HitData { m_point = m_character.GetCenterPoint(), m_hitType = HitData.HitType.Burning };
-        hit.m_damage.m_fire = m_damagePerHit;
+        var hit = new HitData { m_point = m_character.GetCenterPoint(), m_hitType = type, m_damage = damage };
         hit.m_attacker = m_attacker;
         m_character.Damage(hit);
     }
 }
 
-/// <summary>Deals poison damage every interval.</summary>
-public class SE_Poison : StatusEffect
+/// <summary>Deals fire damage every interval.</summary>
+public class SE_Burning : DamageOverTimeEffect
 {
-    public float m_damageInterval = 1f;
-    public float m_damagePerHit = 1f;
-    private float m_timer;
+    public override void UpdateStatusEffect(float dt) => Tick(dt, HitData.HitType.Burning, new HitData.DamageTypes { m_fire = m_damagePerHit });
+}
 
-    public override void UpdateStatusEffect(float dt)
-    {
-        base.UpdateStatusEffect(dt);
-        m_timer += dt;
-        if (m_timer < m_damageInterval || m_character == null) return;
-        m_timer -= m_damageInterval;
-        var hit = new HitData { m_point = m_character.GetCenterPoint(), m_hitType = HitData.HitType.Poisoned };
-        hit.m_damage.m_poison = m_damagePerHit;
-        hit.m_attacker = m_attacker;
-        m_character.Damage(hit);
-    }
+/// <summary>Deals poison damage every interval.</summary>
+public class SE_Poison : DamageOverTimeEffect
+{
+    public override void UpdateStatusEffect(float dt) => Tick(dt, HitData.HitType.Poisoned, new HitData.DamageTypes { m_poison = m_damagePerHit });
 }
 
 public class SEMan
 {
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     public readonly Character m_character;
-    public readonly ZNetView m_nview;
     public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
-    public SEMan(Character character, ZNetView nview)
-    {
-        m_character = character;
-        m_nview = nview;
-    }
+    public SEMan(Character character) => m_character = character;
 
     /// <summary>
     /// Starts a copy of the effect; an effect with the same name already running is kept (its time

@@ -13,40 +13,28 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }
 
         public int Length => Args.Length;
         public string this[int i] => Args[i];
-
-        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], out value);
-        }
     }
 
     public class ConsoleCommand
     {
         public readonly string Command;
-        public readonly string Description;
-        public readonly bool IsCheat;
         private readonly ConsoleEvent m_action;
 
         /// <summary>Enters the command into the command table under its name.</summary>
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
             Command = command.ToLowerInvariant();
-            Description = description;
             m_action = action;
-            IsCheat = isCheat;
             commands[Command] = this;
         }
 
@@ -55,21 +43,12 @@ public class Terminal : MonoBehaviour
 
     /// <summary>Every console command, by name.</summary>
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
-    private static bool s_terminalInitialized;
     /// <summary>Every line printed.</summary>
     public readonly List<string> m_chatBuffer = new List<string>();
     public RectTransform m_chatWindow;
 
-    /// <summary>Sets up the built-in commands once.</summary>
-    public static void InitTerminal()
-    {
-        if (s_terminalInitialized) return;
-        s_terminalInitialized = true;
-        new ConsoleCommand("help", "Lists the console commands", args =>
-        {
-            foreach (ConsoleCommand command in commands.Values) args.Context.AddString(command.Command + " - " + command.Description);
-        });
-    }
+    /// <summary>Where the game sets up its own commands; this console has none of its own.</summary>
+    public static void InitTerminal() { }
 
     protected virtual void Awake()
     {

@@ -92,9 +92,6 @@ public class Plant : MonoBehaviour
 /// <summary>A fish in the water.</summary>
 public class Fish : MonoBehaviour
 {
-    public ZNetView m_nview;
-
-    private void Awake() => m_nview = GetComponent<ZNetView>();
 }
 
 /// <summary>A fishing line's float: while its owner reels, each step trains Fishing.</summary>

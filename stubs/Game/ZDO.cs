@@ -49,11 +49,9 @@ public class ZDO
     public bool IsValid() => m_valid;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool IsOwner() => m_owner == ZNet.GetUID();
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_view != null ? m_view.transform.position : m_position;
-    public void SetPosition(Vector3 position) => m_position = position;
 
     public void Set(int hash, float value) => m_floats[hash] = value;
     public void Set(int hash, long value) => m_longs[hash] = value;
@@ -63,7 +61,6 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
 }
 
 public class ZDOMan

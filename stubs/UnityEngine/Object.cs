@@ -74,10 +74,10 @@ namespace UnityEngine
 
         public int GetInstanceID() => GetHashCode();
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        /// <summary>A copy of a ScriptableObject, or of a GameObject's tree (woken, under the parent).</summary>
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             if (IsDead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is ScriptableObject so)
@@ -86,14 +86,12 @@ namespace UnityEngine
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
-            GameObject source = original is GameObject g ? g : ((Component)(Object)original).gameObject;
+            var source = (GameObject)(Object)original;
             GameObject clone = GameObject.CloneTree(source);
             clone.name = source.name + "(Clone)";
-            if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
+            if (parent != null) clone.transform.SetParent(parent, false);
             clone.AwakeTree();
-            if (original is GameObject) return (T)(Object)clone;
-            int index = source.components.IndexOf((Component)(Object)original);
-            return (T)(Object)clone.components[index];
+            return (T)(Object)clone;
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -101,8 +99,8 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            T copy = Instantiate(original, parent, false);
-            Transform t = copy is GameObject go ? go.transform : ((Component)(Object)copy).transform;
+            T copy = Instantiate(original, parent);
+            Transform t = ((GameObject)(Object)copy).transform;
             t.position = position;
             t.rotation = rotation;
             return copy;
@@ -127,19 +125,16 @@ namespace UnityEngine
     /// <summary>Calls Unity's message methods (Awake, OnEnable, ...) by name, as the engine does.</summary>
     internal static class Messages
     {
-        internal static bool Send(object target, string method, object[] args = null)
+        internal static void Send(object target, string method)
         {
             for (Type t = target.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
             {
-                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (m == null) continue;
-                ParameterInfo[] ps = m.GetParameters();
-                if (ps.Length != (args?.Length ?? 0)) continue;
-                try { m.Invoke(target, args); }
+                try { m.Invoke(target, null); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-                return true;
+                return;
             }
-            return false;
         }
     }
 
@@ -148,7 +143,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components)
@@ -161,7 +155,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public bool activeSelf => active;
 
         public bool activeInHierarchy
@@ -224,14 +217,7 @@ namespace UnityEngine
         {
             if (c is Transform t)
             {
-                if (transform != null)
-                {
-                    // A RectTransform takes the place of the plain Transform.
-                    t.CopyFrom(transform);
-                    components[components.IndexOf(transform)] = t;
-                    transform.destroyed = true;
-                }
-                else components.Insert(0, t);
+                components.Insert(0, t);
                 transform = t;
                 return;
             }
@@ -244,14 +230,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            if (componentType == typeof(Transform)) return transform;
-            if (componentType == typeof(RectTransform))
-            {
-                if (transform is RectTransform existing) return existing;
-                var rect = new RectTransform(this);
-                Attach(rect);
-                return rect;
-            }
             Component c = Component.Create(componentType, this);
             if (activeInHierarchy) c.Wake();
             return c;
@@ -324,9 +302,8 @@ namespace UnityEngine
 
         static GameObject CloneNode(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name) { active = source.active };
+            var go = new GameObject(source.name, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes) { active = source.active };
             map[source] = go;
-            if (source.transform is RectTransform) go.Attach(new RectTransform(go));
             go.transform.CopyFrom(source.transform);
             map[source.transform] = go.transform;
             if (parent != null) go.transform.SetParent(parent, false);
@@ -359,15 +336,8 @@ namespace UnityEngine
         protected Component()
         {
             if (this is Transform) return;
-            GameObject owner = pending;
+            gameObject = pending;
             pending = null;
-            if (ReferenceEquals(owner, null))
-            {
-                // Made with `new` outside AddComponent: it gets an object of its own.
-                owner = new GameObject(GetType().Name);
-                owner.Attach(this);
-            }
-            gameObject = owner;
         }
 
         internal static Component Create(Type type, GameObject owner)
@@ -411,13 +381,10 @@ namespace UnityEngine
         public Transform transform => gameObject?.transform;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component

@@ -28,44 +28,20 @@ namespace UnityEngine
             localPosition = other.localPosition;
             localRotation = other.localRotation;
             localScale = other.localScale;
-            if (ReferenceEquals(other.gameObject, gameObject))
-            {
-                // Taking the place of `other` on the same object: take over its links too.
-                parentTransform = other.parentTransform;
-                if (parentTransform != null) parentTransform.children[parentTransform.children.IndexOf(other)] = this;
-                foreach (Transform child in other.children) { children.Add(child); child.parentTransform = this; }
-                other.children.Clear();
-                other.parentTransform = null;
-            }
         }
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
+        /// <summary>Moves under the parent keeping the local placement (every caller here passes worldPositionStays false).</summary>
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, parentTransform)) return;
             for (Transform t = p; t != null; t = t.parentTransform)
                 if (ReferenceEquals(t, this)) throw new InvalidOperationException("A transform cannot be its own ancestor.");
-            Vector3 worldPos = position;
-            Quaternion worldRot = rotation;
-            Vector3 worldScale = lossyScale;
             bool wasActive = gameObject.activeInHierarchy;
             parentTransform?.children.Remove(this);
             parentTransform = p;
             p?.children.Add(this);
-            if (worldPositionStays)
-            {
-                position = worldPos;
-                rotation = worldRot;
-                Vector3 ps = p != null ? p.lossyScale : Vector3.one;
-                localScale = new Vector3(Div(worldScale.x, ps.x), Div(worldScale.y, ps.y), Div(worldScale.z, ps.z));
-            }
             bool nowActive = gameObject.activeInHierarchy;
             if (nowActive && !wasActive) gameObject.AwakeTree();
         }
@@ -84,19 +60,7 @@ namespace UnityEngine
             set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Vector3 lossyScale
-        {
-            get
-            {
-                Vector3 s = localScale;
-                return parentTransform == null ? s : Vector3.Scale(parentTransform.lossyScale, s);
-            }
-        }
-
         public Vector3 forward => rotation * Vector3.forward;
-
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 point)
         {
@@ -110,10 +74,6 @@ namespace UnityEngine
             p = Quaternion.Inverse(localRotation) * (p - localPosition);
             return new Vector3(Div(p.x, localScale.x), Div(p.y, localScale.y), Div(p.z, localScale.z));
         }
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public Transform Find(string n)
         {

@@ -127,6 +127,7 @@ namespace ZalraRia.Saga.Runtime.Tests
 
             // An ally blocking with a shield, at Shield Wall's level, one metre ahead of the player.
             var shield = new GameObject("ShieldWood").AddComponent<ItemDrop>();
+            shield.transform.SetParent(P.transform.parent, false);
             shield.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
             ObjectDB.instance.m_items.Add(shield.gameObject);
             Player ally = NewPlayer(50f);

@@ -63,7 +63,9 @@ namespace ZalraRia.Saga.Runtime.Tests
         public void Mining_scales_by_biome_ore_and_the_tool()
         {
             var mine = Skill(Skills.SkillType.Pickaxes);
-            new GameObject("Plains").AddComponent<Heightmap>().m_biome = Heightmap.Biome.Plains;
+            var plains = new GameObject("Plains");
+            plains.transform.SetParent(P.transform.parent, false);
+            plains.AddComponent<Heightmap>().m_biome = Heightmap.Biome.Plains;
             MineRock Rock(string drop)
             {
                 var rock = Spawn<MineRock>("rock");

@@ -108,7 +108,7 @@ namespace ZalraRia.Saga.Runtime.Tests
         [Fact]
         public void Secondary_attacks_passes_every_entry_through_and_records_the_source()
         {
-            var source = Source("SecondaryAttacks", SourceOverlap.Secondary, "[Sneak]\nVisibility = 2\nKeep = true\n");
+            var source = Source("SecondaryAttacks", SourceOverlap.Secondary, "[Sneak]\nVisibility = 1.5\nKeep = true\n");
             var preview = (SagaImportPreview)source.Preview();
             Assert.Empty(preview.Config.Values);
             Assert.Equal(new[] { "SecondaryAttacks.Sneak.Visibility", "SecondaryAttacks.Sneak.Keep" }, preview.Config.Unmapped);

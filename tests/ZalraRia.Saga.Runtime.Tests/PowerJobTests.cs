@@ -89,20 +89,17 @@ namespace ZalraRia.Saga.Runtime.Tests
             P.m_customData["saga.powers.kills"] = "Eikthyr:1";
             Attune("Eikthyr");
             File.WriteAllText(Path.Combine(ConfigPath, "Saga.PowerLevels.yml"), "Eikthyr:\n  1: { Eikthyr: 1 }\n  2: { Eikthyr: 1 }\n  3: { TheElder: 3 }\n");
-            File.WriteAllText(Path.Combine(ConfigPath, "Saga.Powers.yml"), "Eikthyr:\n  1: { MovementSpeed: 0.5 }\n  3: { SkillGain: { All: 0.2 } }\n");
+            File.WriteAllText(Path.Combine(ConfigPath, "Saga.Powers.yml"), "Eikthyr:\n  1: { MovementSpeed: 0.5, Resistance: { Elemental: Resistant } }\n  3: { SkillGain: { All: 0.2 } }\n");
             Set(SagaSettings.Powers.AdvancedPowerConfig, true);
-            // The files are read once the watcher saw no change for half a second, at a
-            // two-second poll.
-            for (int wait = 0; wait < 50 && NativePowers.Mastery(P, Boss.Eikthyr) != 2; wait++)
-            {
-                System.Threading.Thread.Sleep(100);
-                Host.Frame(100);
-            }
+            // Read now, not once the watcher settles (SettingsJobTests waits for that).
+            Adopted.Grindstone.NativeSaga.Data.Invalidate();
             Host.Frame(30);
 
             Assert.Equal(2, NativePowers.Mastery(P, Boss.Eikthyr));
             var passive = Passive("Eikthyr");
             Assert.Equal(0.5f, passive.m_speedModifier);
+            Assert.Equal(new[] { HitData.DamageType.Fire, HitData.DamageType.Frost, HitData.DamageType.Lightning },
+                passive.m_mods.Where(m => m.m_modifier == HitData.DamageModifier.Resistant).Select(m => m.m_type));
             Assert.Equal(0f, passive.m_runStaminaDrainModifier);
             Assert.Contains("Skill gain (all) +20% (The Elder 3)", passive.m_tooltip);
         }
@@ -118,7 +115,9 @@ namespace ZalraRia.Saga.Runtime.Tests
             Assert.NotNull(Passive("Eikthyr"));
 
             var old = P;
-            var next = new GameObject("Player", typeof(ZNetView)).AddComponent<Player>();
+            var body = new GameObject("Player", typeof(ZNetView));
+            body.transform.SetParent(old.transform.parent, false);
+            var next = body.AddComponent<Player>();
             next.SetPlayerID(2L, "Second");
             next.SetGuardianPower("GP_TheElder");
             next.SetLocalPlayer();
@@ -306,6 +305,7 @@ namespace ZalraRia.Saga.Runtime.Tests
             Assert.False(Menu.IsVisible());
             Host.Frame();
             Assert.Null(HudPart("Saga_power_wheel"));
+            Input.SetKey(KeyCode.Escape, false);
             Input.SetKey(KeyCode.F6, false);
             Host.Frame();
             Assert.Equal("", P.m_guardianPower);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using GameHost;
 using Xunit;
+using ZalraRia.Saga.Runtime.Adopted.Grindstone;
 
 namespace ZalraRia.Saga.Runtime.Tests
 {
@@ -11,7 +12,7 @@ namespace ZalraRia.Saga.Runtime.Tests
 
     /// <summary>
     /// Each test starts the plug-ins through the GameHost, in a fresh config folder, with the
-    /// console's output kept in Output; Dispose stops them.
+    /// console's output kept in Output and the engine's random numbers seeded; Dispose stops them.
     /// </summary>
     [Collection("Runtime")]
     public abstract class RuntimeTest : IDisposable
@@ -20,9 +21,11 @@ namespace ZalraRia.Saga.Runtime.Tests
         protected readonly StringWriter Output = new StringWriter();
         protected readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "saga-test-" + Guid.NewGuid().ToString("N"));
         protected readonly Host Host = new Host();
+        readonly string failures = NativeSaga.Describe()[5];
 
         protected RuntimeTest()
         {
+            UnityEngine.Random.InitState(1);
             System.Console.SetOut(Output);
             Host.Start(ConfigPath);
             Host.Frame();
@@ -33,6 +36,8 @@ namespace ZalraRia.Saga.Runtime.Tests
             Host.Stop();
             System.Console.SetOut(console);
             Directory.Delete(ConfigPath, true);
+            // The count is process-wide and a start must show 0 (StartTests): no test adds to it.
+            Assert.Equal(failures, NativeSaga.Describe()[5]);
         }
     }
 }

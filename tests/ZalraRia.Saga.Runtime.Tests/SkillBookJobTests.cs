@@ -25,6 +25,7 @@ namespace ZalraRia.Saga.Runtime.Tests
         GameObject Item(string name, Action<ItemDrop.ItemData.SharedData> shared)
         {
             var prefab = new GameObject(name);
+            prefab.transform.SetParent(P.transform.parent, false);
             var drop = prefab.AddComponent<ItemDrop>();
             drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
             shared(drop.m_itemData.m_shared);

@@ -11,8 +11,8 @@ using SkillType = Skills.SkillType;
 namespace ZalraRia.Saga.Runtime.Tests
 {
     /// <summary>
-    /// The skill modules as the host starts Saga, each driven through the game method its patch
-    /// sits on.
+    /// The skill modules (issue 8) as the host starts Saga, each driven through the game method its
+    /// patch sits on.
     /// </summary>
     public sealed class SkillModuleJobTests : RuntimeTest
     {
@@ -62,6 +62,14 @@ namespace ZalraRia.Saga.Runtime.Tests
             return item;
         }
 
+        /// <summary>One burning or poison tick on the player, through the effect's own update.</summary>
+        void Tick<T>() where T : StatusEffect
+        {
+            var effect = ScriptableObject.CreateInstance<T>();
+            effect.Setup(P);
+            effect.UpdateStatusEffect(1f);
+        }
+
         /// <summary>Frames of the player's roll: the world's frame, then the dodge upkeep.</summary>
         void Roll(int frames)
         {
@@ -90,6 +98,26 @@ namespace ZalraRia.Saga.Runtime.Tests
             troll.Damage(Hit(P, 20f, SkillType.Axes));
             troll.Damage(Hit(P, 20f, SkillType.Axes));
             Assert.Equal(100f - 20f - 21f, troll.GetHealth(), 3);
+        }
+
+        [Fact]
+        public void Edges_need_fifty_in_the_hits_own_skill_and_the_sneak_rider_outlasts_weapon_mastery_off()
+        {
+            Level(SkillType.Swords, 49);
+            Level(SkillType.Sneak, 100);
+            Character reeling = Creature("Boar", ai: false);
+            reeling.Stagger(Vector3.zero);
+            reeling.Damage(Hit(P, 20f, SkillType.Swords));
+            Assert.Equal(80f, reeling.GetHealth());
+
+            Level(SkillType.Swords, 50);
+            Set(SagaSettings.General.WeaponMasteryEnabled, false);
+            Character greyling = Creature("Greyling");
+            greyling.Stagger(Vector3.zero);
+            HitData stab = Hit(P, 10f, SkillType.Swords);
+            stab.m_backstabBonus = 3f;
+            greyling.Damage(stab);
+            Assert.Equal(100f - 45f, greyling.GetHealth());
         }
 
         [Fact]
@@ -245,6 +273,55 @@ namespace ZalraRia.Saga.Runtime.Tests
         }
 
         [Fact]
+        public void Crouched_sneak_moves_faster_hides_better_and_keeps_the_crouch_through_burning_and_poison()
+        {
+            Skill(SkillType.Sneak).m_level = 100f;
+            P.SetCrouch(true);
+            P.m_moveDir = Vector3.forward;
+            P.UpdateWalking(1f);
+            // The game's crouch speed 2 times Sneak Speed At 100 (1.5), for this update only.
+            Assert.Equal(3f, P.transform.position.z, 3);
+            Assert.Equal(2f, P.m_crouchSpeed);
+
+            P.UpdateStealth(0.02f);
+            // Full light at 100 with the factor 2: 1 - 0.4 × 2.
+            Assert.Equal(0.2f, P.m_stealthFactor, 3);
+            Set(SagaSettings.Sneak.VisibilitySkillFactor, 1f);
+            StealthSystem.instance.m_lightLevel = 0.5f;
+            P.UpdateStealth(0.02f);
+            StealthSystem.instance.m_lightLevel = 1f;
+            // Half light: 0.75 - 0.35.
+            Assert.Equal(0.4f, P.m_stealthFactor, 3);
+
+            Tick<SE_Burning>();
+            Tick<SE_Poison>();
+            Assert.True(P.IsCrouching());
+            Assert.True(P.GetHealth() < P.GetMaxHealth());
+            P.Damage(Hit(null, 1f));
+            Assert.False(P.IsCrouching());
+
+            // A tick that staggers still stands the player up, as does any tick with the setting off.
+            P.SetCrouch(true);
+            P.m_staggerDamageFactor = 0f;
+            Tick<SE_Poison>();
+            Assert.False(P.IsCrouching());
+            Host.Frame(60);
+            P.m_staggerDamageFactor = 0.5f;
+            P.SetCrouch(true);
+            Set(SagaSettings.Sneak.KeepCrouching, false);
+            Tick<SE_Burning>();
+            Assert.False(P.IsCrouching());
+
+            Set(SagaSettings.General.SneakEnabled, false);
+            P.SetCrouch(true);
+            P.UpdateStealth(0.02f);
+            Assert.Equal(0.5f, P.m_stealthFactor, 3);
+            P.transform.position = Vector3.zero;
+            P.UpdateWalking(1f);
+            Assert.Equal(2f, P.transform.position.z, 3);
+        }
+
+        [Fact]
         public void Dodging_rolls_longer_counters_after_a_dodged_hit_and_rolls_heavy_at_seventy_five()
         {
             Level(SkillType.Dodge, 100);
@@ -280,6 +357,17 @@ namespace ZalraRia.Saga.Runtime.Tests
         }
 
         [Fact]
+        public void Below_seventy_five_an_overloaded_player_does_not_roll()
+        {
+            Level(SkillType.Dodge, 74);
+            P.m_maxCarryWeight = -100f;
+            P.Dodge(Vector3.forward);
+            Roll(1);
+            Assert.False(P.InDodge());
+            Assert.Equal(50f, P.GetStamina());
+        }
+
+        [Fact]
         public void A_backstab_credits_the_attackers_sneak_once_through_the_authority()
         {
             P.SetPlayerID(42L, "Tester");
@@ -295,6 +383,48 @@ namespace ZalraRia.Saga.Runtime.Tests
             Assert.Equal(1f, Skill(SkillType.Sneak).m_level);
             Assert.Equal(0f, Skill(SkillType.Sneak).m_accumulator);
             Assert.DoesNotContain("Backstab credit refused", Output.ToString());
+        }
+
+        [Fact]
+        public void With_sneak_off_a_backstab_keeps_the_native_bonus_and_credits_nothing()
+        {
+            Set(SagaSettings.General.SneakEnabled, false);
+            Level(SkillType.Sneak, 50);
+            P.SetPlayerID(42L, "Tester");
+            Character greydwarf = Creature("Greydwarf");
+            ZNetScene.instance.m_prefabs.AddRange(new[] { P.gameObject, greydwarf.gameObject });
+            HitData stab = Hit(P, 5f);
+            stab.m_backstabBonus = 3f;
+            greydwarf.Damage(stab);
+            Host.Frame(60);
+            Assert.Equal(85f, greydwarf.GetHealth());
+            Assert.Equal(0f, Skill(SkillType.Sneak).m_accumulator);
+        }
+
+        [Fact]
+        public void Gain_notices_show_the_experience_a_raise_gave_per_the_setting()
+        {
+            // Notices read "<skill> +<amount>"; level-up messages are the game's own.
+            var messages = MessageHud.instance.m_messages;
+            string[] Notices() => messages.Where(m => m.Contains(" +")).ToArray();
+            Skill(SkillType.Jump).m_level = 10f;
+            Skill(SkillType.Jump).m_accumulator = 3f;
+            Skill(SkillType.Sneak).m_level = 10f;
+            Host.Frame();
+            P.RaiseSkill(SkillType.Run, 1f);
+            Assert.Empty(Notices());
+
+            Set(SagaSettings.Progression.SkillGainNotices, SkillGainNotices.SagaSkills);
+            P.RaiseSkill(SkillType.Run, 1f);
+            P.RaiseSkill(SkillType.Sneak, 2f);
+            Assert.EndsWith(" +2", Assert.Single(Notices()));
+
+            Set(SagaSettings.Progression.SkillGainNotices, SkillGainNotices.All);
+            P.RaiseSkill(SkillType.Jump, 20f);
+            // Through a level-up: the cost of reaching 11 plus what is left over, minus the 3 held.
+            Assert.Equal(11f, Skill(SkillType.Jump).m_level);
+            Assert.EndsWith(" +20", Notices().Last());
+            Assert.Equal(2, Notices().Length);
         }
 
         [Fact]
@@ -321,6 +451,60 @@ namespace ZalraRia.Saga.Runtime.Tests
         }
 
         [Fact]
+        public void A_reset_skill_loses_its_catch_up_and_a_legacy_best_found_later_is_not_imported()
+        {
+            P.m_customData["grindstone_best_levels"] = "2:40";
+            P.GetSkills().CheatRaiseSkill("swords", 30f);
+            Assert.Equal("1:30", P.m_customData["saga.best_levels"]);
+            P.GetSkills().ResetSkill(SkillType.Swords);
+            Assert.Equal("", P.m_customData["saga.best_levels"]);
+
+            P.RaiseSkill(SkillType.Swords, 0.5f);
+            P.RaiseSkill(SkillType.Knives, 0.2f);
+            Assert.Equal(0.5f, Skill(SkillType.Swords).m_accumulator);
+            Assert.Equal(0.2f, Skill(SkillType.Knives).m_accumulator);
+        }
+
+        [Fact]
+        public void Death_lowers_skills_by_the_planned_loss_with_overrides_and_kept_progress()
+        {
+            Skill(SkillType.Swords).m_level = 50f;
+            Skill(SkillType.Swords).m_accumulator = 4f;
+            Skill(SkillType.Run).m_level = 40f;
+            Skill(SkillType.Run).m_accumulator = 2f;
+            Set(SagaSettings.Progression.SkillLossOnDeath, 10f);
+            Set(SagaSettings.Progression.LoseProgressOnDeath, false);
+            P.GetSkills().OnDeath();
+            Assert.Equal(45f, Skill(SkillType.Swords).m_level, 3);
+            Assert.Equal(4f, Skill(SkillType.Swords).m_accumulator);
+            Assert.Equal(36f, Skill(SkillType.Run).m_level, 3);
+            Assert.Equal(0.25f, P.GetSkills().m_deathLowerFactor);
+
+            Set(SagaSettings.Progression.SkillLossOverrides, "Swords=0, Run=50");
+            Set(SagaSettings.Progression.LoseProgressOnDeath, true);
+            P.GetSkills().OnDeath();
+            Assert.Equal(45f, Skill(SkillType.Swords).m_level, 3);
+            Assert.Equal(0f, Skill(SkillType.Swords).m_accumulator);
+            Assert.Equal(18f, Skill(SkillType.Run).m_level, 3);
+
+            // No loss, kept progress and no override loss: the game's loss does not run.
+            Set(SagaSettings.Progression.SkillLossOverrides, "");
+            Set(SagaSettings.Progression.SkillLossOnDeath, 0f);
+            Set(SagaSettings.Progression.LoseProgressOnDeath, false);
+            Skill(SkillType.Run).m_accumulator = 2f;
+            MessageHud.instance.m_messages.Clear();
+            P.GetSkills().OnDeath();
+            Assert.Equal(18f, Skill(SkillType.Run).m_level, 3);
+            Assert.Equal(2f, Skill(SkillType.Run).m_accumulator);
+            Assert.Empty(MessageHud.instance.m_messages);
+
+            // Saga off: the game's own death factor.
+            Set(SagaSettings.General.Enabled, false);
+            P.GetSkills().OnDeath();
+            Assert.Equal(13.5f, Skill(SkillType.Run).m_level, 3);
+        }
+
+        [Fact]
         public void Stopping_removes_the_handlers_saga_registered_and_keeps_the_others()
         {
             Dictionary<int, RoutedMethodBase> routed = ZRoutedRpc.instance.m_functions;
@@ -337,68 +521,6 @@ namespace ZalraRia.Saga.Runtime.Tests
             Assert.True(routed.ContainsKey("saga.BossKill".GetStableHashCode()));
             Assert.True(routed.ContainsKey("other.Report".GetStableHashCode()));
             Assert.True(P.m_nview.m_functions.ContainsKey("other.Command".GetStableHashCode()));
-        }
-
-        [Fact]
-        public void Edges_need_fifty_in_the_hits_own_skill_and_the_sneak_rider_outlasts_weapon_mastery_off()
-        {
-            Level(SkillType.Swords, 49);
-            Level(SkillType.Sneak, 100);
-            Character reeling = Creature("Boar", ai: false);
-            reeling.Stagger(Vector3.zero);
-            reeling.Damage(Hit(P, 20f, SkillType.Swords));
-            Assert.Equal(80f, reeling.GetHealth());
-
-            Level(SkillType.Swords, 50);
-            Set(SagaSettings.General.WeaponMasteryEnabled, false);
-            Character greyling = Creature("Greyling");
-            greyling.Stagger(Vector3.zero);
-            HitData stab = Hit(P, 10f, SkillType.Swords);
-            stab.m_backstabBonus = 3f;
-            greyling.Damage(stab);
-            Assert.Equal(100f - 45f, greyling.GetHealth());
-        }
-
-        [Fact]
-        public void Below_seventy_five_an_overloaded_player_does_not_roll()
-        {
-            Level(SkillType.Dodge, 74);
-            P.m_maxCarryWeight = -100f;
-            P.Dodge(Vector3.forward);
-            Roll(1);
-            Assert.False(P.InDodge());
-            Assert.Equal(50f, P.GetStamina());
-        }
-
-        [Fact]
-        public void With_sneak_off_a_backstab_keeps_the_native_bonus_and_credits_nothing()
-        {
-            Set(SagaSettings.General.SneakEnabled, false);
-            Level(SkillType.Sneak, 50);
-            P.SetPlayerID(42L, "Tester");
-            Character greydwarf = Creature("Greydwarf");
-            ZNetScene.instance.m_prefabs.AddRange(new[] { P.gameObject, greydwarf.gameObject });
-            HitData stab = Hit(P, 5f);
-            stab.m_backstabBonus = 3f;
-            greydwarf.Damage(stab);
-            Host.Frame(60);
-            Assert.Equal(85f, greydwarf.GetHealth());
-            Assert.Equal(0f, Skill(SkillType.Sneak).m_accumulator);
-        }
-
-        [Fact]
-        public void A_reset_skill_loses_its_catch_up_and_a_legacy_best_found_later_is_not_imported()
-        {
-            P.m_customData["grindstone_best_levels"] = "2:40";
-            P.GetSkills().CheatRaiseSkill("swords", 30f);
-            Assert.Equal("1:30", P.m_customData["saga.best_levels"]);
-            P.GetSkills().ResetSkill(SkillType.Swords);
-            Assert.Equal("", P.m_customData["saga.best_levels"]);
-
-            P.RaiseSkill(SkillType.Swords, 0.5f);
-            P.RaiseSkill(SkillType.Knives, 0.2f);
-            Assert.Equal(0.5f, Skill(SkillType.Swords).m_accumulator);
-            Assert.Equal(0.2f, Skill(SkillType.Knives).m_accumulator);
         }
     }
 }

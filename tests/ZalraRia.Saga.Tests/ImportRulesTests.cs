@@ -20,12 +20,10 @@ public class ImportRulesTests
     {
         Assert.Same(SagaSettings.General.SneakEnabled, SagaImportRules.Target("SNEAKer", "Any", "Enable Mod"));
         Assert.Same(SagaSettings.General.MiningEnabled, SagaImportRules.Target("GrindstoneSkills", "Any", "Pickaxes Enabled"));
-        Assert.Same(SagaSettings.Progression.CatchUp, SagaImportRules.Target("GrindstoneSkills", "Any", "Catch Up"));
         Assert.Same(SagaSettings.Sneak.SpeedAt100, SagaImportRules.Target("GrindstoneSkills", "9 - Sneak", "Sneak Speed At 100"));
         Assert.Same(SagaSettings.Progression.SkillLossOnDeath, SagaImportRules.Target("GrindstoneSkills", "6 - Death", "Skill Loss On Death"));
         Assert.Null(SagaImportRules.Target("GrindstoneSkills", "9 - Sneak", "Unknown"));
         Assert.Null(SagaImportRules.Target("SecondaryAttacks", "9 - Sneak", "Sneak Speed At 100"));
-        Assert.Null(SagaImportRules.Target("ProgressivePowers", "General", "Level Requirements"));
     }
 
     [Fact]

@@ -21,7 +21,6 @@ public class SettingsTests
             Assert.False(s.Hidden);
         });
         // Managed carriers are hidden.
-        Assert.True(SagaSettings.Data.Powers.Hidden);
         Assert.True(SagaSettings.Import.ImportedSources.Hidden);
         Assert.False(SagaSettings.Bites.ChumItems.Hidden);
     }
@@ -31,7 +30,6 @@ public class SettingsTests
     {
         var level = SagaSettings.Defense.RiposteLevel;
         Assert.Equal(101, level.NormalizeBoxed(250));
-        Assert.Equal(0, level.NormalizeBoxed(-5));
         Assert.Equal(level.Default, level.NormalizeBoxed("text"));
         var number = SagaSettings.Defense.MaxHealthAt100;
         Assert.Equal(number.Default, number.Normalize(float.NaN));

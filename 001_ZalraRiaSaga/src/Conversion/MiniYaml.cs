@@ -163,13 +163,7 @@ namespace ZalraRia.Saga.Conversion
                 }
                 int start = at;
                 int colon = -1;
-                for (char quote = '\0'; at < text.Length; at++)
-                {
-                    char c = text[at];
-                    if (quote != '\0') { if (c == quote) quote = '\0'; continue; }
-                    if (c == '"' || c == '\'') quote = c;
-                    else if (c == ':' || c == ',' || c == '}' || c == '{') break;
-                }
+                at = Find(text, at, (c, _) => c == ':' || c == ',' || c == '}' || c == '{');
                 if (at < text.Length && text[at] == ':')
                     colon = at;
                 var key = Unquote(text.Substring(start, at - start).Trim());
@@ -190,13 +184,7 @@ namespace ZalraRia.Saga.Conversion
                 else
                 {
                     start = at;
-                    for (char quote = '\0'; at < text.Length; at++)
-                    {
-                        char c = text[at];
-                        if (quote != '\0') { if (c == quote) quote = '\0'; continue; }
-                        if (c == '"' || c == '\'') quote = c;
-                        else if (c == ',' || c == '}') break;
-                    }
+                    at = Find(text, at, (c, _) => c == ',' || c == '}');
                     map.Entries.Add(new YamlEntry(key, YamlNode.Text(Unquote(text.Substring(start, at - start).Trim())), line));
                 }
                 Skip(text, ref at);
@@ -211,33 +199,32 @@ namespace ZalraRia.Saga.Conversion
                 at++;
         }
 
+        /// <summary>
+        /// The first index from at, outside quotes, whose character ends the scan (stop is given the
+        /// character and its index); the text's length when none does.
+        /// </summary>
+        private static int Find(string text, int at, Func<char, int, bool> stop)
+        {
+            for (char quote = '\0'; at < text.Length; at++)
+            {
+                char c = text[at];
+                if (quote != '\0') { if (c == quote) quote = '\0'; continue; }
+                if (c == '"' || c == '\'') quote = c;
+                else if (stop(c, at)) break;
+            }
+            return at;
+        }
+
         /// <summary>The colon that ends a block key: outside quotes and followed by a space or the end.</summary>
         private static int KeyEnd(string body)
         {
-            for (int i = 0, quote = 0; i < body.Length; i++)
-            {
-                char c = body[i];
-                if (quote != 0) { if (c == quote) quote = 0; continue; }
-                if (c == '"' || c == '\'') quote = c;
-                else if (c == ':' && (i + 1 == body.Length || body[i + 1] == ' '))
-                    return i;
-            }
-            return -1;
+            int at = Find(body, 0, (c, i) => c == ':' && (i + 1 == body.Length || body[i + 1] == ' '));
+            return at < body.Length ? at : -1;
         }
 
         /// <summary>A '#' outside quotes, at the start or after a space, starts a comment.</summary>
-        private static string StripComment(string line)
-        {
-            for (int i = 0, quote = 0; i < line.Length; i++)
-            {
-                char c = line[i];
-                if (quote != 0) { if (c == quote) quote = 0; continue; }
-                if (c == '"' || c == '\'') quote = c;
-                else if (c == '#' && (i == 0 || char.IsWhiteSpace(line[i - 1])))
-                    return line.Substring(0, i);
-            }
-            return line;
-        }
+        private static string StripComment(string line) =>
+            line.Substring(0, Find(line, 0, (c, i) => c == '#' && (i == 0 || char.IsWhiteSpace(line[i - 1]))));
 
         private static string Unquote(string text) =>
             text.Length >= 2 && (text[0] == '"' || text[0] == '\'') && text[text.Length - 1] == text[0]

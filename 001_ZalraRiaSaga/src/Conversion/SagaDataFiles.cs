@@ -75,11 +75,10 @@ namespace ZalraRia.Saga.Conversion
         /// </summary>
         public static IReadOnlyList<string> Layers(DataFamily family, IEnumerable<string> paths)
         {
-            var own = (paths ?? Enumerable.Empty<string>()).Where(path => Classify(path) == family).ToList();
             var baseName = BaseName(family);
-            return own.Where(path => string.Equals(Path.GetFileName(path), baseName, StringComparison.OrdinalIgnoreCase))
-                .Concat(own.Where(path => !string.Equals(Path.GetFileName(path), baseName, StringComparison.OrdinalIgnoreCase))
-                    .OrderBy(path => Path.GetFileName(path), StringComparer.Ordinal))
+            return (paths ?? Enumerable.Empty<string>()).Where(path => Classify(path) == family)
+                .OrderBy(path => !string.Equals(Path.GetFileName(path), baseName, StringComparison.OrdinalIgnoreCase))
+                .ThenBy(path => Path.GetFileName(path), StringComparer.Ordinal)
                 .ToList();
         }
     }

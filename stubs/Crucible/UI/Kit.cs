@@ -99,6 +99,16 @@ namespace ZalraRia.Cyribex.Crucible.UI
             rect.sizeDelta = size;
         }
 
+        /// <summary>A full-width row whose top is y below its parent's top.</summary>
+        internal static void Row(RectTransform rect, float y, float height)
+        {
+            rect.anchorMin = new Vector2(0f, 1f);
+            rect.anchorMax = Vector2.one;
+            rect.pivot = new Vector2(0.5f, 1f);
+            rect.anchoredPosition = new Vector2(0f, -y);
+            rect.sizeDelta = new Vector2(0f, height);
+        }
+
         internal static void Stretch(RectTransform rect, float padX, float padY)
         {
             rect.anchorMin = Vector2.zero;
@@ -220,18 +230,14 @@ namespace ZalraRia.Cyribex.Crucible.UI
     {
         readonly Dictionary<Graphic, bool> interactive = new Dictionary<Graphic, bool>();
 
-        KitHudPanel(RectTransform root, RectTransform content, string product, string layout)
+        KitHudPanel(RectTransform root, RectTransform content)
         {
             Root = root;
             Content = content;
-            Product = product;
-            LayoutKey = layout;
         }
 
         public RectTransform Root { get; private set; }
         public RectTransform Content { get; private set; }
-        public string Product { get; }
-        public string LayoutKey { get; }
         public bool Interactive { get; private set; }
 
         public static KitHudPanel Create(Transform parent, string name, Vector2 size, Vector2 position, string productId, string layoutKey)
@@ -240,7 +246,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             RectTransform root = KitPanel.Create(parent, name, size);
             RectTransform content = KitCanvas.Rect(root, "content");
             KitCanvas.Stretch(content, 0f, 0f);
-            var panel = new KitHudPanel(root, content, productId, layoutKey);
+            var panel = new KitHudPanel(root, content);
             panel.SetPosition(position);
             return panel;
         }
@@ -302,9 +308,6 @@ namespace ZalraRia.Cyribex.Crucible.UI
         }
 
         public RectTransform Root { get; private set; }
-        public float Value { get; private set; }
-        public float Max { get; private set; }
-        public string Label => label.text;
 
         public static KitMeter Create(RectTransform parent, string name, Vector2 position, Vector2 size)
         {
@@ -324,8 +327,6 @@ namespace ZalraRia.Cyribex.Crucible.UI
         /// <summary>Fills the bar to value out of max (clamped), in the colour given.</summary>
         public void Set(float value, float max, string text, Color color)
         {
-            Value = value;
-            Max = max;
             float share = max > 0f ? Mathf.Clamp01(value / max) : 0f;
             fill.rectTransform.sizeDelta = new Vector2(width * share, fill.rectTransform.sizeDelta.y);
             fill.color = color;
@@ -365,7 +366,6 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
     public sealed class KitTileList
     {
-        readonly List<RectTransform> tiles = new List<RectTransform>();
         readonly float height;
         const float Gap = 4f;
 
@@ -377,7 +377,6 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
         public RectTransform Content { get; private set; }
         public KitTileView View { get; set; }
-        public IReadOnlyList<RectTransform> Tiles => tiles;
 
         public static KitTileList For(ScrollRect scroll, float tileHeight)
             => scroll == null ? null : new KitTileList(scroll.content, tileHeight);
@@ -385,26 +384,13 @@ namespace ZalraRia.Cyribex.Crucible.UI
         /// <summary>Lays the tiles out top to bottom and sizes the content to hold them.</summary>
         public void Arrange(IEnumerable<RectTransform> arranged)
         {
-            tiles.Clear();
-            tiles.AddRange(arranged.Where(t => t != null));
-            for (int i = 0; i < tiles.Count; i++)
-            {
-                RectTransform tile = tiles[i];
-                tile.anchorMin = new Vector2(0f, 1f);
-                tile.anchorMax = Vector2.one;
-                tile.pivot = new Vector2(0.5f, 1f);
-                tile.anchoredPosition = new Vector2(0f, -i * (height + Gap));
-                tile.sizeDelta = new Vector2(0f, height);
-            }
+            var tiles = arranged.Where(t => t != null).ToList();
+            for (int i = 0; i < tiles.Count; i++) KitCanvas.Row(tiles[i], i * (height + Gap), height);
             if (Content != null) Content.sizeDelta = new Vector2(Content.sizeDelta.x, tiles.Count * (height + Gap));
         }
 
-        /// <summary>Lets go of the tiles and content without destroying them.</summary>
-        public void Forget()
-        {
-            tiles.Clear();
-            Content = null;
-        }
+        /// <summary>Lets go of the content without destroying it.</summary>
+        public void Forget() => Content = null;
     }
 
     /// <summary>A scrolling sheet of sections and label/value rows.</summary>
@@ -452,11 +438,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             foreach (var row in builder.rows)
             {
                 RectTransform line = KitCanvas.Rect(content, (row.Section ? "section_" : "row_") + index++);
-                line.anchorMin = new Vector2(0f, 1f);
-                line.anchorMax = Vector2.one;
-                line.pivot = new Vector2(0.5f, 1f);
-                line.anchoredPosition = new Vector2(0f, -y);
-                line.sizeDelta = new Vector2(0f, RowHeight);
+                KitCanvas.Row(line, y, RowHeight);
                 if (row.Section)
                 {
                     if (row.Label.Length > 0)
@@ -482,18 +464,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
     {
         readonly List<(Selectable Item, int Column, int Order)> focus = new List<(Selectable, int, int)>();
 
-        KitWindow(string id, RectTransform panel, bool closeOnEscape, bool draggable)
+        KitWindow(RectTransform panel)
         {
-            Id = id;
             Panel = panel;
-            CloseOnEscape = closeOnEscape;
-            Draggable = draggable;
         }
 
-        public string Id { get; }
         public RectTransform Panel { get; private set; }
-        public bool CloseOnEscape { get; }
-        public bool Draggable { get; }
         public bool IsOpen => Panel != null && Panel.gameObject.activeSelf;
         /// <summary>Focusable controls by column, then order.</summary>
         public IReadOnlyList<Selectable> FocusOrder => focus.OrderBy(f => f.Column).ThenBy(f => f.Order).Select(f => f.Item).ToArray();
@@ -505,7 +481,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             panel.anchorMin = panel.anchorMax = panel.pivot = new Vector2(0.5f, 0.5f);
             panel.anchoredPosition = Vector2.zero;
             panel.gameObject.SetActive(false);
-            return new KitWindow(id, panel, closeOnEscape, draggable);
+            return new KitWindow(panel);
         }
 
         public void Focusable(Selectable item, int column, int order)

@@ -68,7 +68,3 @@ namespace Saga.Core
         public static string Localize(string text) => Localization.instance == null ? text : Localization.instance.Localize(text);
     }
 }
-
-// Namespaces that NativeForaging imports; nothing of this build lives in them.
-namespace ZalraRia.Saga.Core { }
-namespace ZalraRia.Saga.Persistence { }

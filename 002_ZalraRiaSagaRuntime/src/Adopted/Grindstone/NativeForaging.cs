@@ -4,8 +4,6 @@ using System.Security.Cryptography;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Saga.Conversion;
 using ZalraRia.Saga.Config;
-using ZalraRia.Saga.Core;
-using ZalraRia.Saga.Persistence;
 using ZalraRia.Saga.Skills;
 using UnityEngine;
 
