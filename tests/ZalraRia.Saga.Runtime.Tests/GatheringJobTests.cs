@@ -80,6 +80,8 @@ namespace ZalraRia.Saga.Runtime.Tests
             Assert.Equal(1f, Gain(mine, () => ore.RPC_Hit(0, Hit(1))));
             Set(SagaSettings.Mining.OreBonus, 100f);
             Assert.Equal(4f, Gain(mine, () => ore.RPC_Hit(0, Hit(2))));
+            Set(SagaSettings.Mining.ExperienceMultiplier, 2f);
+            Assert.Equal(8f, Gain(mine, () => ore.RPC_Hit(0, Hit(2))));
         }
 
         [Fact]

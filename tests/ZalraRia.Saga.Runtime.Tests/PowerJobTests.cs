@@ -269,9 +269,11 @@ namespace ZalraRia.Saga.Runtime.Tests
             var look = P.m_lookDir;
             P.SetMouseLook(new Vector2(30f, 0f));
             Assert.Equal(look, P.m_lookDir);
-            Input.SetAxis("Mouse X", 20f);
+            Input.SetAxis("Mouse X", -3f);
+            Input.SetAxis("Mouse Y", 20f);
             Host.Frame();
             Input.SetAxis("Mouse X", 0f);
+            Input.SetAxis("Mouse Y", 0f);
             Input.SetKey(KeyCode.F6, false);
             Host.Frame();
             Assert.Null(HudPart("Saga_power_wheel"));

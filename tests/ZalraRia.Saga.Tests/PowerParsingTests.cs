@@ -44,6 +44,16 @@ Moder:
     }
 
     [Fact]
+    public void ANameOnlyZeroRequirementIsMetAsTheNeededListSays()
+    {
+        var table = PowerRequirements.Parse("Eikthyr:\n  1: { Eikthyr: 1, Wolfking: 0 }\n", new[] { "Wolfking" }, out var errors);
+        var named = new Dictionary<string, int> { ["Eikthyr"] = 1 };
+        Assert.Empty(errors);
+        Assert.Empty(table.NeededNamed(Boss.Eikthyr, 1, named));
+        Assert.Equal(1, table.MasteryNamed(Boss.Eikthyr, named, 1));
+    }
+
+    [Fact]
     public void NeededCountsTheHighestTargetNotTheSum()
     {
         var kills = new Dictionary<Boss, int> { [Boss.Fader] = 1 };

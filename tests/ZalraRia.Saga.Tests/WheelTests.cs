@@ -57,6 +57,7 @@ public class WheelTests
     {
         Assert.Equal(1, PowerWheelAim.Wedge(4, 1, 0));
         Assert.Equal(0, PowerWheelAim.Wedge(4, 0, 1));
+        Assert.Equal(0, PowerWheelAim.Wedge(4, -0.1, 1));
         Assert.Equal(3, PowerWheelAim.Wedge(4, -1, 0.01));
         Assert.Null(PowerWheelAim.Wedge(4, 0.1, 0.1));
         Assert.Null(PowerWheelAim.Wedge(4, double.NaN, 1));

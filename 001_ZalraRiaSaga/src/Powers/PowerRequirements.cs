@@ -290,7 +290,7 @@ namespace ZalraRia.Saga.Powers
             var level = Mastery(power, counts, levelCount);
             if (additional.TryGetValue(power, out var levels))
                 foreach (var kv in levels)
-                    if (kv.Key <= level && kv.Value.Any(n => !kills.TryGetValue(n.Boss, out var have) || have < n.Kills))
+                    if (kv.Key <= level && kv.Value.Any(n => (kills.TryGetValue(n.Boss, out var have) ? have : 0) < n.Kills))
                         return kv.Key - 1;
             return level;
         }

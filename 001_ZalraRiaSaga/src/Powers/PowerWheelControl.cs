@@ -204,8 +204,8 @@ public static class PowerWheelAim
         {
             angle += 2d * Math.PI;
         }
-        // With 4 wedges each spans 90 degrees; pointing right, angle pi/2, gives wedge 1.
-        var index = (int)Math.Floor(angle / ((2d * Math.PI) / count));
+        // With 4 wedges each spans 90 degrees, centred on its card; pointing right, angle pi/2, gives wedge 1.
+        var index = (int)Math.Floor(angle / ((2d * Math.PI) / count) + 0.5d) % count;
         // Clamped because rounding can put an angle of almost 2*pi at index count.
         if (index < 0)
         {

@@ -74,8 +74,8 @@ public static class MineSwing
   public static float ScaleFor(Player player, float factor)
   {
     if (struck == null || struck.Player != player) return factor;
-    var values = new MineValues { BiomeStep = PickaxeSettings.BiomeStep.Value, OreBonus = PickaxeSettings.OreBonus.Value };
-    return factor * MineExperience.Scale(values, struck.Biome, struck.Ore, struck.CanMine);
+    var values = new MineValues { Multiplier = PickaxeSettings.ExperienceMultiplier.Value, BiomeStep = PickaxeSettings.BiomeStep.Value, OreBonus = PickaxeSettings.OreBonus.Value };
+    return MineExperience.Credit(factor, values, MineExperience.Scale(values, struck.Biome, struck.Ore, struck.CanMine));
   }
 
   /// <summary>A rock is ore when it drops any item not on the plain stone list.</summary>

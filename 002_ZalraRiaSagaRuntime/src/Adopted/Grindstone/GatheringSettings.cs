@@ -21,13 +21,14 @@ public static class WoodcuttingSettings
 /// <summary>The mining settings the swing experience reads, from "14 - Mining".</summary>
 public static class PickaxeSettings
 {
-  public static NativeSetting<float> BiomeStep, OreBonus;
+  public static NativeSetting<float> ExperienceMultiplier, BiomeStep, OreBonus;
   public static NativeSetting<string> PlainStoneItems;
 
   public static void Initialize(NativeConfiguration config)
   {
     const string section = "14 - Mining";
 
+    ExperienceMultiplier = config.Bind(section, "Experience Multiplier", 1f, "Multiplies all Mining experience Saga gives.");
     PlainStoneItems = config.Bind(section, "Plain Stone Items", "Stone, Grausten", "Comma list of item prefabs that are plain stone, never ore.");
     BiomeStep = config.Bind(section, "Experience Per Biome Step", 25f, "Percent more swing experience per biome step.");
     OreBonus = config.Bind(section, "Ore Experience Bonus", 50f, "Percent more experience from ore deposits.");
