@@ -97,7 +97,8 @@ public static class ZInput
     /// <summary>Clears the button so it reads as not pressed for the rest of the frame.</summary>
     public static void ResetButtonStatus(string name) => s_buttons.Remove(name);
     public static float GetJoyRightStickX() => Input.GetAxisRaw("JoyRightStickX");
-    public static float GetJoyRightStickY() => Input.GetAxisRaw("JoyRightStickY");
+    /// <summary>Grows downward, the opposite of the engine's axis (which grows upward).</summary>
+    public static float GetJoyRightStickY() => -Input.GetAxisRaw("JoyRightStickY");
     public static bool IsExclusiveGamepadActive() => s_gamepadActive && !s_touchActive;
     public static bool IsTouchActive() => s_touchActive;
 }

@@ -50,6 +50,20 @@ namespace ZalraRia.Saga.Runtime.Tests
         }
 
         [Fact]
+        public void Apply_refuses_a_preview_saga_did_not_make_and_preview_a_source_over_1_MiB()
+        {
+            var sneaker = Source("SNEAKer", SourceOverlap.Sneaker, "[General]\nEnable Mod = Off\n");
+            var grindstone = Source("GrindstoneSkills", SourceOverlap.Grindstone, "[1 - General]\nSneaking Enabled = false\n");
+            Assert.Throws<ArgumentException>(() => sneaker.Apply(new SagaImportPreview(), NoChoices, true));
+            Assert.Throws<ArgumentException>(() => grindstone.Apply(sneaker.Preview(), NoChoices, true));
+            Assert.True(Plugin.Settings.Get(SagaSettings.General.SneakEnabled));
+
+            File.AppendAllText(Path.Combine(ConfigPath, SourceOverlap.Sneaker + ".cfg"), "#" + new string('x', 1048576) + "\n");
+            Assert.Equal(SagaText.Text("import_source_large"), Assert.Throws<InvalidDataException>(() => sneaker.Preview()).Message);
+            Assert.Equal("", Imported);
+        }
+
+        [Fact]
         public void Grindstone_maps_its_switches_and_sagas_own_keys_and_a_changed_source_applies_nothing()
         {
             var source = Source("GrindstoneSkills", SourceOverlap.Grindstone,
@@ -103,6 +117,27 @@ namespace ZalraRia.Saga.Runtime.Tests
 
             File.WriteAllText(Path.Combine(ConfigPath, "ProgressivePowers", "Powers.yaml"), "Nobody:\n  1:\n    MovementSpeed: 1\n");
             Assert.Throws<InvalidDataException>(() => source.Preview());
+        }
+
+        [Fact]
+        public void A_failed_commit_restores_the_files_committed_before_it_and_keeps_their_backups()
+        {
+            var source = Source("ProgressivePowers", SourceOverlap.Powers, "[General]\nLevel Requirements = Eikthyr:\\n  1: { Eikthyr: 2 }\\n\n"
+                + "Advanced Powers = Eikthyr:\\n  1:\\n    MovementSpeed: 0.5\\n\n");
+            string levels = Path.Combine(ConfigPath, "Saga.PowerLevels.yml"), powers = Path.Combine(ConfigPath, "Saga.Powers.yml");
+            string before = File.ReadAllText(levels);
+            // A folder stands where the second file is to go.
+            File.Delete(powers);
+            Directory.CreateDirectory(powers);
+            var preview = source.Preview();
+
+            Assert.Throws<IOException>(() => source.Apply(preview, NoChoices, true));
+            Assert.Equal(before, File.ReadAllText(levels));
+            Assert.Equal(before, File.ReadAllText(Directory.GetFiles(ConfigPath, "Saga.PowerLevels.yml.import-*.bak").Single()));
+            Assert.Empty(Directory.GetFiles(ConfigPath, "*.tmp"));
+            Assert.Equal("", Imported);
+            // A partly written preview is spent.
+            Assert.Throws<InvalidOperationException>(() => source.Apply(preview, NoChoices, true));
         }
 
         [Fact]

@@ -281,6 +281,42 @@ namespace ZalraRia.Saga.Runtime.Tests
         }
 
         [Fact]
+        public void The_wheel_opens_on_its_pad_button_aims_by_stick_or_d_pad_chooses_with_A_and_cancels_with_B()
+        {
+            Power("Eikthyr");
+            Power("Bonemass");
+            Attune("Eikthyr,Bonemass");
+            Set(SagaSettings.Powers.ActivateAllAttuned, false);
+            Set(SagaSettings.Powers.PowerWheelGamepad, PowerWheelPad.LeftShoulder);
+            void Press(KeyCode key, bool down) { Input.SetKey(key, down); Host.Frame(); }
+            void Push(string axis, float value) { Input.SetAxis(axis, value); Host.Frame(); Input.SetAxis(axis, 0f); Host.Frame(); }
+            string Choice() => HudPart("Saga_power_wheel/content/choice").GetComponent<TMPro.TMP_Text>().text;
+
+            Press(KeyCode.JoystickButton4, true);
+            Host.Frame();
+            Assert.NotNull(HudPart("Saga_power_wheel"));
+            // Eikthyr's card is the top one: the stick pushed up points at it.
+            Push("JoyRightStickY", 1f);
+            Assert.Equal("Eikthyr", Choice());
+            Press(KeyCode.JoystickButton0, true);
+            Assert.Null(HudPart("Saga_power_wheel"));
+            Assert.Equal("GP_Eikthyr", P.m_guardianPower);
+            Press(KeyCode.JoystickButton0, false);
+            Press(KeyCode.JoystickButton4, false);
+
+            Press(KeyCode.JoystickButton4, true);
+            Host.Frame();
+            Push("JoyDPadX", 1f);
+            Push("JoyDPadX", 1f);
+            Assert.Equal("Bonemass", Choice());
+            Press(KeyCode.JoystickButton1, true);
+            Assert.Null(HudPart("Saga_power_wheel"));
+            Press(KeyCode.JoystickButton1, false);
+            Press(KeyCode.JoystickButton4, false);
+            Assert.Equal("GP_Eikthyr", P.m_guardianPower);
+        }
+
+        [Fact]
         public void The_wheel_stays_hidden_while_all_powers_fire_tells_when_none_is_attuned_and_escape_cancels_it()
         {
             Plugin.Settings.WheelKey.Value = new KeyboardShortcut(KeyCode.F6);

@@ -175,6 +175,21 @@ namespace ZalraRia.Saga.Runtime.Tests
         }
 
         [Fact]
+        public void A_new_session_drops_the_queued_preset_choice_and_reconciles_the_label()
+        {
+            Entry(SagaSettings.Progression.DeathPreset).Value = SagaPreset.Vanilla;
+            // The world's network starts again: a new session generation. (The host is always the
+            // server, so its role never changes on its own.)
+            var world = ZNet.instance.gameObject;
+            UnityEngine.Object.Destroy(ZNet.instance);
+            world.AddComponent<ZNet>();
+            Host.Frame();
+            Assert.True(Settings.Get(SagaSettings.Progression.CatchUp));
+            Assert.Equal(SagaPreset.Custom, Settings.Get(SagaSettings.Progression.DeathPreset));
+            Assert.Contains("Death Preset = Custom", File.ReadAllText(Cfg));
+        }
+
+        [Fact]
         public void A_preset_that_cannot_be_saved_rolls_its_selector_back()
         {
             Entry(SagaSettings.Progression.DeathPreset).Value = SagaPreset.Vanilla;

@@ -40,6 +40,8 @@ namespace ZalraRia.Saga.Runtime.Tests
             Level(Skills.SkillType.Pickaxes, 60);
             Level(Skills.SkillType.Swords, 10);
             var dialog = new GameObject("SkillsDialog").AddComponent<SkillsDialog>();
+            var frame = (RectTransform)dialog.transform.Find("Frame");
+            var size = frame.sizeDelta;
             dialog.Setup(P);
             dialog.SkillClicked(dialog.m_elements[1]);
             var pane = dialog.transform.Find("Frame/Saga_skillinfo");
@@ -58,6 +60,60 @@ namespace ZalraRia.Saga.Runtime.Tests
             Set(SagaSettings.Progression.SkillBook, false);
             dialog.Update();
             Assert.Null(dialog.transform.Find("Frame/Saga_skillinfo"));
+            Assert.Null(dialog.transform.Find("Frame/Saga_sort"));
+            Assert.Equal(size, frame.sizeDelta);
+        }
+
+        [Fact]
+        public void Pad_moves_between_list_sheet_and_buttons_and_the_sheet_refreshes_each_second()
+        {
+            Level(Skills.SkillType.Swords, 10);
+            Level(Skills.SkillType.Pickaxes, 60);
+            string clicked = "";
+            NativeBook.AddRowAction("t.one", _ => Tuple.Create<string, Action>("One", () => clicked += "1"));
+            NativeBook.AddRowAction("t.two", _ => Tuple.Create<string, Action>("Two", () => clicked += "2"));
+            ZInput.s_gamepadActive = true;
+            var dialog = new GameObject("SkillsDialog").AddComponent<SkillsDialog>();
+            dialog.Setup(P);
+            var pane = dialog.transform.Find("Frame/Saga_skillinfo");
+            var scroll = pane.GetComponentInChildren<ScrollRect>();
+            string Shown() => Texts(pane.Find("Saga_skill_level"))[0];
+            GameObject Selected() => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject;
+            void Pad(Action<bool> hold) { hold(true); dialog.Update(); hold(false); Host.Frame(); }
+            void Stick(string axis, float value) => Pad(on => Input.SetAxis(axis, on ? value : 0f));
+            void Button(KeyCode key) => Pad(on => Input.SetKey(key, on));
+            // The pane follows the row the dialog's own pad navigation selects.
+            dialog.m_selectionIndex = dialog.m_elements.FindIndex(e => e.name == "Skill_Swords");
+            dialog.Update();
+            Assert.Equal("Level 10 - 0%", Shown());
+            dialog.m_selectionIndex = dialog.m_elements.FindIndex(e => e.name == "Skill_Pickaxes");
+            dialog.Update();
+            Assert.Equal("Level 60 - 0%", Shown());
+            // Right: the sheet, Left: back to the list, where Down no longer scrolls the sheet.
+            Stick("JoyDPadX", 1f);
+            Stick("JoyDPadX", -1f);
+            Stick("JoyDPadY", -1f);
+            Assert.Equal(1f, scroll.verticalNormalizedPosition);
+            Stick("JoyDPadX", 1f);
+            Stick("JoyDPadY", -1f);
+            Assert.Equal(0.9f, scroll.verticalNormalizedPosition, 3);
+            // Right: the first button; Up wraps to the last; Confirm clicks it; B returns to the list.
+            Stick("JoyDPadX", 1f);
+            Assert.Equal(pane.Find("Saga_action_0").gameObject, Selected());
+            Stick("JoyDPadY", 1f);
+            Assert.Equal(pane.Find("Saga_action_1").gameObject, Selected());
+            Button(KeyCode.JoystickButton0);
+            Button(KeyCode.JoystickButton1);
+            Stick("JoyDPadY", 1f);
+            Assert.Equal(("2", 0.9f), (clicked, scroll.verticalNormalizedPosition));
+            // Live values are read again once a second, not on every frame.
+            Level(Skills.SkillType.Pickaxes, 70);
+            dialog.Update();
+            Assert.Equal("Level 60 - 0%", Shown());
+            Host.Frame(50);
+            dialog.Update();
+            Assert.Equal("Level 70 - 0%", Shown());
+            ZInput.s_gamepadActive = false;
         }
 
         [Fact]

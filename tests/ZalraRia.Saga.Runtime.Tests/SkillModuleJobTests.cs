@@ -98,6 +98,24 @@ namespace ZalraRia.Saga.Runtime.Tests
             troll.Damage(Hit(P, 20f, SkillType.Axes));
             troll.Damage(Hit(P, 20f, SkillType.Axes));
             Assert.Equal(100f - 20f - 21f, troll.GetHealth(), 3);
+
+            // Clubs stagger 30% harder (40 reaches the 50 threshold), polearms push 30% further,
+            // thrown spears deal 25% and bare fists 50% more.
+            foreach (SkillType type in new[] { SkillType.Clubs, SkillType.Polearms, SkillType.Spears, SkillType.Unarmed })
+                Level(type, 50);
+            Character clubbed = Creature("Boar", ai: false), speared = Creature("Boar", ai: false), punched = Creature("Boar", ai: false);
+            clubbed.Damage(Hit(P, 40f, SkillType.Clubs));
+            Assert.True(clubbed.IsStaggering());
+            HitData shove = Hit(P, 10f, SkillType.Polearms);
+            shove.m_pushForce = 10f;
+            Creature("Boar", ai: false).Damage(shove);
+            Assert.Equal(13f, shove.m_pushForce, 3);
+            HitData thrown = Hit(P, 20f, SkillType.Spears);
+            thrown.m_ranged = true;
+            speared.Damage(thrown);
+            Assert.Equal(75f, speared.GetHealth());
+            punched.Damage(Hit(P, 20f, SkillType.Unarmed));
+            Assert.Equal(70f, punched.GetHealth());
         }
 
         [Fact]

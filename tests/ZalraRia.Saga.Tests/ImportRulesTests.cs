@@ -23,6 +23,7 @@ public class ImportRulesTests
         Assert.Same(SagaSettings.Sneak.SpeedAt100, SagaImportRules.Target("GrindstoneSkills", "9 - Sneak", "Sneak Speed At 100"));
         Assert.Same(SagaSettings.Progression.SkillLossOnDeath, SagaImportRules.Target("GrindstoneSkills", "6 - Death", "Skill Loss On Death"));
         Assert.Null(SagaImportRules.Target("GrindstoneSkills", "9 - Sneak", "Unknown"));
+        Assert.Null(SagaImportRules.Target("GrindstoneSkills", SagaSettings.Cheats.Section, "Power Commands"));
         Assert.Null(SagaImportRules.Target("SecondaryAttacks", "9 - Sneak", "Sneak Speed At 100"));
     }
 

@@ -43,8 +43,8 @@ namespace ZalraRia.Saga.Conversion
 
         /// <summary>
         /// The Saga setting a source entry becomes, or null when none. Besides its switches,
-        /// GrindstoneSkills' entries map to the Saga setting under the same section and key, its
-        /// "6 - Death" section being Saga's "2 - Progression".
+        /// GrindstoneSkills' entries map to the visible, non-cheat Saga setting under the same
+        /// section and key, its "6 - Death" section being Saga's "2 - Progression".
         /// </summary>
         public static SagaSetting Target(string source, string section, string key)
         {
@@ -52,7 +52,9 @@ namespace ZalraRia.Saga.Conversion
                 return setting;
             if (source != "GrindstoneSkills")
                 return null;
-            return SagaSettings.Find((section == "6 - Death" ? SagaSettings.Progression.Section : section) + "." + key);
+            var found = SagaSettings.Find((section == "6 - Death" ? SagaSettings.Progression.Section : section) + "." + key);
+            // Cheats and hidden carriers are Saga's own, never another mod's.
+            return found == null || found.Hidden || found.Scope == SettingScope.Cheat ? null : found;
         }
 
         /// <summary>
