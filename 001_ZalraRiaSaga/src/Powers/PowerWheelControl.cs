@@ -206,7 +206,7 @@ public static class PowerWheelAim
         }
         // With 4 wedges each spans 90 degrees, centred on its card; pointing right, angle pi/2, gives wedge 1.
         var index = (int)Math.Floor(angle / ((2d * Math.PI) / count) + 0.5d) % count;
-        // Clamped because rounding can put an angle of almost 2*pi at index count.
+        // The modulo wraps the half wedge left of straight up to wedge 0; the clamps stay as guards.
         if (index < 0)
         {
             index = 0;

@@ -105,21 +105,22 @@ public static class MineSwing
 /// </summary>
 public static class FloatScope
 {
-  private sealed class Reel { public Player Player; public bool FishOnLine; }
+  /// <summary>A value, not an object: the float's step runs every physics frame.</summary>
+  private struct Reel { public Player Player; public bool FishOnLine; }
 
-  private static Reel reel;
+  private static Reel? reel;
 
   /// <summary>Outside a reel of this player the factor passes unchanged.</summary>
   public static float ScaleFor(Player player, float factor)
   {
-    if (reel == null || reel.Player != player) return factor;
+    if (reel == null || reel.Value.Player != player) return factor;
     var values = new FishValues
     {
       Multiplier = FishingSettings.ExperienceMultiplier.Value,
       EmptyReel = FishingSettings.EmptyReelExperience.Value,
       FightReel = FishingSettings.FightExperience.Value
     };
-    return factor * FishExperience.ReelScale(values, reel.FishOnLine);
+    return factor * FishExperience.ReelScale(values, reel.Value.FishOnLine);
   }
 
   [HarmonyPatch(typeof(FishingFloat), nameof(FishingFloat.FixedUpdate))]
