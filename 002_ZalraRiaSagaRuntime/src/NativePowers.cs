@@ -323,7 +323,7 @@ namespace ZalraRia.Saga.Runtime
             int full=settings.Get(SagaSettings.Powers.FullPowerDisplays);
             // Attuned is oldest-first, so reversing puts the newest power first; Skip(1) drops it
             // because the native guardian power slot already shows it. At most 7 are shown, and
-            // none when display is Off.
+            // none in NewestOnly.
             var pool=state.Attuned.Reverse().Skip(1).Take(display==PowerDisplayMode.NewestOnly?0:7).ToList();
             // In Compact mode the newest power is added back at the end, because the native name
             // label is hidden in that mode and this panel shows it instead.

@@ -58,8 +58,8 @@ namespace ZalraRia.Saga.Runtime
     {
       private static void Postfix(SEMan __instance, StatusEffect statusEffect, StatusEffect __result)
       {
-        // Only a wet effect that replaced or refreshed an existing one, not a freshly added
-        // instance, has its duration shortened.
+        // The character's own Wet, fresh or renewed, has its time shortened from the template's,
+        // so a renewal never shortens it again; the template itself is left alone.
         if (__result == null || ReferenceEquals(__result, statusEffect) || __result.NameHash() != SEMan.s_statusEffectWet)
           return;
 

@@ -103,6 +103,8 @@ namespace GameHost
             Player = body.AddComponent<Player>();
             Player.SetPlayerID(1L, "Player");
             Player.SetLocalPlayer();
+            // The game's prefab table holds the player prefab.
+            world.GetComponent<ZNetScene>().m_prefabs.Add(body);
         }
 
         /// <summary>The plug-in classes in the folder's assemblies that use the loader.</summary>

@@ -88,8 +88,14 @@ namespace ZalraRia.Saga.Runtime.Tests
             Gain(() => Take(greyling, 40f));
             Block(P, 1f, shield: false);
             Gain(() => Take(greyling, 40f));
+            // A hit from another player trains only with Player Hits Train on.
+            P.m_blocking = false;
+            Player rival = NewPlayer(0f);
+            Gain(() => Take(rival, 40f));
+            Set(SagaSettings.Defense.PlayerHitsTrain, true);
+            Gain(() => Take(rival, 40f));
 
-            Assert.Equal(new[] { 1f, 6f, 2f, 4f, 1f }, gains.Select(g => (float)System.Math.Round(g, 3)));
+            Assert.Equal(new[] { 1f, 6f, 2f, 4f, 1f, 0f, 1f }, gains.Select(g => (float)System.Math.Round(g, 3)));
             Assert.Equal("Greyling", P.m_customData["saga.blocked_foes"]);
         }
 

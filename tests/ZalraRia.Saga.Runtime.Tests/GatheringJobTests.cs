@@ -124,6 +124,11 @@ namespace ZalraRia.Saga.Runtime.Tests
             Assert.Equal(0f, Gain(foraging, () => Pick("Barley")));
             Set(SagaSettings.Foraging.PlantedExperience, 50f);
             Assert.Equal(1.5f, Gain(foraging, () => Pick("Thistle", true)));
+            // Another spelling in a later overlay is no new kind: the pick is recorded by its prefab.
+            File.WriteAllText(Path.Combine(ConfigPath, "Saga.Forage.extra.yml"), "thistle: 0.5\n");
+            NativeSaga.Data.Invalidate();
+            Host.Frame();
+            Assert.Equal(0.75f, Gain(foraging, () => Pick("Thistle", true)));
         }
     }
 }

@@ -88,8 +88,11 @@ namespace ZalraRia.Saga.Runtime.Tests
         {
             P.m_customData["saga.powers.kills"] = "Eikthyr:1";
             Attune("Eikthyr");
-            File.WriteAllText(Path.Combine(ConfigPath, "Saga.PowerLevels.yml"), "Eikthyr:\n  1: { Eikthyr: 1 }\n  2: { Eikthyr: 1 }\n  3: { TheElder: 3 }\n");
-            File.WriteAllText(Path.Combine(ConfigPath, "Saga.Powers.yml"), "Eikthyr:\n  1: { MovementSpeed: 0.5, Resistance: { Elemental: Resistant } }\n  3: { SkillGain: { All: 0.2 } }\n");
+            // A later layer replaces a boss's level of the levels, and a whole boss of the powers.
+            File.WriteAllText(Path.Combine(ConfigPath, "Saga.PowerLevels.yml"), "Eikthyr:\n  1: { Eikthyr: 1 }\n  2: { TheElder: 1 }\n  3: { TheElder: 3 }\n");
+            File.WriteAllText(Path.Combine(ConfigPath, "Saga.PowerLevels.mine.yml"), "Eikthyr:\n  2: { Eikthyr: 1 }\n");
+            File.WriteAllText(Path.Combine(ConfigPath, "Saga.Powers.yml"), "Eikthyr:\n  2: { MovementSpeed: 0.9 }\n");
+            File.WriteAllText(Path.Combine(ConfigPath, "Saga.Powers.mine.yml"), "Eikthyr:\n  1: { MovementSpeed: 0.5, Resistance: { Elemental: Resistant } }\n  3: { SkillGain: { All: 0.2 } }\n");
             Set(SagaSettings.Powers.AdvancedPowerConfig, true);
             // Read now, not once the watcher settles (SettingsJobTests waits for that).
             Adopted.Grindstone.NativeSaga.Data.Invalidate();

@@ -157,17 +157,22 @@ namespace ZalraRia.Saga.Runtime.Tests
         public void Preset_labels_are_reconciled_when_the_file_is_bound_and_reloaded()
         {
             Host.Stop();
-            File.WriteAllLines(Cfg, File.ReadAllLines(Cfg).Select(line => line.StartsWith("Skill Loss On Death = ") ? "Skill Loss On Death = 7" : line));
+            // A selector given a number that names no preset reads as its default, as other choices do.
+            File.WriteAllLines(Cfg, File.ReadAllLines(Cfg).Select(line => line.StartsWith("Skill Loss On Death = ") ? "Skill Loss On Death = 7"
+                : line.StartsWith("Perk Threshold Preset = ") ? "Perk Threshold Preset = 7" : line));
             Host.Start(ConfigPath);
             Host.Frame();
             Assert.Equal(SagaPreset.Custom, Settings.Get(SagaSettings.Progression.DeathPreset));
             Assert.Contains("Death Preset = Custom", File.ReadAllText(Cfg));
+            Assert.Contains("Perk Threshold Preset = CyriBexDefault", File.ReadAllText(Cfg));
+            Assert.Contains("ready=True", Diagnostics());
 
             // A reload drops the selection queued before it: the label follows the values read.
             Entry(SagaSettings.Progression.FindsPreset).Value = SagaPreset.Vanilla;
             Host.Frame();
             Entry(SagaSettings.Progression.ExperiencePreset).Value = SagaPreset.Relaxed;
-            EditCfg(("Vein Chance 1 Star", "5"));
+            EditCfg(("Vein Chance 1 Star", "5"), ("Preset", "8"));
+            Assert.Equal(SagaPreset.CyriBexDefault, Settings.Get(SagaSettings.Fishing.FightPreset));
             Assert.Equal(SagaPreset.Custom, Settings.Get(SagaSettings.Progression.FindsPreset));
             Assert.Equal(5f, Settings.Get(SagaSettings.Mining.VeinChance1));
             Assert.Equal(SagaPreset.Custom, Settings.Get(SagaSettings.Progression.ExperiencePreset));

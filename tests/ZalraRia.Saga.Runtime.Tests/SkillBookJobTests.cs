@@ -137,6 +137,17 @@ namespace ZalraRia.Saga.Runtime.Tests
             Assert.Contains("Seam chance: 46%", Page(Skills.SkillType.Pickaxes));
             Set(SagaSettings.General.MiningEnabled, false);
             Assert.DoesNotContain("Seam chance: 46%", Page(Skills.SkillType.Pickaxes));
+
+            // The module lines say what their code does; the sneak speed line shows once.
+            foreach (var type in new[] { Skills.SkillType.Unarmed, Skills.SkillType.Crossbows, Skills.SkillType.Run, Skills.SkillType.Swim, Skills.SkillType.Ride })
+                Level(type, 100);
+            Assert.Contains("Unarmed: x1.5 damage", Page(Skills.SkillType.Unarmed));
+            Assert.Contains("Steady reload: an interrupted reload keeps its progress", Page(Skills.SkillType.Crossbows));
+            Assert.Contains("Burden: half the stamina drain while overloaded", Page(Skills.SkillType.Run));
+            Assert.Equal(new[] { "Long breath: drowning waits 3 s, -50% drowning damage", "Salvage: x2 pickup reach while swimming" },
+                Page(Skills.SkillType.Swim).Where(line => line.StartsWith("Long") || line.StartsWith("Salvage")));
+            Assert.Contains("Steady seat: the mount takes -25% damage", Page(Skills.SkillType.Ride));
+            Assert.Single(Page(Skills.SkillType.Sneak), line => line.StartsWith("Sneak speed"));
         }
 
         [Fact]

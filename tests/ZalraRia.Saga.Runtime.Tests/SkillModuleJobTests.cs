@@ -390,8 +390,8 @@ namespace ZalraRia.Saga.Runtime.Tests
         {
             P.SetPlayerID(42L, "Tester");
             Character greydwarf = Creature("Greydwarf");
-            // The world's prefab table knows both kinds.
-            ZNetScene.instance.m_prefabs.AddRange(new[] { P.gameObject, greydwarf.gameObject });
+            // The world's prefab table holds the player; the creature made here is added.
+            ZNetScene.instance.m_prefabs.Add(greydwarf.gameObject);
             HitData stab = Hit(P, 5f);
             stab.m_backstabBonus = 3f;
             greydwarf.Damage(stab);
@@ -410,7 +410,7 @@ namespace ZalraRia.Saga.Runtime.Tests
             Level(SkillType.Sneak, 50);
             P.SetPlayerID(42L, "Tester");
             Character greydwarf = Creature("Greydwarf");
-            ZNetScene.instance.m_prefabs.AddRange(new[] { P.gameObject, greydwarf.gameObject });
+            ZNetScene.instance.m_prefabs.Add(greydwarf.gameObject);
             HitData stab = Hit(P, 5f);
             stab.m_backstabBonus = 3f;
             greydwarf.Damage(stab);

@@ -36,18 +36,20 @@ public class MiniYamlTests
     }
 
     [Fact]
-    public void MergeIsDeepWithLaterLayersWinning()
+    public void MergeGoesDownToTheUnitAndLaterLayersOrRepeatsReplaceIt()
     {
         var merged = MiniYaml.Merge(new[]
         {
             "Moder:\n  1: { Moder: 1 }\n  2: { Queen: 1 }\nKall: { A: 1 }\n",
-            "Moder:\n  1: { Fader: 2 }\n  2: 5\nKall: '#x'\nEmpty: {}\n",
+            "Moder:\n  1: { Fader: 2 }\n  2: 5\nKall: '#x'\nEmpty: {}\nEmpty:\n  3: { B: 1 }\n  3: { C: 1 }\n",
             "bad line\n"
-        }, out var errors);
+        }, 2, out var errors);
         Assert.Equal(new[] { "layer 3: line 1: expected 'key: value'" }, errors);
         var again = new List<string>();
-        Assert.Equal("Moder{1{Moder=1 Fader=2} 2=5} Kall=#x Empty{}", Flat(MiniYaml.Parse(merged, again)));
+        Assert.Equal("Moder{1{Fader=2} 2=5} Kall=#x Empty{3{C=1}}", Flat(MiniYaml.Parse(merged, again)));
         Assert.Empty(again);
-        Assert.Equal("", MiniYaml.Merge(new string[0], out _));
+        var whole = MiniYaml.Merge(new[] { "Moder:\n  1: { Moder: 1 }\n  2: { Queen: 1 }\n", "Moder:\n  2: { Fader: 1 }\n" }, 1, out _);
+        Assert.Equal("Moder{2{Fader=1}}", Flat(MiniYaml.Parse(whole, again)));
+        Assert.Equal("", MiniYaml.Merge(new string[0], 2, out _));
     }
 }

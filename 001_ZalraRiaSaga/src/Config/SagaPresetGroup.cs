@@ -25,10 +25,12 @@ namespace ZalraRia.Saga.Config
 
         /// <summary>
         /// A fresh copy of the preset's bundle. Relaxed leaves out the members it keeps as they are
-        /// (see SagaPresets.KeepsCurrentValue).
+        /// (see SagaPresets.KeepsCurrentValue). A value that names no preset reads as the selector's
+        /// Normalize reads it.
         /// </summary>
         public IDictionary<SagaSetting, object> Values(SagaPreset preset)
         {
+            preset = Selector.Normalize(preset);
             if (preset == SagaPreset.Custom)
                 return new Dictionary<SagaSetting, object>();
             if (!bundles.TryGetValue(preset, out var bundle))
@@ -45,6 +47,7 @@ namespace ZalraRia.Saga.Config
         {
             if (read == null)
                 throw new ArgumentNullException(nameof(read));
+            selected = Selector.Normalize(selected);
             return Values(selected).All(pair => Equals(read(pair.Key), pair.Value)) ? selected : SagaPreset.Custom;
         }
     }

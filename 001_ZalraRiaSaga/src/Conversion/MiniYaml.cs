@@ -91,10 +91,12 @@ namespace ZalraRia.Saga.Conversion
         }
 
         /// <summary>
-        /// Merges the layers in order, later layers winning: maps merge key by key and anything
-        /// else replaces. The result is text Parse reads; errors name the layer (1-based).
+        /// Merges the layers in order, later layers winning: maps merge key by key down to depth
+        /// levels, the unit the family's parser reads as one; a later layer's unit, or one whose key
+        /// is given again, replaces the earlier one whole. The result is text Parse reads; errors
+        /// name the layer (1-based).
         /// </summary>
-        public static string Merge(IEnumerable<string> layers, out List<string> errors)
+        public static string Merge(IEnumerable<string> layers, int depth, out List<string> errors)
         {
             errors = new List<string>();
             var result = YamlNode.Map();
@@ -105,22 +107,26 @@ namespace ZalraRia.Saga.Conversion
                 var found = new List<string>();
                 var parsed = Parse(layer, found);
                 errors.AddRange(found.Select(error => "layer " + number + ": " + error));
-                Into(result, parsed);
+                Into(result, parsed, depth);
             }
             var text = new StringBuilder();
             Write(text, result, 0);
             return text.ToString();
         }
 
-        private static void Into(YamlNode target, YamlNode source)
+        private static void Into(YamlNode target, YamlNode source, int depth)
         {
             foreach (var entry in source.Entries)
             {
                 int at = target.Entries.FindLastIndex(e => e.Key == entry.Key);
-                if (at < 0)
+                if (depth > 1 && entry.Value.IsMap && (at < 0 || target.Entries[at].Value.IsMap))
+                {
+                    if (at < 0)
+                        target.Entries.Add(new YamlEntry(entry.Key, YamlNode.Map(), entry.Line));
+                    Into(target.Entries[at < 0 ? target.Entries.Count - 1 : at].Value, entry.Value, depth - 1);
+                }
+                else if (at < 0)
                     target.Entries.Add(entry);
-                else if (target.Entries[at].Value.IsMap && entry.Value.IsMap)
-                    Into(target.Entries[at].Value, entry.Value);
                 else
                     target.Entries[at] = entry;
             }

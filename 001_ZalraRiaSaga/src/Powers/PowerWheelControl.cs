@@ -206,7 +206,8 @@ public static class PowerWheelAim
         }
         // With 4 wedges each spans 90 degrees, centred on its card; pointing right, angle pi/2, gives wedge 1.
         var index = (int)Math.Floor(angle / ((2d * Math.PI) / count) + 0.5d) % count;
-        // The modulo wraps the half wedge left of straight up to wedge 0; the clamps stay as guards.
+        // The modulo wraps the half wedge left of straight up to wedge 0, so the index is already 0
+        // to count - 1 and the clamps below leave it as it is.
         if (index < 0)
         {
             index = 0;

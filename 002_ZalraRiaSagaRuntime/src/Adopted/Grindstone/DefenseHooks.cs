@@ -51,7 +51,9 @@ public static class IncomingHit
       // Only a hit that got through and hurt is a hit taken; its stack counts from the next hit.
       if (!Blocked && Taken > 0)
         Hardened.AddStack();
-      DefenseXp.OnHit((Player)__instance);
+      // A hit from another player trains only while Player Hits Train is on.
+      if (!(Attacker is Player) || DefenseExperienceSettings.PlayerHitsTrain.Value)
+        DefenseXp.OnHit((Player)__instance);
       return true;
     }, false);
   }

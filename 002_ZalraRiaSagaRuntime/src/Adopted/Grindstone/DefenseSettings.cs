@@ -33,6 +33,7 @@ public static class DefenseExperienceSettings
 {
   public static NativeSetting<float> Multiplier, BlockExperience, ParryMultiplier, WeaponBlockShare, HitExperience,
     HitSizeDamage, MinHitSize, MaxHitSize, Cooldown, FirstBlockBonus;
+  public static NativeSetting<bool> PlayerHitsTrain;
 
   public static void Initialize(NativeConfiguration config)
   {
@@ -48,6 +49,7 @@ public static class DefenseExperienceSettings
     MaxHitSize = config.Bind(section, "Max Hit Size", 4f, "Largest size a hit counts as.");
     Cooldown = config.Bind(section, "Experience Cooldown", 0.5f, "Seconds after a hit that earned experience before the next can.");
     FirstBlockBonus = config.Bind(section, "First Block Bonus", 3f, "The first block against each kind of creature earns this many times as much.");
+    PlayerHitsTrain = config.Bind(section, "Player Hits Train", false, "Hits from other players (PvP) train Defense.");
   }
 }
 

@@ -176,7 +176,7 @@ public static class ForageXp
         Player = player,
         Worth = entry.Experience,
         Biome = WorldBiome.At(__instance.transform.position),
-        First = ForageDiscovery.TryRecord(player, entry.Item),
+        First = ForageDiscovery.TryRecord(player, __instance.m_itemPrefab.name),
         Planted = Forage.IsPlanted(__instance)
       };
       try

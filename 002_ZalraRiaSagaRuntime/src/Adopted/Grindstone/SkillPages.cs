@@ -57,7 +57,8 @@ public static class BookLines
         if (!NativeSaga.Active(SagaModules.Id(SagaSkills.Get(skill).Module)))
             return;
 
-        IReadOnlyList<PageLine> lines = SkillBook.Page(skill, page.Level, Values());
+        // NativeBook writes the sneak speed line itself, while Saga's sneak speed is active.
+        IReadOnlyList<PageLine> lines = SkillBook.Page(skill, page.Level, Values()).Where(l => l.Key != "perk_sneak_speed").ToList();
 
         // Milestones become the page's perks, which the book shows after every line, so their
         // heading is written last and the closing note stays with the perk lines.
