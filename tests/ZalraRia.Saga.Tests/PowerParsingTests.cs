@@ -41,6 +41,9 @@ Moder:
         // Kall, omitted, keeps its default ladder; Queen, omitted, has none.
         Assert.Equal(0, table.Mastery(Boss.Kall, kills, 7));
         Assert.Equal(7, table.Mastery(Boss.Queen, kills, 7));
+        // A level given again replaces the earlier one, registered bosses included.
+        table = PowerRequirements.Parse("Eikthyr:\n  1: { Wolfking: 2 }\n  1: { Eikthyr: 1 }\n", new[] { "Wolfking" }, out _);
+        Assert.Equal(1, table.MasteryNamed(Boss.Eikthyr, new Dictionary<string, int> { ["Eikthyr"] = 1 }, 1));
     }
 
     [Fact]

@@ -172,6 +172,9 @@ namespace ZalraRia.Saga.Powers
                         continue;
                     }
 
+                    // A level given again drops the registered bosses of the earlier one too.
+                    if (result.additional.TryGetValue(power, out var earlier))
+                        earlier.Remove(level);
                     // A level with only invalid or registered-only bosses is still stored, but
                     // with an empty enum list. Mastery counts an empty level as met.
                     var needs = new List<(Boss Boss, int Kills)>();
