@@ -122,8 +122,11 @@ namespace ZalraRia.Saga.Conversion
                 if (depth > 1 && entry.Value.IsMap && (at < 0 || target.Entries[at].Value.IsMap))
                 {
                     if (at < 0)
+                    {
                         target.Entries.Add(new YamlEntry(entry.Key, YamlNode.Map(), entry.Line));
-                    Into(target.Entries[at < 0 ? target.Entries.Count - 1 : at].Value, entry.Value, depth - 1);
+                        at = target.Entries.Count - 1;
+                    }
+                    Into(target.Entries[at].Value, entry.Value, depth - 1);
                 }
                 else if (at < 0)
                     target.Entries.Add(entry);
