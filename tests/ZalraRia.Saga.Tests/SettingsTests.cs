@@ -52,6 +52,8 @@ public class SettingsTests
         Assert.Throws<ArgumentException>(() => SagaSetting.Number("S", "K", 1, float.NaN, 10, SettingScope.Local, "d"));
         Assert.Throws<ArgumentException>(() => SagaSetting.Integer(" S", "K", 1, 0, 10, SettingScope.Local, "d"));
         Assert.Throws<ArgumentException>(() => SagaSetting.Integer("S", "K", 1, 0, 10, (SettingScope)9, "d"));
+        // A numeric cheat is safe at its default.
+        Assert.Equal(3, SagaSetting.Integer("S", "K", 3, 0, 10, SettingScope.Cheat, "d").Safe);
     }
 
     [Fact]

@@ -38,6 +38,8 @@ public class SkillRulesTests
     {
         var plan = DeathPenalty.Plan(150, false);
         Assert.Equal((0f, 7f), DeathPenalty.Apply(40, 7, plan, 1));
+        // A world rate of 2 still stops the level at 0.
+        Assert.Equal((0f, 7f), DeathPenalty.Apply(40, 7, plan, 2));
         Assert.True(DeathPenalty.Plan(0, false).Skip);
         Assert.Equal((36f, 0f), DeathPenalty.Apply(40, 7, DeathPenalty.Plan(10, true), 1));
         Assert.Equal("run=20, Wood_Cutting=12.5", SkillLossOverrides.Normalize("Run=10; run=20\nWood_Cutting: 12.5%, =3, Swim=NaN"));

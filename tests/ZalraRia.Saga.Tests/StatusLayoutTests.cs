@@ -11,6 +11,9 @@ public class StatusLayoutTests
         Assert.Equal("Short  text", PowerStatusLayout.Fit("Short  text", 173).Text);
         var two = PowerStatusLayout.Fit("Movement speed plus three and stamina", 173);
         Assert.Equal(("Movement speed plus\nthree and stamina", 2, false), (two.Text, two.Lines, two.Ellipsis));
+        // Spacing inside the first line does not bring its words back on the second.
+        var spaced = PowerStatusLayout.Fit("Movement\tspeed  plus three and stamina for the whole day long", 173);
+        Assert.Equal("Movement speed plus\nthree and stamina for...", spaced.Text);
         var cut = PowerStatusLayout.Fit("one two three four five six seven eight nine ten eleven twelve thirteen fourteen", 100);
         Assert.True(cut.Ellipsis);
         Assert.Equal(2, cut.Lines);

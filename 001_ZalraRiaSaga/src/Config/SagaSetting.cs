@@ -102,7 +102,7 @@ namespace ZalraRia.Saga.Config
         {
             if (min > max) throw new ArgumentException("Minimum above maximum.", nameof(min));
             // Inclusive clamp. With range 0..100, -5 stores as 0 and 250 as 100.
-            return new SagaSetting<int>(section, key, scope, description, defaultValue, null, (min, max),
+            return new SagaSetting<int>(section, key, scope, description, defaultValue, SafeAtDefault(scope, defaultValue), (min, max),
                 v => Math.Min(max, Math.Max(min, v)));
         }
 
@@ -114,7 +114,7 @@ namespace ZalraRia.Saga.Config
             // false.
             if (!(min <= max) || float.IsInfinity(min) || float.IsInfinity(max))
                 throw new ArgumentException("Expected a finite range.", nameof(min));
-            return new SagaSetting<float>(section, key, scope, description, defaultValue, null, (min, max),
+            return new SagaSetting<float>(section, key, scope, description, defaultValue, SafeAtDefault(scope, defaultValue), (min, max),
                 v => float.IsNaN(v) || float.IsInfinity(v) ? defaultValue : Math.Min(max, Math.Max(min, v)));
         }
 
@@ -125,7 +125,7 @@ namespace ZalraRia.Saga.Config
         /// </summary>
         public static SagaSetting<TEnum> Choice<TEnum>(string section, string key, TEnum defaultValue,
             SettingScope scope, string description) where TEnum : struct, Enum =>
-            new SagaSetting<TEnum>(section, key, scope, description, defaultValue, null, null,
+            new SagaSetting<TEnum>(section, key, scope, description, defaultValue, SafeAtDefault(scope, defaultValue), null,
                 v => Enum.IsDefined(typeof(TEnum), v) ? v : defaultValue, Enum.GetNames(typeof(TEnum)));
 
         /// <summary>Free text; <paramref name="normalize"/> decides what the game ever sees.</summary>
@@ -133,7 +133,7 @@ namespace ZalraRia.Saga.Config
             string description, Func<string, string> normalize, bool hidden = false, bool managed = false) =>
             normalize == null
                 ? throw new ArgumentNullException(nameof(normalize))
-                : new SagaSetting<string>(section, key, scope, description, defaultValue, null, null, normalize,
+                : new SagaSetting<string>(section, key, scope, description, defaultValue, SafeAtDefault(scope, defaultValue), null, normalize,
                     null, hidden || managed);
 
         /// <summary>
@@ -152,6 +152,10 @@ namespace ZalraRia.Saga.Config
             // "Ctrl+K" while "NONE" and "   " both become "".
             return v.Length == 0 || string.Equals(v, "None", StringComparison.OrdinalIgnoreCase) ? "" : v;
         }
+
+        // A cheat built by a factory that takes no safe value is safe at its default.
+        private static object SafeAtDefault(SettingScope scope, object defaultValue) =>
+            scope == SettingScope.Cheat ? defaultValue : null;
 
         /// <summary>
         /// Shared instance because an empty array cannot be changed.

@@ -139,9 +139,9 @@ public sealed class PowerStatusLayout
                 false);
         }
 
-        // The second line is rebuilt from the remaining original text, so the first line is
-        // stripped off only when the trimmed text still starts with it verbatim.
-        var rest = text.Trim();
+        // The second line is rebuilt from the remaining words, joined by one space as the lines
+        // are, so the text starts with the first line whatever spaces stood between its words.
+        var rest = string.Join(" ", words);
         if (rest.StartsWith(lines[0], StringComparison.Ordinal))
         {
             rest = rest.Substring(lines[0].Length).TrimStart();

@@ -49,9 +49,9 @@ namespace ZalraRia.Saga.Progression
                 return (level, accumulator);
             }
 
-            // A world rate above 1 can make the reduction exceed 1, which would give a negative
-            // level.
-            float reduction = plan.LowerFactor * System.Math.Max(0f, worldReductionRate);
+            // A world rate above 1 can make the product exceed 1, so it is capped at 1 and the
+            // level stops at 0.
+            float reduction = System.Math.Min(1f, plan.LowerFactor * System.Math.Max(0f, worldReductionRate));
             // For example, level 40 with a factor of 0.1 and a rate of 1 gives 36.
             float lowered = level - level * reduction;
             // The accumulator is cleared even when the lower factor is 0 and only the progress is
