@@ -70,6 +70,19 @@ namespace ZalraRia.Saga.Runtime.Tests
             effect.UpdateStatusEffect(1f);
         }
 
+        /// <summary>A greydwarf the player, id 42, backstabs for 5 with a bonus of 3.</summary>
+        Character Backstabbed()
+        {
+            P.SetPlayerID(42L, "Tester");
+            Character greydwarf = Creature("Greydwarf");
+            // The world's prefab table holds the player; the creature made here is added.
+            ZNetScene.instance.m_prefabs.Add(greydwarf.gameObject);
+            HitData stab = Hit(P, 5f);
+            stab.m_backstabBonus = 3f;
+            greydwarf.Damage(stab);
+            return greydwarf;
+        }
+
         /// <summary>Frames of the player's roll: the world's frame, then the dodge upkeep.</summary>
         void Roll(int frames)
         {
@@ -388,13 +401,7 @@ namespace ZalraRia.Saga.Runtime.Tests
         [Fact]
         public void A_backstab_credits_the_attackers_sneak_once_through_the_authority()
         {
-            P.SetPlayerID(42L, "Tester");
-            Character greydwarf = Creature("Greydwarf");
-            // The world's prefab table holds the player; the creature made here is added.
-            ZNetScene.instance.m_prefabs.Add(greydwarf.gameObject);
-            HitData stab = Hit(P, 5f);
-            stab.m_backstabBonus = 3f;
-            greydwarf.Damage(stab);
+            Character greydwarf = Backstabbed();
             Assert.Equal(85f, greydwarf.GetHealth());
             Host.Frame(60);
             // Backstab Experience 1 takes Sneak from 0 to 1, once.
@@ -408,12 +415,7 @@ namespace ZalraRia.Saga.Runtime.Tests
         {
             Set(SagaSettings.General.SneakEnabled, false);
             Level(SkillType.Sneak, 50);
-            P.SetPlayerID(42L, "Tester");
-            Character greydwarf = Creature("Greydwarf");
-            ZNetScene.instance.m_prefabs.Add(greydwarf.gameObject);
-            HitData stab = Hit(P, 5f);
-            stab.m_backstabBonus = 3f;
-            greydwarf.Damage(stab);
+            Character greydwarf = Backstabbed();
             Host.Frame(60);
             Assert.Equal(85f, greydwarf.GetHealth());
             Assert.Equal(0f, Skill(SkillType.Sneak).m_accumulator);

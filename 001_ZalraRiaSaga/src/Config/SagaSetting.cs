@@ -94,7 +94,7 @@ namespace ZalraRia.Saga.Config
         public static SagaSetting<bool> Toggle(string section, string key, bool defaultValue, SettingScope scope,
             string description, bool? safe = null, bool hidden = false, bool cheatFromConfigFile = true) =>
             new SagaSetting<bool>(section, key, scope, description, defaultValue,
-                safe ?? (scope == SettingScope.Cheat ? defaultValue : (bool?)null), null, v => v, null, hidden);
+                safe ?? SafeAtDefault(scope, defaultValue), null, v => v, null, hidden);
 
         /// <summary>A whole number, clamped to <paramref name="min"/>..<paramref name="max"/>.</summary>
         public static SagaSetting<int> Integer(string section, string key, int defaultValue, int min, int max,
