@@ -26,7 +26,7 @@ namespace ZalraRia.Saga.Runtime
             "defeated_dragon","defeated_goblinking","defeated_queen","defeated_fader","defeated_frozenking_p3"};
         static readonly Dictionary<Boss,SagaPowerEffect> templates=new Dictionary<Boss,SagaPowerEffect>();
         static Player current;
-        static float next;
+        static float nextRefresh;
         static readonly HashSet<ZDOID> credited=new HashSet<ZDOID>();
         static KitHudPanel hud;
         static string hudLayout="";
@@ -92,7 +92,7 @@ namespace ZalraRia.Saga.Runtime
                 // instead of overflowing. A reset removes the entry.
                 if(request.Reset)counts.Remove(raw);else counts[raw]=(int)Math.Min(int.MaxValue,(counts.TryGetValue(raw,out int old)?old:0)+(long)request.Count);
             }
-            SaveKills(player,counts);next=0;
+            SaveKills(player,counts);nextRefresh=0;
             var target=request.Boss=="all"?SagaText.Text("power_target_all"):BossDisplay(request.Boss);
             player.Message(MessageHud.MessageType.Center,request.Reset
                 ?SagaText.Format("command_kills_reset",target)
@@ -236,8 +236,8 @@ namespace ZalraRia.Saga.Runtime
             BossKillCredit.Poll();
             PowerWheelRuntime.Poll();
             // Throttles the full refresh to twice a second in real time. Code that changes kills
-            // or attunement sets next=0 so the next tick refreshes at once.
-            if(Time.unscaledTime<next)return;next=Time.unscaledTime+.5f;
+            // or attunement sets nextRefresh=0 so the next tick refreshes at once.
+            if(Time.unscaledTime<nextRefresh)return;nextRefresh=Time.unscaledTime+.5f;
             var player=Player.m_localPlayer;
             // On a character change the old player's effects, credited kill IDs and HUD are
             // dropped so nothing carries over to the new player.
@@ -348,11 +348,11 @@ namespace ZalraRia.Saga.Runtime
             hud.Update(true,Cursor.visible,1,.85f);
             foreach(var row in hudRows)
             {
-                // Despite its name, this is true while the power is recharging; it greys the icon
+                // True while the power is recharging; it greys the icon
                 // and swaps the mastery text for the time left.
-                bool ready=player.m_guardianPowerCooldown>0;
+                bool recharging=player.m_guardianPowerCooldown>0;
                 string level=MasteryText(player,row.Boss);
-                string right=ready?PowerRecharge.TimeLeft(player.m_guardianPowerCooldown):level;
+                string right=recharging?PowerRecharge.TimeLeft(player.m_guardianPowerCooldown):level;
                 var text=row.IconOnly?right:BossLabel(row.Boss)+"  "+right;
                 if(!row.IconOnly&&compacted)
                 {
@@ -362,11 +362,11 @@ namespace ZalraRia.Saga.Runtime
                     text=PowerStatusLayout.Fit(text,width).Text;
                 }
                 row.Title.text=text;
-                row.Icon.color=ready?new Color(.45f,.45f,.45f,1):Color.white;
+                row.Icon.color=recharging?new Color(.45f,.45f,.45f,1):Color.white;
                 row.Icon.sprite=templates.TryGetValue(row.Boss,out var template)?template.m_icon:null;
                 if(row.Details!=null)
                     row.Details.text=string.Join(", ",Effects(player,row.Boss).Select(EffectText));
-                KitTooltip.Set(row.Root,BossLabel(row.Boss),Tooltip(player,row.Boss)+(ready?"\n"+RechargeText(player):""));
+                KitTooltip.Set(row.Root,BossLabel(row.Boss),Tooltip(player,row.Boss)+(recharging?"\n"+RechargeText(player):""));
             }
         }
         static void BuildCompact(Player player,List<Boss> shown,float spacing)
@@ -440,8 +440,8 @@ namespace ZalraRia.Saga.Runtime
             // Stacks the panel above the native guardian power block. When labels are visible the
             // highest of name, cooldown and icon sets the top edge.
             if(hud?.Root==null||hud.Root.parent is not RectTransform parent)return;
-            var health=Hud.instance!=null&&Hud.instance.m_gpRoot!=null?Hud.instance.m_gpRoot.transform as RectTransform:null;
-            if(!ScreenTop(parent,health,out float x,out float down))return;
+            var powerRoot=Hud.instance!=null&&Hud.instance.m_gpRoot!=null?Hud.instance.m_gpRoot.transform as RectTransform:null;
+            if(!ScreenTop(parent,powerRoot,out float x,out float down))return;
             if(clearLabels&&Hud.instance!=null)
             {
                 down=Highest(parent,Hud.instance.m_gpName!=null?Hud.instance.m_gpName.rectTransform:null,down);
@@ -490,7 +490,7 @@ namespace ZalraRia.Saga.Runtime
             if(!Adopted.Grindstone.NativeSaga.Active("powers")||player==null||!bosses.ContainsKey(boss)||!credited.Add(id))return;
             // Capped at int.MaxValue like the command grants.
             var counts=Kills(player);counts[boss]=(int)Math.Min(int.MaxValue,(counts.TryGetValue(boss,out int old)?old:0)+1L);
-            SaveKills(player,counts);next=0;
+            SaveKills(player,counts);nextRefresh=0;
         }
         internal static bool IsKallAltar(OfferingBowl bowl)=>bowl!=null&&((bowl.m_bossPrefab!=null&&Utils.GetPrefabName(bowl.m_bossPrefab)=="FrozenKing")||
             Utils.GetPrefabName(bowl.gameObject).StartsWith("offeraltar_FrozenKing",StringComparison.Ordinal));
@@ -513,7 +513,7 @@ namespace ZalraRia.Saga.Runtime
                 :preview.Kind==AttuneKind.Replace
                 ?SagaText.Format("power_replace",BossLabel(preview.Replaced.Value),BossLabel(Boss.Kall))
                 :SagaText.Format("power_attune",BossLabel(Boss.Kall)));
-            next=0;
+            nextRefresh=0;
             return true;
         }
         [HarmonyPatch(typeof(Player),"GetGuardianPowerHUD")] static class GuardianHud
@@ -568,7 +568,7 @@ namespace ZalraRia.Saga.Runtime
                     :preview.Kind==AttuneKind.Replace
                     ?SagaText.Format("power_replace",BossLabel(preview.Replaced.Value),BossLabel(selected))
                     :SagaText.Format("power_attune",BossLabel(selected)));
-                next=0;__result=true;return false;
+                nextRefresh=0;__result=true;return false;
             }
         }
         [HarmonyPatch(typeof(ItemStand),"GetHoverText")] static class Hover
@@ -735,7 +735,7 @@ namespace ZalraRia.Saga.Runtime
             // Makes the vanilla HUD redraw with its own values once this add-on's overrides are
             // gone.
             if(Hud.instance!=null&&Player.m_localPlayer!=null)Hud.instance.UpdateGuardianPower(Player.m_localPlayer);
-            next=0;
+            nextRefresh=0;
         }
     }
 }
