@@ -433,10 +433,10 @@ public static class NativeCrafting
 
             // The localized label is tried first and the raw key second, so the row can follow the
             // durability row in either form.
-            string durabilityKey = "\n" + (Localization.instance != null
+            string localizedKey = "\n" + (Localization.instance != null
                 ? Localization.instance.Localize("$item_durability:")
                 : DurabilityKey);
-            int durabilityAt = __result.IndexOf(durabilityKey, StringComparison.Ordinal);
+            int durabilityAt = __result.IndexOf(localizedKey, StringComparison.Ordinal);
             if (durabilityAt < 0)
             {
                 durabilityAt = __result.IndexOf(DurabilityKey, StringComparison.Ordinal);
@@ -480,8 +480,8 @@ public static class NativeCrafting
             }
 
             ZNetView nview = __instance.m_nview;
-            WearNTear wet = __instance.GetComponent<WearNTear>();
-            if (wet == null || nview == null || !nview.IsValid() || !nview.IsOwner()
+            WearNTear wearNTear = __instance.GetComponent<WearNTear>();
+            if (wearNTear == null || nview == null || !nview.IsValid() || !nview.IsOwner()
                 || __instance.GetComponent<Ship>() != null)
             {
                 return;
@@ -503,13 +503,13 @@ public static class NativeCrafting
 
             // Only levels with a positive share are stored, so a stored seal always raises health.
             zdo.Set(BuilderHash, level);
-            if (wet.m_health > 0)
+            if (wearNTear.m_health > 0)
             {
-                wet.m_health = CraftingMarks.MaximumFromBase(wet.m_health, level);
+                wearNTear.m_health = CraftingMarks.MaximumFromBase(wearNTear.m_health, level);
                 // The percentage is recomputed against the new maximum. A piece with no stored
                 // health reads as full.
-                wet.m_healthPercentage = UnityEngine.Mathf.Clamp01(
-                    zdo.GetFloat(ZDOVars.s_health, wet.m_health) / wet.m_health);
+                wearNTear.m_healthPercentage = UnityEngine.Mathf.Clamp01(
+                    zdo.GetFloat(ZDOVars.s_health, wearNTear.m_health) / wearNTear.m_health);
             }
         }
     }
