@@ -134,7 +134,7 @@ namespace ZalraRia.Saga.Runtime
                         Convert.ToString(translation.Maximum, CultureInfo.InvariantCulture))
                     : String.Join(",", translation.Choices);
                 rules.Add(new ConversionRule(entry.Key, translation.Id,
-                    translation.ValueType.IsEnum ? translation.ValueType.Name : translation.ValueType.Name,
+                    translation.ValueType.Name,
                     range, false, false));
                 current.Add(new KeyValuePair<string, string>(entry.Key,
                     SagaImportRules.Normalize(source, translation, entry.Value,
@@ -427,21 +427,21 @@ namespace ZalraRia.Saga.Runtime
 
 
         /// <summary>Copies an imported character's discovery data once, keeping values that already exist.</summary>
-        public static void ImportCharacter(Player __instance)
+        public static void ImportCharacter(Player player)
         {
             // The public entry point repeats the local-player check so that callers other than the
             // patch cannot import for other players.
-            if (__instance != Player.m_localPlayer) return;
+            if (player != Player.m_localPlayer) return;
             // The marker makes the copy run once per character. Existing target values are never
             // overwritten.
-            if (__instance.m_customData.ContainsKey("saga.imported.discoveries")) return;
+            if (player.m_customData.ContainsKey("saga.imported.discoveries")) return;
             foreach (KeyValuePair<string, string> key in SagaImportRules.CharacterKeys)
             {
                 string value;
-                if (!__instance.m_customData.ContainsKey(key.Value) && __instance.m_customData.TryGetValue(key.Key, out value))
-                    __instance.m_customData[key.Value] = value;
+                if (!player.m_customData.ContainsKey(key.Value) && player.m_customData.TryGetValue(key.Key, out value))
+                    player.m_customData[key.Value] = value;
             }
-            __instance.m_customData["saga.imported.discoveries"] = "1";
+            player.m_customData["saga.imported.discoveries"] = "1";
         }
 
         /// <summary>Closes the current session's converter leases.</summary>
@@ -553,8 +553,8 @@ namespace ZalraRia.Saga.Runtime
         /// </summary>
         private static void Unchanged(SagaImportPreview preview, ImportSnapshot snapshot)
         {
-            string source = FilesHash(SourcePaths(snapshot.Source));
-            if (snapshot.SourceHash != source || snapshot.TargetHash != TargetHash(snapshot)
+            string sourceHash = FilesHash(SourcePaths(snapshot.Source));
+            if (snapshot.SourceHash != sourceHash || snapshot.TargetHash != TargetHash(snapshot)
                 || preview.Sources.Any(item => !File.Exists(item.Key) || File.ReadAllText(item.Key) != item.Value))
                 throw new InvalidOperationException(SagaText.Text("import_changed"));
         }
