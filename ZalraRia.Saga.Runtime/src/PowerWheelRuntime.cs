@@ -73,24 +73,24 @@ namespace ZalraRia.Saga.Runtime {
 
             var enabled = NativeSaga.Active("powers");
             // With every attuned power active at once there is nothing to pick.
-            var all = settings.Get(SagaSettings.Powers.ActivateAllAttuned);
+            var activateAll = settings.Get(SagaSettings.Powers.ActivateAllAttuned);
             // Bosses come back empty when the feature is off, so every index below is checked
             // against this array's length.
             var bosses = enabled ? NativePowers.WheelBosses(player) : [];
 
             // Everything that makes the wheel unable to open this frame; the session is expected
             // to close when this turns false.
-            var context = CyribexInput.Allows(InputContext.Ui) && player.TakeInput() && !player.IsDead()
+            var canOpen = CyribexInput.Allows(InputContext.Ui) && player.TakeInput() && !player.IsDead()
                 && !player.InPlaceMode() && !player.InCutscene() && !player.IsTeleporting() && !GameRadialOpen();
 
-            var key = KeyBound(settings);
-            var pad = PadBound(settings);
+            var keyBound = KeyBound(settings);
+            var padBound = PadBound(settings);
             var keyHeld = KeyHeld(settings);
             var padHeld = PadHeld(settings);
             var pressed = KeyDown(settings) || PadEdge(settings);
 
             // A press with nothing to pick says so once per press.
-            if (pressed && enabled && !all && context && bosses.Length == 0) {
+            if (pressed && enabled && !activateAll && canOpen && bosses.Length == 0) {
                 if (!toldNone) player.Message(MessageHud.MessageType.Center, SagaText.Text("power_wheel_none"));
                 toldNone = true;
             } else if (!pressed) toldNone = false;
@@ -104,7 +104,7 @@ namespace ZalraRia.Saga.Runtime {
             var confirm = session.IsOpen && aimed.HasValue && Confirm(settings);
             var cancel = EscapeDown() || CancelPad(settings);
             var result = session.Tick(
-                PowerWheelRules.Shows(enabled, all, bosses.Length, key || pad) && context,
+                PowerWheelRules.Shows(enabled, activateAll, bosses.Length, keyBound || padBound) && canOpen,
                 keyHeld || padHeld, cancel, confirm, aimed);
 
             // A fresh opening starts with the cursor clear, wherever it was left.
@@ -254,7 +254,7 @@ namespace ZalraRia.Saga.Runtime {
 
             var idle = KitAppearance.Color(KitColorRole.Text);
             var disabled = KitAppearance.Color(KitColorRole.SecondaryText);
-            var chosen = KitAppearance.Color(KitColorRole.Control);
+            var fillColor = KitAppearance.Color(KitColorRole.Control);
             var border = KitAppearance.Color(KitColorRole.Border);
 
             for (var i = 0; i < wedges.Count; i++) {
@@ -264,7 +264,7 @@ namespace ZalraRia.Saga.Runtime {
                 var selected = highlight is { } target && target == i;
                 wedge.Ring.color = border;
                 wedge.Ring.enabled = selected;
-                wedge.Fill.color = chosen;
+                wedge.Fill.color = fillColor;
                 wedge.Label.color = wedge.Activatable ? idle : disabled;
                 var text = NativePowers.WheelLabel(wedge.Boss);
                 // Text is set only on change so the label is not rebuilt every frame.
@@ -282,10 +282,10 @@ namespace ZalraRia.Saga.Runtime {
 
             // An aimed wedge that cannot be activated names itself in the hint instead of the
             // release prompt.
-            var blocked = pick is { Activatable: false }
+            var hint = pick is { Activatable: false }
                 ? SagaText.Format("power_wheel_unavailable", NativePowers.WheelLabel(pick.Boss))
                 : SagaText.Text("power_wheel_release");
-            if (hintShown != blocked) { centerHint.text = blocked; hintShown = blocked; }
+            if (hintShown != hint) { centerHint.text = hint; hintShown = hint; }
             centerHint.color = disabled;
         }
 
@@ -297,9 +297,9 @@ namespace ZalraRia.Saga.Runtime {
             return true;
         }
 
-        static void Build(Boss[] bosses, string next) {
+        static void Build(Boss[] bosses, string layoutKey) {
             DestroyUi();
-            layout = next;
+            layout = layoutKey;
             // Arrange fills one box per boss in the same order, so box i belongs to bosses[i].
             var boxes = new WheelBox[bosses.Length];
             PowerWheelLayout.Arrange(bosses.Length, out var panel, boxes, out var middle);
