@@ -84,8 +84,8 @@ public static class NativeBook {
     // Pages are registered only once; a second call only rereads the sort setting. Each lease is
     // disposed in Shutdown in reverse order.
     if (leases.Count > 0) return;
-    foreach (KeyValuePair<SkillType, Action<SkillPage>> one in writers) {
-      SkillType type = one.Key;
+    foreach (KeyValuePair<SkillType, Action<SkillPage>> writer in writers) {
+      SkillType type = writer.Key;
       leases.Add(CyribexSkills.RegisterPage("com.cyribex.saga", type, (player, level) => Write(player, type)));
     }
     // Adds the angler log button for skill type 104 only; for other types the callback returns
@@ -413,14 +413,14 @@ public static class NativeBook {
     // Only the local player can be edited, and only when the edit decision allows it. NaN,
     // infinite or negative input returns false and changes nothing.
     if (target is not Player player || player != Player.m_localPlayer || !NativeSaga.Active("progression") || !CyribexSkills.EditDecision("com.cyribex.hex").Allowed || float.IsNaN(level) || float.IsInfinity(level) || float.IsNaN(accumulator) || float.IsInfinity(accumulator) || accumulator < 0f) return false;
-    SkillType skill = (SkillType)type;
-    if (!global::Skills.IsSkillValid(skill)) return false;
-    Skill s = player.GetSkills().GetSkill(skill);
-    if (s == null) return false;
-    s.m_level = Mathf.Clamp(level, 0f, 100f);
+    SkillType skillType = (SkillType)type;
+    if (!global::Skills.IsSkillValid(skillType)) return false;
+    Skill skill = player.GetSkills().GetSkill(skillType);
+    if (skill == null) return false;
+    skill.m_level = Mathf.Clamp(level, 0f, 100f);
     // The level is clamped to 0..100. At 100 the accumulator is zeroed; below that it is capped at
     // the requirement for the next level.
-    s.m_accumulator = s.m_level >= 100f ? 0f : Mathf.Min(accumulator, SkillMath.NextLevelRequirement(s.m_level));
+    skill.m_accumulator = skill.m_level >= 100f ? 0f : Mathf.Min(accumulator, SkillMath.NextLevelRequirement(skill.m_level));
     RecoveryXp.NoteCurrent(player);
     return true;
   }
