@@ -152,8 +152,8 @@ namespace ZalraRia.Saga.Runtime
             switch (setting)
             {
                 case SagaSetting<bool> b: entry = Bind(b, null); break;
-                // Minimum and Maximum are cast to the value type. Fractional bounds on an int
-                // setting are truncated by the cast.
+                // Minimum and Maximum hold the setting's own value type boxed, so the casts only
+                // unbox them.
                 case SagaSetting<int> n: entry = Bind(n, new AcceptableValueRange<int>((int)n.Minimum, (int)n.Maximum)); break;
                 case SagaSetting<float> x: entry = Bind(x, new AcceptableValueRange<float>((float)x.Minimum, (float)x.Maximum)); break;
                 case SagaSetting<string> s when s.IsShortcut:
@@ -293,13 +293,13 @@ namespace ZalraRia.Saga.Runtime
 
         internal void Tick()
         {
-            var previous = generation;
+            var previousGeneration = generation;
             var previousRole = role;
             Remember();
             // A config reload, a new session generation or a role change makes queued edits stale.
             // They are dropped, labels are reconciled against the current values, and nothing is
             // flushed this tick.
-            if (reloaded || previous != generation || previousRole != role)
+            if (reloaded || previousGeneration != generation || previousRole != role)
             {
                 pending.Clear();
                 reloaded = false;
@@ -336,13 +336,13 @@ namespace ZalraRia.Saga.Runtime
                 // is rethrown with the selector id attached.
                 Restore(group);
                 throw new InvalidOperationException(
-                    "Preset was not applied: " + ((SagaSetting)group.Selector).Id + ". " +
+                    "Preset was not applied: " + group.Selector.Id + ". " +
                     exception.Message, exception);
             }
             if (!result.Applied)
             {
                 Restore(group);
-                throw new InvalidOperationException("Preset was not applied: " + ((SagaSetting)group.Selector).Id + ".");
+                throw new InvalidOperationException("Preset was not applied: " + group.Selector.Id + ".");
             }
             acknowledged[group] = (SagaPreset)values[group.Selector];
         }
@@ -390,7 +390,7 @@ namespace ZalraRia.Saga.Runtime
                 }
                 finally { file.SaveOnConfigSet = previous; writing = false; }
                 log.Warning("Preset selector restored in memory but could not be saved: " +
-                    ((SagaSetting)group.Selector).Id + ". " + exception.Message);
+                    group.Selector.Id + ". " + exception.Message);
             }
         }
 
