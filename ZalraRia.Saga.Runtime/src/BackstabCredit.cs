@@ -137,30 +137,30 @@ namespace ZalraRia.Saga.Runtime
         {
             peerId = "";
             ZNet net = ZNet.instance;
-            ZDO actor = ZDOMan.instance?.GetZDO(Attacker(r));
-            if (net == null || actor == null || !actor.IsValid() ||
-                actor.GetLong(ZDOVars.s_playerID, 0L) != r.Player)
+            ZDO attackerZdo = ZDOMan.instance?.GetZDO(Attacker(r));
+            if (net == null || attackerZdo == null || !attackerZdo.IsValid() ||
+                attackerZdo.GetLong(ZDOVars.s_playerID, 0L) != r.Player)
                 return false;
-            GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(actor.GetPrefab()) : null;
+            GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(attackerZdo.GetPrefab()) : null;
             if (!prefab || !prefab.GetComponent<Player>())
                 return false;
             Player local = Player.m_localPlayer;
             if (local != null && local.m_nview != null && local.m_nview.IsValid() &&
                 local.m_nview.IsOwner() && local.GetZDOID() == Attacker(r) &&
-                local.GetPlayerID() == r.Player && actor.GetOwner() == ZNet.GetUID())
+                local.GetPlayerID() == r.Player && attackerZdo.GetOwner() == ZNet.GetUID())
             {
                 peerId = Peer(ZNet.GetUID());
                 return true;
             }
-            foreach (ZNetPeer value in net.GetPeers())
+            foreach (ZNetPeer peer in net.GetPeers())
             {
                 // A peer whose player id is still 0 is accepted as long as its character and
                 // ownership match the receipt.
-                if (value.IsReady() && value.m_rpc.IsConnected() &&
-                    value.m_characterID == Attacker(r) && value.m_uid == actor.GetOwner() &&
-                    (value.m_playerID == 0L || value.m_playerID == r.Player))
+                if (peer.IsReady() && peer.m_rpc.IsConnected() &&
+                    peer.m_characterID == Attacker(r) && peer.m_uid == attackerZdo.GetOwner() &&
+                    (peer.m_playerID == 0L || peer.m_playerID == r.Player))
                 {
-                    peerId = Peer(value.m_uid);
+                    peerId = Peer(peer.m_uid);
                     return true;
                 }
             }
@@ -208,13 +208,13 @@ namespace ZalraRia.Saga.Runtime
             bool source = receipts.Contains(receipt) || LiveSource(receipt, sender);
             // A receipt already pending does not consume new capacity.
             bool capacity = pending.ContainsKey(receipt.Event) || pending.Count < PendingLimit;
-            BackstabAdmission value = receipts.Admit(receipt, Session.WorldId,
+            BackstabAdmission admission = receipts.Admit(receipt, Session.WorldId,
                 Session.SessionId, source && capacity, Now, false);
             // Duplicate is accepted so a client whose first acknowledgement was lost can resend and
             // still get success.
-            if (value != BackstabAdmission.Accepted && value != BackstabAdmission.Duplicate)
+            if (admission != BackstabAdmission.Accepted && admission != BackstabAdmission.Duplicate)
             {
-                Diagnose("authority " + value);
+                Diagnose("authority " + admission);
                 return false;
             }
             return QueueDelivery(receipt, peer);
