@@ -38,7 +38,7 @@ internal static class NativeRpcCleanup
     {
         foreach (var write in views)
             if (write.View.TryGetTarget(out var view) && view != null
-                && view.m_functions.TryGetValue(StringExtensionMethods.GetStableHashCode(write.Name), out var handler) && (object)handler == write.Handler)
+                && view.m_functions.TryGetValue(StringExtensionMethods.GetStableHashCode(write.Name), out var handler) && handler == write.Handler)
                 view.Unregister(write.Name);
         views.Clear();
         foreach (var row in routed)
@@ -60,7 +60,7 @@ internal static class NativeRpcCleanup
             IDictionary methods = router.m_functions;
             foreach (var name in new[] { "saga.WoodCredit", "saga.WoodReport", "saga.WoodCallout",
                     "saga.FishCallout", "saga.FishAnnounce",
-                    "saga.MineCallout", "saga.BossDeath", "saga.BossKill" })
+                    "saga.MineCallout", BossKillCredit.ReportRpc, BossKillCredit.CreditRpc })
             {
                 var id = StringExtensionMethods.GetStableHashCode(name);
                 if (methods.Contains(id)) routed.Add(Tuple.Create(methods, id, methods[id]));

@@ -107,7 +107,7 @@ public static class RecoveryXp
         if (type == Skills.SkillType.WoodCutting) factor = SwingScope.ScaleFor(player!, factor);
         else if (type == Skills.SkillType.Pickaxes) factor = MineSwing.ScaleFor(player!, factor);
         else if (type == Skills.SkillType.Fishing) factor = FloatScope.ScaleFor(player!, factor);
-        else if (id == 1181927485) factor = ForageXp.ScaleFor(player!, factor);
+        else if (type == ForagingSkill.Type) factor = ForageXp.ScaleFor(player!, factor);
         return factor * Rate(player, type);
     }
 
@@ -119,13 +119,13 @@ public static class RecoveryXp
         {
             // Covers every vanilla skill type except None and 999, plus all registry skills.
             IEnumerable<int> ids = ((Skills.SkillType[])Enum.GetValues(typeof(Skills.SkillType))).Where(t => t != Skills.SkillType.None && (int)t != 999).Select(t => (int)t).Concat(CyribexSkills.Registry.All.Select(d => d.Id.Value));
-            providers.Reconcile(ids, id => CyribexSkills.RegisterExperience("com.cyribex.saga", (Skills.SkillType)id, (player, factor) => Scale(player, id, factor)));
+            providers.Reconcile(ids, id => CyribexSkills.RegisterExperience(Plugin.Guid, (Skills.SkillType)id, (player, factor) => Scale(player, id, factor)));
             revision = current;
         }
-        Player? player2 = Player.m_localPlayer;
+        Player? local = Player.m_localPlayer;
         // With no local player, state is cleared so the next character loads fresh and a rejected
         // one gets another try.
-        if (player2 != null) Take(player2);
+        if (local != null) Take(local);
         else { owner = null; rejected = null; }
     }
 
@@ -152,7 +152,7 @@ public static class RecoveryXp
         /// <summary>
         /// Priority 0 runs last, so levels raised by other postfixes are also recorded.
         /// </summary>
-        [HarmonyPriority(0)] static void Postfix(Skills __instance) { if (Local(__instance)) NoteCurrent(Player.m_localPlayer); }
+        [HarmonyPriority(Priority.Last)] static void Postfix(Skills __instance) { if (Local(__instance)) NoteCurrent(Player.m_localPlayer); }
     }
 
     [HarmonyPatch(typeof(Skills), "LowerAllSkills")]

@@ -53,7 +53,7 @@ public static class SagaText
 		// Text carrying the "~saga1:" prefix that fails to decode is dropped to an empty string
 		// rather than shown raw; any other text passes through unchanged.
 		if (!CalloutText.TryDecode(text, out var key, out var args))
-			return text.StartsWith("~saga1:", StringComparison.Ordinal) ? "" : text;
+			return text.StartsWith(CalloutText.Prefix, StringComparison.Ordinal) ? "" : text;
 		// Each argument is itself run through the game's localization, so arguments may be
 		// translation tokens.
 		return Format(key, args.Select(value => (object)(global::Localization.instance?.Localize(value) ?? value)).ToArray());

@@ -44,7 +44,7 @@ public static class SkillLossOverrideRuntime
         /// example, 5% global with a world factor of 2 gives 0.1. Levels are snapshotted before
         /// loss.
         /// </summary>
-        [HarmonyPriority(800)] static void Prefix(Skills __instance, ref float factor, out Dictionary<Skills.SkillType, float>? __state) { __state = null; if (armed is null) return; worldRate = Mathf.Max(0, factor); factor = globalPercent / 100 * worldRate; __state = __instance.m_skillData.ToDictionary(p => p.Key, p => p.Value.m_level); }
+        [HarmonyPriority(Priority.First)] static void Prefix(Skills __instance, ref float factor, out Dictionary<Skills.SkillType, float>? __state) { __state = null; if (armed is null) return; worldRate = Mathf.Max(0, factor); factor = globalPercent / 100 * worldRate; __state = __instance.m_skillData.ToDictionary(p => p.Key, p => p.Value.m_level); }
         /// <summary>
         /// Listed skills get their level recomputed from the pre-death snapshot, replacing what the
         /// game lowered.
