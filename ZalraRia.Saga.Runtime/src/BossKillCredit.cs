@@ -219,17 +219,17 @@ public static class BossKillCredit
 			{
 				ZDOID characterId = info.m_characterID;
 				if (characterId.IsNone()) continue;
-				ZDO pzdo = ZDOMan.instance.GetZDO(info.m_characterID);
-				if (pzdo == null || !pzdo.IsValid()) continue;
-				long playerId = pzdo.GetLong(ZDOVars.s_playerID, 0L);
+				ZDO playerZdo = ZDOMan.instance.GetZDO(characterId);
+				if (playerZdo == null || !playerZdo.IsValid()) continue;
+				long playerId = playerZdo.GetLong(ZDOVars.s_playerID, 0L);
 				if (playerId == 0) continue;
 				// Skips players already added, so the host is not counted twice when it also
 				// appears in the player list.
 				if (!known.Add(playerId)) continue;
-				UnityEngine.Vector3 position = pzdo.GetPosition();
-				bool alive = pzdo.GetFloat(ZDOVars.s_health, 1f) > 0f;
+				UnityEngine.Vector3 position = playerZdo.GetPosition();
+				bool alive = playerZdo.GetFloat(ZDOVars.s_health, 1f) > 0f;
 				candidates.Add(new CreditCandidate(playerId, position.x, position.y, position.z, alive));
-				long peer = pzdo.GetOwner();
+				long peer = playerZdo.GetOwner();
 				// Credit is routed to the peer owning the player's character object; players
 				// without a known owner receive nothing.
 				if (peer != 0) peerById[playerId] = peer;

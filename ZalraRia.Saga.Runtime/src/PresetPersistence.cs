@@ -37,7 +37,7 @@ namespace ZalraRia.Saga.Runtime
             string path = Path.GetFullPath(owner.ConfigFilePath);
             string staging = path + ".preset-" + Guid.NewGuid().ToString("N") + ".tmp";
             byte[] original = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            bool committed = false;
+            bool staged = false;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -45,7 +45,7 @@ namespace ZalraRia.Saga.Runtime
                 // owns the staging file that the finally block may delete.
                 using (FileStream stream = new FileStream(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
-                    committed = true;
+                    staged = true;
                     if (original != null) stream.Write(original, 0, original.Length);
                 }
                 ConfigFile replica = new ConfigFile(staging, false) { SaveOnConfigSet = false };
@@ -91,13 +91,13 @@ namespace ZalraRia.Saga.Runtime
                 else File.Replace(staging, path, null);
                 // After Move or Replace the staging file no longer exists, so there is nothing to
                 // delete.
-                committed = false;
+                staged = false;
                 if (!expected.AsSpan().SequenceEqual(File.ReadAllBytes(path)))
                     throw new IOException("The published preset configuration failed readback.");
             }
             finally
             {
-                if (committed && File.Exists(staging)) File.Delete(staging);
+                if (staged && File.Exists(staging)) File.Delete(staging);
             }
         }
     }
