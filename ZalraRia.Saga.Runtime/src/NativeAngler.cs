@@ -36,7 +36,7 @@ public static class NativeAngler
         var known = FishInfo.Species().Where(p => AnglerLog.Levels(player, p.name) > 0).ToArray(); var elements = new List<RectTransform>(); int order = 0;
         foreach (var prefab in known)
         {
-            var row = Object.Instantiate(InventoryGui.instance.m_recipeElementPrefab, tiles.Content); row.name = "Saga_fish_" + prefab.name; row.SetActive(true); rows.Add(row); var rt = (RectTransform)row.transform; elements.Add(rt);
+            var row = Object.Instantiate(InventoryGui.instance.m_recipeElementPrefab, tiles.Content); row.name = "Saga_fish_" + prefab.name; row.SetActive(true); rows.Add(row); elements.Add((RectTransform)row.transform);
             var item = prefab.GetComponent<ItemDrop>(); var label = FishInfo.Localize(item.m_itemData.m_shared.m_name);
             var name = row.transform.Find("name")?.GetComponent<TMP_Text>(); if (name != null) name.text = label;
             var icon = row.transform.Find("icon")?.GetComponent<Image>(); if (icon != null) { icon.sprite = item.m_itemData.GetIcon(); icon.gameObject.SetActive(true); }

@@ -293,8 +293,7 @@ public static class NativeDodging
     {
         static void Postfix(Humanoid __instance, bool __result)
         {
-            bool melee = __result && __instance is Player player && Active(player);
-            if (melee)
+            if (__result && __instance is Player player && Active(player))
             {
                 Attack attack = __instance.m_currentAttack;
                 bool armed = attack != null
