@@ -22,9 +22,9 @@ public sealed class NativeData { private sealed class Entry { public YamlFileSet
  private readonly List<Entry> entries = new List<Entry>(); private float nextPoll; private SagaDataWatch watch; public int Reads;
  /// <summary>
  /// Describe must return at least two space-separated tokens for every boss and level 1 to 7, or
- /// indexing m[1] throws.
+ /// indexing requirement[1] throws.
  /// </summary>
- public void AddPowers(){var lines=new StringBuilder();foreach(Boss boss in Enum.GetValues(typeof(Boss))){lines.Append(PowerCatalog.Name(boss)).Append(":\n");for(int level=1;level<=7;level++){var m=PowerRequirements.Defaults.Describe(boss,level).Split(' ');lines.Append("  ").Append(level).Append(": { ").Append(m[0]).Append(": ").Append(m[1]).Append(" }\n");}}
+ public void AddPowers(){var lines=new StringBuilder();foreach(Boss boss in Enum.GetValues(typeof(Boss))){lines.Append(PowerCatalog.Name(boss)).Append(":\n");for(int level=1;level<=7;level++){var requirement=PowerRequirements.Defaults.Describe(boss,level).Split(' ');lines.Append("  ").Append(level).Append(": { ").Append(requirement[0]).Append(": ").Append(requirement[1]).Append(" }\n");}}
  // The power families keep null getters and no-op apply because Poll hands their parsed result to
  // NativePowers instead of Set.Apply.
  Add(new YamlFileSet("Saga.PowerLevels*.yml","saga.power_levels",()=>null,_=>{}){DefaultContent=lines.ToString()});
@@ -39,7 +39,7 @@ public sealed class NativeData { private sealed class Entry { public YamlFileSet
  /// <summary>
  /// Parses only, applies nothing. Throws for a family that was never added.
  /// </summary>
- public IReadOnlyList<string> ValidateImport(DataFamily family,string text){var e=entries.FirstOrDefault(entry=>entry.Family==family)??throw new ArgumentException("Unknown family"); if(family==DataFamily.PowerLevels){List<string> errors;PowerRequirements.Parse(text,NativePowers.BossNames,out errors);return errors;} if(family==DataFamily.Powers){List<string> errors;PowerDefinitions.Parse(text,out errors);return errors;} var model=e.Set.Create();model.Load(text);return model.Errors;}
+ public IReadOnlyList<string> ValidateImport(DataFamily family,string text){var entry=entries.FirstOrDefault(candidate=>candidate.Family==family)??throw new ArgumentException("Unknown family"); if(family==DataFamily.PowerLevels){List<string> errors;PowerRequirements.Parse(text,NativePowers.BossNames,out errors);return errors;} if(family==DataFamily.Powers){List<string> errors;PowerDefinitions.Parse(text,out errors);return errors;} var model=entry.Set.Create();model.Load(text);return model.Errors;}
  /// <summary>
  /// Errors are reported only when their text changes, so a lasting failure logs once; a clean poll
  /// clears LastError so the same failure logs again later.
@@ -57,13 +57,13 @@ if(entry.ReadGeneration!=generation&&(settled||entry.ReadGeneration==0)){var fol
  // The carrier is written only from a valid read, so it never holds files that failed here. A
  // packet equal to the last applied or last attempted one is skipped, so an invalid packet logs
  // its errors once. Last moves only after a successful apply.
- if(!entry.AuthorityValid)return;var setting=(BepInEx.Configuration.ConfigEntry<string>)Plugin.Settings.Entry(carrier);if(setting.Value!=entry.AuthorityAttempt)CyribexConfig.Amend(setting,"com.cyribex.saga",ConfigScope.World,entry.AuthorityAttempt);} var packet2=Plugin.Settings.Get(carrier);if(packet2==entry.Last||packet2==entry.NetworkAttempt||packet2.Length==0)return;entry.NetworkAttempt=packet2;if(!Validate(entry,Decode(packet2).Select((text,index)=>new KeyValuePair<string,string>(index.ToString(),text)),out var candidate))return; if(candidate is PowerRequirements r)NativePowers.Requirements=r;else if(candidate is PowerDefinitions d)NativePowers.Definitions=d;else entry.Set.Apply((YamlModel)candidate);entry.Last=packet2;}
+ if(!entry.AuthorityValid)return;var setting=(BepInEx.Configuration.ConfigEntry<string>)Plugin.Settings.Entry(carrier);if(setting.Value!=entry.AuthorityAttempt)CyribexConfig.Amend(setting,"com.cyribex.saga",ConfigScope.World,entry.AuthorityAttempt);} var received=Plugin.Settings.Get(carrier);if(received==entry.Last||received==entry.NetworkAttempt||received.Length==0)return;entry.NetworkAttempt=received;if(!Validate(entry,Decode(received).Select((text,index)=>new KeyValuePair<string,string>(index.ToString(),text)),out var candidate))return; if(candidate is PowerRequirements requirements)NativePowers.Requirements=requirements;else if(candidate is PowerDefinitions definitions)NativePowers.Definitions=definitions;else entry.Set.Apply((YamlModel)candidate);entry.Last=received;}
  /// <summary>
  /// Power layers are merged first, a later layer replacing a boss's level of PowerLevels or a whole
  /// boss of Powers, as each parser reads a repeated one; merge errors count like parse errors; any
  /// error rejects the whole family.
  /// </summary>
- private static bool Validate(Entry entry,IEnumerable<KeyValuePair<string,string>> texts,out object candidate){ if(entry.Family==DataFamily.PowerLevels||entry.Family==DataFamily.Powers){string merged;List<string> errors;merged=MiniYaml.Merge(texts.Select(t=>t.Value),entry.Family==DataFamily.PowerLevels?2:1,out errors);List<string> structure;candidate=entry.Family==DataFamily.PowerLevels?(object)PowerRequirements.Parse(merged,NativePowers.BossNames,out structure):PowerDefinitions.Parse(merged,out structure);errors.AddRange(structure);if(errors.Count==0)return true;foreach(var error in errors)NativeSaga.Log.LogWarning(entry.Family+": "+error);return false;} var model=entry.Set.Create();model.LoadAll(texts);candidate=model;if(model.Errors.Count==0)return true;foreach(var error in model.Errors)NativeSaga.Log.LogWarning(error);return false;}
+ private static bool Validate(Entry entry,IEnumerable<KeyValuePair<string,string>> texts,out object candidate){ if(entry.Family==DataFamily.PowerLevels||entry.Family==DataFamily.Powers){string merged;List<string> errors;merged=MiniYaml.Merge(texts.Select(t=>t.Value),entry.Family==DataFamily.PowerLevels?2:1,out errors);List<string> structure;candidate=entry.Family==DataFamily.PowerLevels?PowerRequirements.Parse(merged,NativePowers.BossNames,out structure):PowerDefinitions.Parse(merged,out structure);errors.AddRange(structure);if(errors.Count==0)return true;foreach(var error in errors)NativeSaga.Log.LogWarning(entry.Family+": "+error);return false;} var model=entry.Set.Create();model.LoadAll(texts);candidate=model;if(model.Errors.Count==0)return true;foreach(var error in model.Errors)NativeSaga.Log.LogWarning(error);return false;}
  public static string Encode(IEnumerable<string> layers)=>YamlLayers.Encode(layers);
  public static IEnumerable<string> Decode(string packet)=>YamlLayers.Decode(packet);
  /// <summary>
@@ -93,7 +93,7 @@ public static class NativeSaga {
  /// weaponmastery maps to "Weapon Mastery Enabled", both sneak modules share "Sneak Enabled",
  /// others capitalise the first letter, e.g. "defense" gives "Defense Enabled".
  /// </summary>
- private static ZalraRia.Saga.Config.SagaSetting<bool> Switch(string module){ZalraRia.Saga.Config.SagaSetting<bool> s; if(switches.TryGetValue(module,out s))return s; string name=module=="weaponmastery"?"Weapon Mastery Enabled":module=="sneak_speed"||module=="sneak_effects"?"Sneak Enabled":char.ToUpperInvariant(module[0])+module.Substring(1)+" Enabled"; s=(ZalraRia.Saga.Config.SagaSetting<bool>)ZalraRia.Saga.Config.SagaSettings.Find("1 - General."+name); switches[module]=s;return s;}
+ private static ZalraRia.Saga.Config.SagaSetting<bool> Switch(string module){ZalraRia.Saga.Config.SagaSetting<bool> setting; if(switches.TryGetValue(module,out setting))return setting; string name=module=="weaponmastery"?"Weapon Mastery Enabled":module=="sneak_speed"||module=="sneak_effects"?"Sneak Enabled":char.ToUpperInvariant(module[0])+module.Substring(1)+" Enabled"; setting=(ZalraRia.Saga.Config.SagaSetting<bool>)ZalraRia.Saga.Config.SagaSettings.Find(ZalraRia.Saga.Config.SagaSettings.General.Section+"."+name); switches[module]=setting;return setting;}
  public static bool SneakSpeedActive => Active("sneak_speed");
  public static bool SneakEffectsActive => Active("sneak_effects");
  /// <summary>
