@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using ZalraRia.Saga.Skills;
 
 namespace ZalraRia.Saga.Runtime.Adopted.Grindstone;
 
@@ -295,7 +296,7 @@ public static class ParryWindow
       : 0;
 
     // 0.25 seconds is the base window, returned unchanged while the skill is inactive.
-    return 0.25f + bonus;
+    return DefenseRules.GameParryWindow + bonus;
   }
 }
 

@@ -1,3 +1,5 @@
+using ZalraRia.Saga.Config;
+
 namespace ZalraRia.Saga.Runtime.Adopted.Grindstone;
 
 /// <summary>Defense's settings, read from Saga's "5 - Defense" to "8 - Defense Guard" sections.</summary>
@@ -9,7 +11,7 @@ public static class DefenseSettings
 
   public static void Initialize(NativeConfiguration config)
   {
-    const string section = "5 - Defense";
+    const string section = SagaSettings.Defense.Section;
 
     ShowCallouts = config.Bind(section, "Show Callouts", true, "Show floating words where Defense events happen.");
     MaxHealth = config.Bind(section, "Max Health At 100", 25f, "Flat max health at level 100, linear from 0.");
@@ -37,7 +39,7 @@ public static class DefenseExperienceSettings
 
   public static void Initialize(NativeConfiguration config)
   {
-    const string section = "6 - Defense Experience";
+    const string section = SagaSettings.Defense.Experience;
 
     Multiplier = config.Bind(section, "Experience Multiplier", 1f, "Multiplies all Defense experience.");
     BlockExperience = config.Bind(section, "Block Experience", 1f, "Experience for a block, before the hit size.");
@@ -60,7 +62,7 @@ public static class DefenseMilestoneSettings
 
   public static void Initialize(NativeConfiguration config)
   {
-    const string section = "7 - Defense Milestones";
+    const string section = SagaSettings.Defense.Milestones;
 
     ShieldWallLevel = config.Bind(section, "Shield Wall Level", 50, "Level that unlocks Shield Wall.");
     ShieldWallRadius = config.Bind(section, "Shield Wall Radius", 4f, "Meters around a blocking player that are sheltered.");
@@ -78,7 +80,7 @@ public static class DefenseGuardSettings
 
   public static void Initialize(NativeConfiguration config)
   {
-    const string section = "8 - Defense Guard";
+    const string section = SagaSettings.Defense.Guard;
 
     BashChance = config.Bind(section, "Shield Bash Chance At 100", 15f, "Percent chance at level 100 that a block staggers the attacker.");
     Thorns = config.Bind(section, "Thorns At 100", 10f, "Percent of blocked damage returned to the attacker at level 100.");

@@ -1,3 +1,5 @@
+using ZalraRia.Saga.Config;
+
 namespace ZalraRia.Saga.Runtime.Adopted.Grindstone;
 
 /// <summary>The woodcutting settings the swing experience reads, from "10 - Woodcutting".</summary>
@@ -8,7 +10,7 @@ public static class WoodcuttingSettings
 
   public static void Initialize(NativeConfiguration config)
   {
-    const string section = "10 - Woodcutting";
+    const string section = SagaSettings.Woodcutting.Section;
 
     ExperienceMultiplier = config.Bind(section, "Experience Multiplier", 1f, "Multiplies all Woodcutting experience Saga gives.");
     TierScaling = config.Bind(section, "Tier Scaling", true, "Wood that needs a better axe gives more experience.");
@@ -26,7 +28,7 @@ public static class PickaxeSettings
 
   public static void Initialize(NativeConfiguration config)
   {
-    const string section = "14 - Mining";
+    const string section = SagaSettings.Mining.Section;
 
     ExperienceMultiplier = config.Bind(section, "Experience Multiplier", 1f, "Multiplies all Mining experience Saga gives.");
     PlainStoneItems = config.Bind(section, "Plain Stone Items", "Stone, Grausten", "Comma list of item prefabs that are plain stone, never ore.");
@@ -42,7 +44,7 @@ public static class ForagingSettings
 
   public static void Initialize(NativeConfiguration config)
   {
-    const string section = "19 - Foraging";
+    const string section = SagaSettings.Foraging.Section;
 
     ExperiencePerPick = config.Bind(section, "Experience Per Pick", 3f, "Foraging experience per wild pick, before the item and biome factors.");
     BiomeStep = config.Bind(section, "Experience Per Biome Step", 25f, "Percent more experience per biome step.");
@@ -60,7 +62,7 @@ public static class FishingSettings
 
   public static void Initialize(NativeConfiguration config)
   {
-    const string section = "21 - Fishing";
+    const string section = SagaSettings.Fishing.Section;
 
     ExperienceMultiplier = config.Bind(section, "Experience Multiplier", 1f, "Multiplies all Fishing experience Saga gives.");
     EmptyReelExperience = config.Bind(section, "Empty Reel Experience", 0f, "Percent of the game's reeling experience for an empty line.");

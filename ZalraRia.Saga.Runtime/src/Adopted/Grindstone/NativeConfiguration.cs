@@ -25,7 +25,7 @@ namespace ZalraRia.Saga.Runtime.Adopted.Grindstone {
             // not at Bind.
             if (grouped != null) return new NativeSetting<T>(() => (T)(object)NativeSaga.Active(grouped));
             // Death settings are looked up under Progression.
-            if (section == "6 - Death") section = "2 - Progression";
+            if (section == "6 - Death") section = SagaSettings.Progression.Section;
             // An unmapped section or key throws at Bind time rather than on the first read.
             SagaSetting setting = SagaSettings.Find(section + "." + key) ?? throw new InvalidOperationException("Unmapped reference setting: " + section + " / " + key);
             // Converts with the invariant culture, so a culture's decimal separator does not

@@ -16,7 +16,7 @@ public static class ForagingSkill
  /// Levels are read through this fixed type, so it has to equal the type the skill is registered
  /// under.
  /// </summary>
- public static global::Skills.SkillType Type=>(global::Skills.SkillType)1181927485;
+ public static global::Skills.SkillType Type=>(global::Skills.SkillType)SagaSkills.ForagingType;
  public static bool Active=>NativeSaga.Active("foraging");
  public static float Local()=>Of(Player.m_localPlayer);
  public static float Of(Player player)=>CyribexSkills.EffectiveLevel(player,Type);
