@@ -5,22 +5,22 @@ namespace ZalraRia.Saga.Runtime.Adopted.Grindstone;
 
 public static class MeleePages
 {
-    public static void Swords(SkillPage page)  { WeaponLines.Melee(page, SagaText.Text("gs_98cd5136792543c3")); }
-    public static void Knives(SkillPage page)  { WeaponLines.Melee(page, SagaText.Text("gs_59ad1e3d0a38e3ca")); }
-    public static void Clubs(SkillPage page)   { WeaponLines.Melee(page, SagaText.Text("gs_12e59267dc362a60")); }
-    public static void Polearms(SkillPage page) { WeaponLines.Melee(page, SagaText.Text("gs_c426038bc13061ec")); }
-    public static void Spears(SkillPage page)   { WeaponLines.Melee(page, SagaText.Text("gs_78eefaad618bc983")); }
+    public static void Swords(SkillPage page)  { WeaponLines.Write(page, SagaText.Text("gs_98cd5136792543c3")); }
+    public static void Knives(SkillPage page)  { WeaponLines.Write(page, SagaText.Text("gs_59ad1e3d0a38e3ca")); }
+    public static void Clubs(SkillPage page)   { WeaponLines.Write(page, SagaText.Text("gs_12e59267dc362a60")); }
+    public static void Polearms(SkillPage page) { WeaponLines.Write(page, SagaText.Text("gs_c426038bc13061ec")); }
+    public static void Spears(SkillPage page)   { WeaponLines.Write(page, SagaText.Text("gs_78eefaad618bc983")); }
 
     public static void Axes(SkillPage page)
     {
-        WeaponLines.Melee(page, SagaText.Text("gs_4e7473fdafe212a3"));
+        WeaponLines.Write(page, SagaText.Text("gs_4e7473fdafe212a3"));
 
         page.Line(SagaText.Text("gs_c63fe50d8c4a2043"), "Woodcutting", SagaText.Text("gs_65e3465f3e4abfef"));
     }
 
     public static void Unarmed(SkillPage page)
     {
-        WeaponLines.Melee(page, SagaText.Text("gs_ca0959c68d5fd4cb"));
+        WeaponLines.Write(page, SagaText.Text("gs_ca0959c68d5fd4cb"));
         Fists(page);
     }
 

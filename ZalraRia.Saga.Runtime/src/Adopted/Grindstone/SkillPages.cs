@@ -11,13 +11,13 @@ namespace ZalraRia.Saga.Runtime.Adopted.Grindstone;
 // Bows, crossbows and blocking keep the game's description of the skill as their about text.
 public static class RangedPages
 {
-    public static void Bows(SkillPage page)      { WeaponLines.Melee(page, page.About); }
-    public static void Crossbows(SkillPage page) { WeaponLines.Melee(page, page.About); }
+    public static void Bows(SkillPage page)      { WeaponLines.Write(page, page.About); }
+    public static void Crossbows(SkillPage page) { WeaponLines.Write(page, page.About); }
 }
 
 public static class BlockingPage
 {
-    public static void Write(SkillPage page) { WeaponLines.Melee(page, page.About); }
+    public static void Write(SkillPage page) { WeaponLines.Write(page, page.About); }
 }
 
 /// <summary>

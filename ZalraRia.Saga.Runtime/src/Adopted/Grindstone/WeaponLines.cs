@@ -9,7 +9,7 @@ namespace ZalraRia.Saga.Runtime.Adopted.Grindstone;
 public static class WeaponLines
 {
     /// <summary>The about text, then the equipped weapon's name, damage and cost.</summary>
-    public static void Melee(SkillPage page, string about)
+    public static void Write(SkillPage page, string about)
     {
         page.About = about;
 
