@@ -23,7 +23,7 @@ public static class DefenseSkill
   public static float Share(float percentAt100, float level) => SkillCurve.Share(percentAt100, level);
   public static bool Reached(float level, int milestone) => SkillCurve.Reached(level, milestone);
 
-  /// <summary>The local player's share of a treat; 0 while the module is off.</summary>
+  /// <summary>The local player's share of a perk's percent at 100; 0 while the module is off.</summary>
   public static float LocalShare(float percentAt100)
   {
     return Active ? Share(percentAt100, Local()) : 0;

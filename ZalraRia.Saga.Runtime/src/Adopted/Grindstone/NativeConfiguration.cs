@@ -5,7 +5,7 @@ namespace ZalraRia.Saga.Runtime.Adopted.Grindstone {
     using BepInEx;
     using BepInEx.Configuration;
 
-    /// <summary>Compatibility bridge for reference runtime files.</summary>
+    /// <summary>A setting of the Defense, gathering and death code, read from Saga's settings.</summary>
     public sealed class NativeSetting<T> {
         private readonly Func<T> read;
         internal NativeSetting(Func<T> read) => this.read = read;
@@ -15,7 +15,7 @@ namespace ZalraRia.Saga.Runtime.Adopted.Grindstone {
         public T Value => this.read();
     }
 
-    /// <summary>Compatibility bridge for the reference constructor call shape.</summary>
+    /// <summary>Binds those settings by section and key to Saga's settings, and adds YAML families to NativeData.</summary>
     public sealed class NativeConfiguration {
         public NativeSetting<T> Bind<T>(string section, string key, T value, string description, bool synced = true, AcceptableValueBase acceptableValues = null) {
             // These five keys are answered from their group's activity state instead of a stored
