@@ -21,7 +21,7 @@ namespace ZalraRia.Saga.Config
                 if (!SagaPresets.CanWrite(group, remoteClient))
                     continue;
                 var owned = group.Members.Contains(setting);
-                if ((object)setting == group.Selector || owned)
+                if (setting == group.Selector || owned)
                     pending[group] = owned || (pending.TryGetValue(group, out var was) && was);
             }
         }

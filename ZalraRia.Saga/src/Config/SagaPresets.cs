@@ -188,7 +188,7 @@ namespace ZalraRia.Saga.Config
                         // Every feature kind other than Resistance and Toggle needs a numeric
                         // range. A kind without one fails the build.
                         var range = PowerCatalog.Range(feature.Kind) ?? throw new InvalidOperationException(setting.Id);
-                        values[setting] = preset == SagaPreset.Vanilla ? 0f : FurtherFromZero((float)setting.DefaultValue, range.Item1, range.Item2);
+                        values[setting] = preset == SagaPreset.Vanilla ? 0f : FurtherFromZero((float)setting.DefaultValue, range.minimum, range.maximum);
                         break;
                 }
             }
@@ -201,21 +201,21 @@ namespace ZalraRia.Saga.Config
         /// </summary>
         private static SagaPresetGroup Make(SagaSetting<SagaPreset> selector, SagaSetting[] members, IReadOnlyDictionary<SagaSetting, object> vanilla, IReadOnlyDictionary<SagaSetting, object> relaxed)
             => new(selector, members, new Dictionary<SagaPreset, IReadOnlyDictionary<SagaSetting, object>> { [SagaPreset.Vanilla] = vanilla, [SagaPreset.CyriBexDefault] = members.ToDictionary(s => s, s => s.DefaultValue), [SagaPreset.Relaxed] = relaxed });
-        private static Dictionary<SagaSetting, object> Map(params ValueTuple<SagaSetting, object>[] pairs)
+        private static Dictionary<SagaSetting, object> Map(params (SagaSetting Setting, object Value)[] pairs)
         {
             var values = new Dictionary<SagaSetting, object>();
             foreach (var pair in pairs)
-                values.Add(pair.Item1, pair.Item2);
+                values.Add(pair.Setting, pair.Value);
             return values;
         }
 
-        private static Dictionary<SagaSetting, object> With(SagaSetting[] members, params ValueTuple<SagaSetting, object>[] replacements)
+        private static Dictionary<SagaSetting, object> With(SagaSetting[] members, params (SagaSetting Setting, object Value)[] replacements)
         {
             // Starts from the defaults, so only the listed settings differ from the default
             // preset.
             var values = members.ToDictionary(s => s, s => s.DefaultValue);
             foreach (var pair in replacements)
-                values[pair.Item1] = pair.Item2;
+                values[pair.Setting] = pair.Value;
             return values;
         }
     }
