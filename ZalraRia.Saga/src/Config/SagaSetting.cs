@@ -147,10 +147,10 @@ namespace ZalraRia.Saga.Config
         // An empty chord means off; "None" is the manager's own word for that.
         private static string NormalizeChord(string value)
         {
-            var v = (value ?? "").Trim();
+            var chord = (value ?? "").Trim();
             // Surrounding spaces are dropped and "none" matches in any case, so " Ctrl+K " becomes
             // "Ctrl+K" while "NONE" and "   " both become "".
-            return v.Length == 0 || string.Equals(v, "None", StringComparison.OrdinalIgnoreCase) ? "" : v;
+            return chord.Length == 0 || string.Equals(chord, "None", StringComparison.OrdinalIgnoreCase) ? "" : chord;
         }
 
         // A cheat built by a factory that takes no safe value is safe at its default.

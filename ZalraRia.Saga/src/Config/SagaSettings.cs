@@ -157,7 +157,7 @@ public static class SagaSettings
     private static SagaSetting FeatureSetting(PowerFeature f)
     {
         string section = PowerCatalog.Section(f.Power);
-        string text = FeatureDescription(f);
+        string description = FeatureDescription(f);
 
         // An unboxing cast must match the boxed type of Default exactly, so Default has to be a
         // Resistance, bool or float to match its Kind; otherwise the cast throws
@@ -166,16 +166,16 @@ public static class SagaSettings
         {
             case FeatureKind.Resistance:
                 return SagaSetting.Choice(section, f.Key, (Resistance)f.Default,
-                    SettingScope.ServerAuthoritative, text);
+                    SettingScope.ServerAuthoritative, description);
             case FeatureKind.Toggle:
-                return SagaSetting.Toggle(section, f.Key, (bool)f.Default, SettingScope.ServerAuthoritative, text);
+                return SagaSetting.Toggle(section, f.Key, (bool)f.Default, SettingScope.ServerAuthoritative, description);
             // Every Kind other than Resistance and Toggle is numeric. The null-forgiving ! only
             // silences the compiler: if Range returns null for a Kind, .Value throws
             // InvalidOperationException while the Lazy dictionary is being built.
             default:
                 (float min, float max) = PowerCatalog.Range(f.Kind)!.Value;
                 return SagaSetting.Number(section, f.Key, (float)f.Default, min, max,
-                    SettingScope.ServerAuthoritative, text);
+                    SettingScope.ServerAuthoritative, description);
         }
     }
 

@@ -104,9 +104,9 @@ namespace ZalraRia.Saga.Conversion
             foreach (var layer in layers ?? Enumerable.Empty<string>())
             {
                 number++;
-                var found = new List<string>();
-                var parsed = Parse(layer, found);
-                errors.AddRange(found.Select(error => "layer " + number + ": " + error));
+                var layerErrors = new List<string>();
+                var parsed = Parse(layer, layerErrors);
+                errors.AddRange(layerErrors.Select(error => "layer " + number + ": " + error));
                 Into(result, parsed, depth);
             }
             var text = new StringBuilder();

@@ -70,7 +70,7 @@ namespace ZalraRia.Saga.Conversion
             {
                 if (text == "On" || text == "Off")
                     return text == "On" ? "true" : "false";
-                return bool.TryParse(text, out var flag) ? (flag ? "true" : "false") : text;
+                return bool.TryParse(text, out var on) ? (on ? "true" : "false") : text;
             }
             if (type == typeof(float) || type == typeof(int))
             {
