@@ -411,8 +411,7 @@ public static class SagaSettings
     }
 
     /// <summary>
-    /// Defense uses four sections; the constants name each of them, and the literals in the fields
-    /// must match them.
+    /// Defense uses four sections; the constants name each of them, and the fields use them.
     /// </summary>
     public static class Defense
     {
@@ -422,113 +421,113 @@ public static class SagaSettings
         public const string Guard = "8 - Defense Guard";
 
         public static readonly SagaSetting<bool> ShowCallouts = LocalToggle(
-            "5 - Defense", "Show Callouts", true,
+            Section, "Show Callouts", true,
             "Show floating words such as Riposte!, Reflex! and Bash! where those Defense events happen. Your own display choice.");
-        public static readonly SagaSetting<float> MaxHealthAt100 = N("5 - Defense", "Max Health At 100",
+        public static readonly SagaSetting<float> MaxHealthAt100 = N(Section, "Max Health At 100",
             25f, 0f, 200f, "Flat max health at level 100, linear from 0.");
-        public static readonly SagaSetting<float> FoodHealthAt100 = N("5 - Defense", "Food Health At 100",
+        public static readonly SagaSetting<float> FoodHealthAt100 = N(Section, "Food Health At 100",
             10f, 0f, 100f, "Percent more health from food at level 100.");
-        public static readonly SagaSetting<float> DamageReductionAt100 = N("5 - Defense", "Damage Reduction At 100",
+        public static readonly SagaSetting<float> DamageReductionAt100 = N(Section, "Damage Reduction At 100",
             10f, 0f, 90f, "Percent less damage taken at level 100.");
-        public static readonly SagaSetting<float> RegenerationAt100 = N("5 - Defense", "Regeneration At 100",
+        public static readonly SagaSetting<float> RegenerationAt100 = N(Section, "Regeneration At 100",
             1f, 0f, 20f, "Percent of max health healed each interval out of combat at level 100.");
-        public static readonly SagaSetting<float> RegenerationInterval = N("5 - Defense", "Regeneration Interval",
+        public static readonly SagaSetting<float> RegenerationInterval = N(Section, "Regeneration Interval",
             10f, 1f, 60f, "Seconds between out-of-combat heals.");
-        public static readonly SagaSetting<float> OutOfCombatDelay = N("5 - Defense", "Out Of Combat Delay",
+        public static readonly SagaSetting<float> OutOfCombatDelay = N(Section, "Out Of Combat Delay",
             10f, 0f, 120f, "Seconds without damage before regeneration starts.");
-        public static readonly SagaSetting<float> PoiseAt100 = N("5 - Defense", "Poise At 100",
+        public static readonly SagaSetting<float> PoiseAt100 = N(Section, "Poise At 100",
             25f, 0f, 200f, "Percent higher stagger threshold at level 100.");
-        public static readonly SagaSetting<float> ParryWindowAt100 = N("5 - Defense", "Parry Window At 100",
+        public static readonly SagaSetting<float> ParryWindowAt100 = N(Section, "Parry Window At 100",
             0.1f, 0f, 0.5f, "Seconds added to the parry window at level 100.");
-        public static readonly SagaSetting<float> BlockStaminaReductionAt100 = N("5 - Defense",
+        public static readonly SagaSetting<float> BlockStaminaReductionAt100 = N(Section,
             "Block Stamina Reduction At 100", 10f, 0f, 100f, "Percent cheaper blocks at level 100.");
-        public static readonly SagaSetting<float> DodgeStaminaReductionAt100 = N("5 - Defense",
+        public static readonly SagaSetting<float> DodgeStaminaReductionAt100 = N(Section,
             "Dodge Stamina Reduction At 100", 10f, 0f, 100f, "Percent cheaper dodges at level 100.");
 
-        public static readonly SagaSetting<float> ExperienceMultiplier = N("6 - Defense Experience",
+        public static readonly SagaSetting<float> ExperienceMultiplier = N(Experience,
             "Experience Multiplier", 1f, 0f, 10f, "Multiplies all Defense experience.");
-        public static readonly SagaSetting<float> BlockExperience = N("6 - Defense Experience", "Block Experience",
+        public static readonly SagaSetting<float> BlockExperience = N(Experience, "Block Experience",
             1f, 0f, 20f, "Experience for a block, before the hit size.");
-        public static readonly SagaSetting<float> ParryMultiplier = N("6 - Defense Experience", "Parry Multiplier",
+        public static readonly SagaSetting<float> ParryMultiplier = N(Experience, "Parry Multiplier",
             2f, 0f, 10f, "A parry earns this many times a block.");
-        public static readonly SagaSetting<float> WeaponBlockShare = N("6 - Defense Experience", "Weapon Block Share",
+        public static readonly SagaSetting<float> WeaponBlockShare = N(Experience, "Weapon Block Share",
             50f, 0f, 100f, "Percent of block experience for a block without a shield.");
-        public static readonly SagaSetting<float> HitTakenExperience = N("6 - Defense Experience",
+        public static readonly SagaSetting<float> HitTakenExperience = N(Experience,
             "Hit Taken Experience", 0.5f, 0f, 20f, "Experience for an unblocked hit that hurt, before the hit size.");
         /// <summary>
         /// Lower limit 1 keeps this denominator above zero.
         /// </summary>
-        public static readonly SagaSetting<float> HitSizeDamage = N("6 - Defense Experience", "Hit Size Damage",
+        public static readonly SagaSetting<float> HitSizeDamage = N(Experience, "Hit Size Damage",
             10f, 1f, 1000f, "Damage of a hit of size 1; size grows with the square root of the damage.");
         /// <summary>
         /// With defaults 0.5 and 4, experience per hit is scaled by a factor between 0.5x and 4x,
         /// so a block at Block Experience 1 earns 0.5 to 4 before other multipliers.
         /// </summary>
-        public static readonly SagaSetting<float> MinHitSize = N("6 - Defense Experience", "Min Hit Size",
+        public static readonly SagaSetting<float> MinHitSize = N(Experience, "Min Hit Size",
             0.5f, 0f, 10f, "Smallest size a hit counts as for Defense experience, so light hits still earn a share. Block and hit experience is multiplied by the hit size.");
-        public static readonly SagaSetting<float> MaxHitSize = N("6 - Defense Experience", "Max Hit Size",
+        public static readonly SagaSetting<float> MaxHitSize = N(Experience, "Max Hit Size",
             4f, 0f, 20f, "Largest size a hit counts as for Defense experience, so very heavy hits do not give unlimited experience.");
-        public static readonly SagaSetting<float> ExperienceCooldown = N("6 - Defense Experience",
+        public static readonly SagaSetting<float> ExperienceCooldown = N(Experience,
             "Experience Cooldown", 0.5f, 0f, 10f, "Seconds after a hit that earned experience before the next can.");
         /// <summary>
         /// Lower limit 1, so a first block never earns less than an ordinary one.
         /// </summary>
-        public static readonly SagaSetting<float> FirstBlockBonus = N("6 - Defense Experience", "First Block Bonus",
+        public static readonly SagaSetting<float> FirstBlockBonus = N(Experience, "First Block Bonus",
             3f, 1f, 20f, "The first block against each kind of creature earns this many times as much.");
-        public static readonly SagaSetting<bool> PlayerHitsTrain = T("6 - Defense Experience", "Player Hits Train",
+        public static readonly SagaSetting<bool> PlayerHitsTrain = T(Experience, "Player Hits Train",
             false, "Hits from other players (PvP) train Defense.");
 
         /// <summary>
         /// Unlock levels 25, 50, 75 and 100 for Riposte, Shield Wall, Hardened and Last Stand. The
         /// Relaxed perk threshold preset lowers them to 10, 25, 50 and 75.
         /// </summary>
-        public static readonly SagaSetting<int> RiposteLevel = I("7 - Defense Milestones", "Riposte Level",
+        public static readonly SagaSetting<int> RiposteLevel = I(Milestones, "Riposte Level",
             25, 0, 101, "Level that unlocks Riposte: a parry empowers the next attack." + LevelNote);
-        public static readonly SagaSetting<float> RiposteWindow = N("7 - Defense Milestones", "Riposte Window", 2f, 0.5f, 10f, "Seconds after a parry the riposte stays ready.");
-        public static readonly SagaSetting<float> RiposteDamage = N("7 - Defense Milestones", "Riposte Damage", 25f, 0f, 300f, "Percent more damage of the riposte.");
-        public static readonly SagaSetting<int> ShieldWallLevel = I("7 - Defense Milestones", "Shield Wall Level",
+        public static readonly SagaSetting<float> RiposteWindow = N(Milestones, "Riposte Window", 2f, 0.5f, 10f, "Seconds after a parry the riposte stays ready.");
+        public static readonly SagaSetting<float> RiposteDamage = N(Milestones, "Riposte Damage", 25f, 0f, 300f, "Percent more damage of the riposte.");
+        public static readonly SagaSetting<int> ShieldWallLevel = I(Milestones, "Shield Wall Level",
             50, 0, 101, "Level that unlocks Shield Wall: blocking shelters nearby allies." + LevelNote);
-        public static readonly SagaSetting<float> ShieldWallRadius = N("7 - Defense Milestones",
+        public static readonly SagaSetting<float> ShieldWallRadius = N(Milestones,
             "Shield Wall Radius", 4f, 1f, 15f, "Meters around a blocking player that are sheltered.");
-        public static readonly SagaSetting<float> ShieldWallReduction = N("7 - Defense Milestones",
+        public static readonly SagaSetting<float> ShieldWallReduction = N(Milestones,
             "Shield Wall Reduction", 10f, 0f, 90f, "Percent less damage for sheltered allies.");
-        public static readonly SagaSetting<int> HardenedLevel = I("7 - Defense Milestones", "Hardened Level",
+        public static readonly SagaSetting<int> HardenedLevel = I(Milestones, "Hardened Level",
             75, 0, 101, "Level that unlocks Hardened: each hit taken stacks damage reduction." + LevelNote);
-        public static readonly SagaSetting<float> HardenedPerStack = N("7 - Defense Milestones", "Hardened Per Stack",
+        public static readonly SagaSetting<float> HardenedPerStack = N(Milestones, "Hardened Per Stack",
             3f, 0f, 30f, "Percent less damage per stack.");
         /// <summary>
         /// At the defaults, 5 stacks times 3 percent gives up to 15 percent less damage.
         /// </summary>
-        public static readonly SagaSetting<int> HardenedMaxStacks = I("7 - Defense Milestones", "Hardened Max Stacks",
+        public static readonly SagaSetting<int> HardenedMaxStacks = I(Milestones, "Hardened Max Stacks",
             5, 1, 20, "Most Hardened stacks you can hold at once. Each stack lowers damage taken by Hardened Per Stack.");
-        public static readonly SagaSetting<float> HardenedDuration = N("7 - Defense Milestones", "Hardened Duration",
+        public static readonly SagaSetting<float> HardenedDuration = N(Milestones, "Hardened Duration",
             8f, 1f, 60f, "Seconds the stacks last after the last hit.");
-        public static readonly SagaSetting<int> LastStandLevel = I("7 - Defense Milestones", "Last Stand Level",
+        public static readonly SagaSetting<int> LastStandLevel = I(Milestones, "Last Stand Level",
             100, 0, 101, "Level that unlocks Last Stand: a lethal hit leaves 1 health instead." + LevelNote);
-        public static readonly SagaSetting<float> LastStandCooldown = N("7 - Defense Milestones",
+        public static readonly SagaSetting<float> LastStandCooldown = N(Milestones,
             "Last Stand Cooldown", 600f, 10f, 7200f, "Seconds before Last Stand can save again.");
-        public static readonly SagaSetting<float> LastStandInvulnerability = N("7 - Defense Milestones",
+        public static readonly SagaSetting<float> LastStandInvulnerability = N(Milestones,
             "Last Stand Invulnerability", 2f, 0f, 10f, "Seconds of invulnerability after Last Stand.");
 
-        public static readonly SagaSetting<float> ReflexChanceAt100 = N("8 - Defense Guard", "Reflex Chance At 100",
+        public static readonly SagaSetting<float> ReflexChanceAt100 = N(Guard, "Reflex Chance At 100",
             10f, 0f, 100f, "Percent chance at level 100 to block a hit while not blocking.");
-        public static readonly SagaSetting<float> ShieldBashChanceAt100 = N("8 - Defense Guard",
+        public static readonly SagaSetting<float> ShieldBashChanceAt100 = N(Guard,
             "Shield Bash Chance At 100", 15f, 0f, 100f, "Percent chance at level 100 that a block staggers the attacker.");
-        public static readonly SagaSetting<float> ThornsAt100 = N("8 - Defense Guard", "Thorns At 100",
+        public static readonly SagaSetting<float> ThornsAt100 = N(Guard, "Thorns At 100",
             10f, 0f, 200f, "Percent of blocked damage returned to the attacker at level 100.");
-        public static readonly SagaSetting<float> AdrenalineBonusAt100 = N("8 - Defense Guard",
+        public static readonly SagaSetting<float> AdrenalineBonusAt100 = N(Guard,
             "Adrenaline Bonus At 100", 25f, 0f, 100f, "Percent more adrenaline from blocks at level 100.");
-        public static readonly SagaSetting<float> ShieldWearReductionAt100 = N("8 - Defense Guard",
+        public static readonly SagaSetting<float> ShieldWearReductionAt100 = N(Guard,
             "Shield Wear Reduction At 100", 50f, 0f, 100f, "Percent less shield wear at level 100.");
-        public static readonly SagaSetting<float> KnockbackReductionAt100 = N("8 - Defense Guard",
+        public static readonly SagaSetting<float> KnockbackReductionAt100 = N(Guard,
             "Knockback Reduction At 100", 50f, 0f, 100f, "Percent less knockback at level 100.");
-        public static readonly SagaSetting<float> DesperationHealth = N("8 - Defense Guard", "Desperation Health",
+        public static readonly SagaSetting<float> DesperationHealth = N(Guard, "Desperation Health",
             25f, 0f, 100f, "Below this percent of max health, Desperation multiplies the damage reduction.");
         /// <summary>
         /// Lower limit 1, so Desperation never weakens the damage reduction. At the defaults, 10
         /// percent becomes 20 percent below a quarter of max health.
         /// </summary>
-        public static readonly SagaSetting<float> DesperationMultiplier = N("8 - Defense Guard",
+        public static readonly SagaSetting<float> DesperationMultiplier = N(Guard,
             "Desperation Multiplier", 2f, 1f, 5f, "Damage reduction multiplier while desperate.");
     }
 
@@ -539,21 +538,21 @@ public static class SagaSettings
         /// <summary>
         /// Lower limit 1 keeps crouched speed at least the game's own crouch speed.
         /// </summary>
-        public static readonly SagaSetting<float> SpeedAt100 = N("9 - Sneak", "Sneak Speed At 100",
+        public static readonly SagaSetting<float> SpeedAt100 = N(Section, "Sneak Speed At 100",
             1.5f, 1f, 2.5f, "Crouched speed at Sneak level 100, times the game's crouch speed (linear from level 0).");
         /// <summary>
         /// Range 1 to 2; the default of 2 is already the maximum.
         /// </summary>
-        public static readonly SagaSetting<float> VisibilitySkillFactor = N("9 - Sneak", "Visibility Skill Factor",
+        public static readonly SagaSetting<float> VisibilitySkillFactor = N(Section, "Visibility Skill Factor",
             2f, 1f, 2f, "Multiplies the Sneak skill's visibility reduction while crouching; visibility never drops below 0.1.");
-        public static readonly SagaSetting<float> BackstabExperience = N("9 - Sneak", "Backstab Experience",
+        public static readonly SagaSetting<float> BackstabExperience = N(Section, "Backstab Experience",
             1f, 0f, 10f, "Sneak experience for each successful backstab.");
-        public static readonly SagaSetting<bool> KeepCrouching = T("9 - Sneak", "Keep Crouching Through Damage Over Time",
+        public static readonly SagaSetting<bool> KeepCrouching = T(Section, "Keep Crouching Through Damage Over Time",
             true, "Fire, spirit and poison ticks do not stand you up; direct, lethal, stagger and knockback hits still do.");
     }
 
     /// <summary>
-    /// Woodcutting spans four sections; keep the field literals equal to these constants.
+    /// Woodcutting spans four sections, named by these constants.
     /// </summary>
     public static class Woodcutting
     {
@@ -563,65 +562,65 @@ public static class SagaSettings
         public const string Finds = "13 - Wood Finds";
 
         public static readonly SagaSetting<bool> ShowCallouts = LocalToggle(
-            "10 - Woodcutting", "Show Callouts", true,
+            Section, "Show Callouts", true,
             "Show floating words such as Timber!, Clean split! and finds above trees and logs near you. Your own display choice.");
-        public static readonly SagaSetting<float> ExperienceMultiplier = N("10 - Woodcutting",
+        public static readonly SagaSetting<float> ExperienceMultiplier = N(Section,
             "Experience Multiplier", 1f, 0f, 10f, "Multiplies all Woodcutting experience Saga gives.");
-        public static readonly SagaSetting<bool> TierScaling = T("10 - Woodcutting", "Tier Scaling", true,
+        public static readonly SagaSetting<bool> TierScaling = T(Section, "Tier Scaling", true,
             "Wood that needs a better axe gives more experience.");
-        public static readonly SagaSetting<float> TierExperience = N("10 - Woodcutting",
+        public static readonly SagaSetting<float> TierExperience = N(Section,
             "Tier Experience Per Tool Tier", 50f, 0f, 500f, "Percent more experience per tool tier the wood needs.");
-        public static readonly SagaSetting<float> SmallWoodHealth = N("10 - Woodcutting", "Small Wood Health",
+        public static readonly SagaSetting<float> SmallWoodHealth = N(Section, "Small Wood Health",
             30f, 0f, 200f, "Wood with less health than this is small wood.");
-        public static readonly SagaSetting<float> SmallWoodExperience = N("10 - Woodcutting",
+        public static readonly SagaSetting<float> SmallWoodExperience = N(Section,
             "Small Wood Experience", 25f, 0f, 100f, "Percent of swing experience small wood gives.");
-        public static readonly SagaSetting<float> FellExperience = N("10 - Woodcutting", "Fell Experience",
+        public static readonly SagaSetting<float> FellExperience = N(Section, "Fell Experience",
             5f, 0f, 100f, "Experience for felling a tree.");
-        public static readonly SagaSetting<float> SplitExperience = N("10 - Woodcutting", "Split Experience",
+        public static readonly SagaSetting<float> SplitExperience = N(Section, "Split Experience",
             2f, 0f, 100f, "Experience for splitting a log that drops wood.");
-        public static readonly SagaSetting<float> DiscoveryMultiplier = N("10 - Woodcutting",
+        public static readonly SagaSetting<float> DiscoveryMultiplier = N(Section,
             "Discovery Multiplier", 3f, 1f, 10f, "The first fell of each kind of tree earns this many times as much.");
 
-        public static readonly SagaSetting<float> FallPushAt100 = N("11 - Felling", "Fall Push At 100",
+        public static readonly SagaSetting<float> FallPushAt100 = N(Felling, "Fall Push At 100",
             900f, 0f, 3000f, "Percent stronger push of a falling tree away from the chopper at level 100.");
-        public static readonly SagaSetting<float> LogSafetyAt100 = N("11 - Felling", "Log Safety At 100",
+        public static readonly SagaSetting<float> LogSafetyAt100 = N(Felling, "Log Safety At 100",
             100f, 0f, 100f, "Percent less damage from your own falling logs at level 100.");
-        public static readonly SagaSetting<float> DominoImpactAt100 = N("11 - Felling", "Domino Impact At 100",
+        public static readonly SagaSetting<float> DominoImpactAt100 = N(Felling, "Domino Impact At 100",
             200f, 0f, 1000f, "Percent impact damage a falling tree deals to trees it hits at level 100.");
-        public static readonly SagaSetting<int> DominoMaxChain = I("11 - Felling", "Domino Max Chain",
+        public static readonly SagaSetting<int> DominoMaxChain = I(Felling, "Domino Max Chain",
             5, 1, 50, "Most trees one fell can bring down.");
-        public static readonly SagaSetting<float> CleanFellAt100 = N("11 - Felling", "Clean Fell At 100",
+        public static readonly SagaSetting<float> CleanFellAt100 = N(Felling, "Clean Fell At 100",
             100f, 0f, 100f, "Percent chance at level 100 that the stump goes with the tree.");
-        public static readonly SagaSetting<float> ReplantingAt100 = N("11 - Felling", "Replanting At 100",
+        public static readonly SagaSetting<float> ReplantingAt100 = N(Felling, "Replanting At 100",
             50f, 0f, 100f, "Percent chance at level 100 that a sapling is planted for free.");
 
-        public static readonly SagaSetting<float> StaminaRefundAt100 = N("12 - Chopping", "Stamina Refund At 100",
+        public static readonly SagaSetting<float> StaminaRefundAt100 = N(Chopping, "Stamina Refund At 100",
             30f, 0f, 100f, "Percent of swing stamina refunded on wood hits at level 100.");
-        public static readonly SagaSetting<float> AxeWearReductionAt100 = N("12 - Chopping",
+        public static readonly SagaSetting<float> AxeWearReductionAt100 = N(Chopping,
             "Axe Wear Reduction At 100", 50f, 0f, 100f, "Percent less axe wear at level 100.");
-        public static readonly SagaSetting<float> CleanSplitChanceAt100 = N("12 - Chopping",
+        public static readonly SagaSetting<float> CleanSplitChanceAt100 = N(Chopping,
             "Clean Split Chance At 100", 20f, 0f, 100f, "Percent chance at level 100 of a clean split.");
-        public static readonly SagaSetting<float> CleanSplitBonus = N("12 - Chopping", "Clean Split Bonus",
+        public static readonly SagaSetting<float> CleanSplitBonus = N(Chopping, "Clean Split Bonus",
             50f, 0f, 500f, "Percent more wood from a clean split.");
-        public static readonly SagaSetting<float> OldGrowthBonus = N("12 - Chopping", "Old Growth Bonus",
+        public static readonly SagaSetting<float> OldGrowthBonus = N(Chopping, "Old Growth Bonus",
             100f, 0f, 500f, "Percent more wood from the largest trees.");
         /// <summary>
         /// Old Growth Start and Old Growth Full are percentiles from 0 to 100. The bonus runs from
         /// Start to Full, so Start is meant to stay at or below Full.
         /// </summary>
-        public static readonly SagaSetting<float> OldGrowthStart = N("12 - Chopping", "Old Growth Start",
+        public static readonly SagaSetting<float> OldGrowthStart = N(Chopping, "Old Growth Start",
             50f, 0f, 100f, "Tree size percentile where the old-growth bonus starts.");
-        public static readonly SagaSetting<float> OldGrowthFull = N("12 - Chopping", "Old Growth Full",
+        public static readonly SagaSetting<float> OldGrowthFull = N(Chopping, "Old Growth Full",
             100f, 0f, 100f, "Tree size percentile with the full old-growth bonus.");
 
-        public static readonly SagaSetting<float> FindChanceAt0 = N("13 - Wood Finds", "Find Chance At 0",
+        public static readonly SagaSetting<float> FindChanceAt0 = N(Finds, "Find Chance At 0",
             2f, 0f, 100f, "Percent chance of a find in a felled tree at level 0.");
-        public static readonly SagaSetting<float> FindChanceAt100 = N("13 - Wood Finds", "Find Chance At 100",
+        public static readonly SagaSetting<float> FindChanceAt100 = N(Finds, "Find Chance At 100",
             15f, 0f, 100f, "Percent chance of a find in a felled tree at level 100.");
     }
 
     /// <summary>
-    /// Mining spans five sections; keep the field literals equal to these constants.
+    /// Mining spans five sections, named by these constants.
     /// </summary>
     public static class Mining
     {
@@ -632,77 +631,77 @@ public static class SagaSettings
         public const string Finds = "18 - Mine Finds";
 
         public static readonly SagaSetting<bool> ShowCallouts = LocalToggle(
-            "14 - Mining", "Show Callouts", true,
+            Section, "Show Callouts", true,
             "Show floating words such as Clean strike!, the Echo's distance and finds above rocks near you. Your own display choice.");
         /// <summary>
         /// The entered list is normalized by NameList.Normalize before use.
         /// </summary>
         public static readonly SagaSetting<string> PlainStoneItems = SagaSetting.Text(
-            "14 - Mining", "Plain Stone Items", "Stone, Grausten", SettingScope.ServerAuthoritative,
+            Section, "Plain Stone Items", "Stone, Grausten", SettingScope.ServerAuthoritative,
             "Comma list of item prefabs that are plain stone, never ore.", NameList.Normalize);
-        public static readonly SagaSetting<float> ExperienceMultiplier = N("14 - Mining",
+        public static readonly SagaSetting<float> ExperienceMultiplier = N(Section,
             "Experience Multiplier", 1f, 0f, 10f, "Multiplies all Mining experience Saga gives.");
-        public static readonly SagaSetting<float> BiomeStep = N("14 - Mining", "Experience Per Biome Step",
+        public static readonly SagaSetting<float> BiomeStep = N(Section, "Experience Per Biome Step",
             25f, 0f, 200f, "Percent more swing experience per biome step (Meadows 0 to Ashlands and Deep North 6).");
-        public static readonly SagaSetting<float> OreBonus = N("14 - Mining", "Ore Experience Bonus",
+        public static readonly SagaSetting<float> OreBonus = N(Section, "Ore Experience Bonus",
             50f, 0f, 500f, "Percent more experience from ore deposits.");
-        public static readonly SagaSetting<float> CleanStrikeExperience = N("14 - Mining", "Clean Strike Experience",
+        public static readonly SagaSetting<float> CleanStrikeExperience = N(Section, "Clean Strike Experience",
             1f, 0f, 100f, "Experience for a clean strike.");
-        public static readonly SagaSetting<float> DiscoveryExperience = N("14 - Mining", "Discovery Experience",
+        public static readonly SagaSetting<float> DiscoveryExperience = N(Section, "Discovery Experience",
             10f, 0f, 1000f, "Experience for the first hit on each kind of ore deposit.");
 
         /// <summary>
         /// Chance and window each have an At 0 and an At 100 value: by default 10 to 40 percent and
         /// 2.6 to 5.6 seconds.
         /// </summary>
-        public static readonly SagaSetting<float> SeamChanceAt0 = N("15 - Seams", "Seam Chance At 0",
+        public static readonly SagaSetting<float> SeamChanceAt0 = N(Seams, "Seam Chance At 0",
             10f, 0f, 100f, "Percent chance at level 0 that a swing opens a seam.");
-        public static readonly SagaSetting<float> SeamChanceAt100 = N("15 - Seams", "Seam Chance At 100",
+        public static readonly SagaSetting<float> SeamChanceAt100 = N(Seams, "Seam Chance At 100",
             40f, 0f, 100f, "Percent chance at level 100 that a swing opens a seam.");
-        public static readonly SagaSetting<float> SeamWindowAt0 = N("15 - Seams", "Seam Window At 0",
+        public static readonly SagaSetting<float> SeamWindowAt0 = N(Seams, "Seam Window At 0",
             2.6f, 0.5f, 30f, "Seconds a seam stays open at level 0.");
-        public static readonly SagaSetting<float> SeamWindowAt100 = N("15 - Seams", "Seam Window At 100",
+        public static readonly SagaSetting<float> SeamWindowAt100 = N(Seams, "Seam Window At 100",
             5.6f, 0.5f, 30f, "Seconds a seam stays open at level 100.");
-        public static readonly SagaSetting<float> CleanStrikeDamage = N("15 - Seams", "Clean Strike Damage",
+        public static readonly SagaSetting<float> CleanStrikeDamage = N(Seams, "Clean Strike Damage",
             2f, 1f, 10f, "Damage multiplier of a clean strike.");
-        public static readonly SagaSetting<int> UnbrokenLevel = I("15 - Seams", "Unbroken Level", 100, 0, 101,
+        public static readonly SagaSetting<int> UnbrokenLevel = I(Seams, "Unbroken Level", 100, 0, 101,
             "Level that unlocks Unbroken chains of clean strikes." + LevelNote);
-        public static readonly SagaSetting<float> UnbrokenBonusPerLink = N("15 - Seams", "Unbroken Bonus Per Link",
+        public static readonly SagaSetting<float> UnbrokenBonusPerLink = N(Seams, "Unbroken Bonus Per Link",
             20f, 0f, 200f, "Percent more damage per link of an Unbroken chain.");
-        public static readonly SagaSetting<int> UnbrokenMaxLinks = I("15 - Seams", "Unbroken Max Links",
+        public static readonly SagaSetting<int> UnbrokenMaxLinks = I(Seams, "Unbroken Max Links",
             5, 1, 50, "Most links of an Unbroken chain.");
 
         /// <summary>
         /// The three star shares are separate percents of deposits and are not forced to sum to at
         /// most 100; the defaults total 40.
         /// </summary>
-        public static readonly SagaSetting<float> VeinChance1 = N("16 - Veins", "Vein Chance 1 Star",
+        public static readonly SagaSetting<float> VeinChance1 = N(Veins, "Vein Chance 1 Star",
             25f, 0f, 100f, "Percent of ore deposits with one star.");
-        public static readonly SagaSetting<float> VeinChance2 = N("16 - Veins", "Vein Chance 2 Stars",
+        public static readonly SagaSetting<float> VeinChance2 = N(Veins, "Vein Chance 2 Stars",
             11f, 0f, 100f, "Percent of ore deposits with two stars.");
-        public static readonly SagaSetting<float> VeinChance3 = N("16 - Veins", "Vein Chance 3 Stars",
+        public static readonly SagaSetting<float> VeinChance3 = N(Veins, "Vein Chance 3 Stars",
             4f, 0f, 100f, "Percent of ore deposits with three stars.");
-        public static readonly SagaSetting<float> VeinBonusPerStar = N("16 - Veins", "Vein Bonus Per Star",
+        public static readonly SagaSetting<float> VeinBonusPerStar = N(Veins, "Vein Bonus Per Star",
             25f, 0f, 500f, "Percent more drop rolls per vein star.");
-        public static readonly SagaSetting<int> ReadTheRockLevel = I("16 - Veins", "Read The Rock Level",
+        public static readonly SagaSetting<int> ReadTheRockLevel = I(Veins, "Read The Rock Level",
             25, 0, 101, "Level that shows vein stars on hover." + LevelNote);
-        public static readonly SagaSetting<int> EchoLevel = I("16 - Veins", "Echo Level", 50, 0, 101,
+        public static readonly SagaSetting<int> EchoLevel = I(Veins, "Echo Level", 50, 0, 101,
             "Level that unlocks Echo, a ping toward the nearest unfound deposit." + LevelNote);
-        public static readonly SagaSetting<float> EchoRadius = N("16 - Veins", "Echo Radius", 40f, 5f, 100f,
+        public static readonly SagaSetting<float> EchoRadius = N(Veins, "Echo Radius", 40f, 5f, 100f,
             "Meters Echo searches.");
-        public static readonly SagaSetting<float> EchoCooldown = N("16 - Veins", "Echo Cooldown", 10f, 0f, 600f,
+        public static readonly SagaSetting<float> EchoCooldown = N(Veins, "Echo Cooldown", 10f, 0f, 600f,
             "Seconds between echoes.");
 
-        public static readonly SagaSetting<float> ExtraOreChanceAt100 = N("17 - Mining Perks",
+        public static readonly SagaSetting<float> ExtraOreChanceAt100 = N(Perks,
             "Extra Ore Chance At 100", 30f, 0f, 100f, "Percent chance at level 100 of an extra ore drop.");
-        public static readonly SagaSetting<float> PickaxeWearReductionAt100 = N("17 - Mining Perks",
+        public static readonly SagaSetting<float> PickaxeWearReductionAt100 = N(Perks,
             "Pickaxe Wear Reduction At 100", 50f, 0f, 100f, "Percent less pickaxe wear at level 100.");
-        public static readonly SagaSetting<float> SplashDamageAt100 = N("17 - Mining Perks", "Splash Damage At 100",
+        public static readonly SagaSetting<float> SplashDamageAt100 = N(Perks, "Splash Damage At 100",
             15f, 0f, 200f, "Damage to touching rock chunks at level 100.");
 
-        public static readonly SagaSetting<float> FindChanceAt0 = N("18 - Mine Finds", "Find Chance At 0",
+        public static readonly SagaSetting<float> FindChanceAt0 = N(Finds, "Find Chance At 0",
             0.2f, 0f, 100f, "Percent chance of a mine find at level 0.");
-        public static readonly SagaSetting<float> FindChanceAt100 = N("18 - Mine Finds", "Find Chance At 100",
+        public static readonly SagaSetting<float> FindChanceAt100 = N(Finds, "Find Chance At 100",
             1f, 0f, 100f, "Percent chance of a mine find at level 100.");
     }
 
@@ -838,30 +837,30 @@ public static class SagaSettings
     {
         public const string Section = "23 - Bites";
 
-        public static readonly SagaSetting<float> BiteChanceAt100 = N("23 - Bites", "Bite Chance At 100",
+        public static readonly SagaSetting<float> BiteChanceAt100 = N(Section, "Bite Chance At 100",
             100f, 0f, 500f, "Percent more bite chance at level 100.");
-        public static readonly SagaSetting<float> DawnAndDuskBonus = N("23 - Bites", "Dawn And Dusk Bite Bonus",
+        public static readonly SagaSetting<float> DawnAndDuskBonus = N(Section, "Dawn And Dusk Bite Bonus",
             50f, 0f, 500f, "Percent more bite chance at dawn and dusk.");
-        public static readonly SagaSetting<float> RainBonus = N("23 - Bites", "Rain Bite Bonus",
+        public static readonly SagaSetting<float> RainBonus = N(Section, "Rain Bite Bonus",
             25f, 0f, 500f, "Percent more bite chance in rain.");
         /// <summary>
         /// Normalized through NameList.Normalize. An empty list turns chum off entirely.
         /// </summary>
-        public static readonly SagaSetting<string> ChumItems = SagaSetting.Text("23 - Bites", "Chum Items",
+        public static readonly SagaSetting<string> ChumItems = SagaSetting.Text(Section, "Chum Items",
             "Entrails, Bloodbag", SettingScope.ServerAuthoritative,
             "Comma list of items that can be thrown as chum. Empty turns chum off.",
             NameList.Normalize);
-        public static readonly SagaSetting<float> ChumBonus = N("23 - Bites", "Chum Bite Bonus",
+        public static readonly SagaSetting<float> ChumBonus = N(Section, "Chum Bite Bonus",
             100f, 0f, 500f, "Percent more bite chance near chum.");
-        public static readonly SagaSetting<float> ChumRadius = N("23 - Bites", "Chum Radius",
+        public static readonly SagaSetting<float> ChumRadius = N(Section, "Chum Radius",
             12f, 1f, 50f, "Meters around chum that bite more.");
-        public static readonly SagaSetting<float> ChumDuration = N("23 - Bites", "Chum Duration",
+        public static readonly SagaSetting<float> ChumDuration = N(Section, "Chum Duration",
             60f, 10f, 3600f, "Seconds chum lasts.");
-        public static readonly SagaSetting<int> SpeciesSenseLevel = I("23 - Bites", "Species Sense Level",
+        public static readonly SagaSetting<int> SpeciesSenseLevel = I(Section, "Species Sense Level",
             25, 0, 101, "Level that names the species on the line." + LevelNote);
-        public static readonly SagaSetting<int> SizeSenseLevel = I("23 - Bites", "Size Sense Level",
+        public static readonly SagaSetting<int> SizeSenseLevel = I(Section, "Size Sense Level",
             50, 0, 101, "Level that tells the size on the line." + LevelNote);
-        public static readonly SagaSetting<int> WaterSenseLevel = I("23 - Bites", "Water Sense Level",
+        public static readonly SagaSetting<int> WaterSenseLevel = I(Section, "Water Sense Level",
             75, 0, 101, "Level that tells which fish the water holds." + LevelNote);
     }
 
@@ -873,18 +872,18 @@ public static class SagaSettings
     {
         public const string Section = "26 - Cheats";
 
-        public static readonly SagaSetting<bool> PowerCommands = SagaSetting.Toggle("26 - Cheats",
+        public static readonly SagaSetting<bool> PowerCommands = SagaSetting.Toggle(Section,
             "Power Commands", false, SettingScope.Cheat,
             "Cheat. Enables saga givekills and saga resetkills; the server still checks the admin list for another player. Off whenever the server blocks cheats.",
             cheatFromConfigFile: false);
-        public static readonly SagaSetting<bool> MasteryOverride = SagaSetting.Toggle("26 - Cheats",
+        public static readonly SagaSetting<bool> MasteryOverride = SagaSetting.Toggle(Section,
             "Mastery Override", false, SettingScope.Cheat,
             "Cheat. Every power acts at Mastery Override Level. Off whenever the server blocks cheats.",
             cheatFromConfigFile: false);
         /// <summary>
         /// Range 0 to 100, with no 101 off value, because Mastery Override itself is the switch.
         /// </summary>
-        public static readonly SagaSetting<int> MasteryOverrideLevel = I("26 - Cheats",
+        public static readonly SagaSetting<int> MasteryOverrideLevel = I(Section,
             "Mastery Override Level", 7, 0, 100,
             "While Mastery Override is on: the mastery level of every power.");
     }
@@ -921,7 +920,7 @@ public static class SagaSettings
     {
         public const string Section = "28 - Import";
 
-        public static readonly SagaSetting<string> ImportedSources = SagaSetting.Text("28 - Import",
+        public static readonly SagaSetting<string> ImportedSources = SagaSetting.Text(Section,
             "Imported Sources", "", SettingScope.Local, "Managed by Saga: source files already imported.",
             t => (t ?? "").Trim(), managed: true);
     }
