@@ -261,8 +261,7 @@ public static class SagaSettings
         id is not null && byId.Value.TryGetValue(id.Trim(), out SagaSetting? setting) ? setting : null;
 
     /// <summary>
-    /// Master and per-skill switches. The setting fields repeat the section name as a literal, so
-    /// that literal must stay identical to Section or the setting lands in a different section.
+    /// Master and per-skill switches.
     /// </summary>
     public static class General
     {
@@ -272,35 +271,35 @@ public static class SagaSettings
         /// Master switch for the whole add-on. Its help text says skill levels are kept while it is
         /// off.
         /// </summary>
-        public static readonly SagaSetting<bool> Enabled = T("1 - General", "Enabled", true,
+        public static readonly SagaSetting<bool> Enabled = T(Section, "Enabled", true,
             "Whole product. Off: powers and skills behave as the game does; skill levels are kept.");
-        public static readonly SagaSetting<bool> PowersEnabled = T("1 - General", "Powers Enabled", true,
+        public static readonly SagaSetting<bool> PowersEnabled = T(Section, "Powers Enabled", true,
             "Boss powers as permanent passives that deepen with boss kills.");
-        public static readonly SagaSetting<bool> DefenseEnabled = T("1 - General", "Defense Enabled", true,
+        public static readonly SagaSetting<bool> DefenseEnabled = T(Section, "Defense Enabled", true,
             "Defense skill perks. Off: fights play as in the game; levels are kept.");
-        public static readonly SagaSetting<bool> SneakEnabled = T("1 - General", "Sneak Enabled", true,
+        public static readonly SagaSetting<bool> SneakEnabled = T(Section, "Sneak Enabled", true,
             "Sneak speed, visibility, quieter crouched noise, stronger eligible backstabs, backstab experience and crouch keep.");
-        public static readonly SagaSetting<bool> WoodcuttingEnabled = T("1 - General", "Woodcutting Enabled", true,
+        public static readonly SagaSetting<bool> WoodcuttingEnabled = T(Section, "Woodcutting Enabled", true,
             "Woodcutting experience, felling, chopping and finds.");
-        public static readonly SagaSetting<bool> MiningEnabled = T("1 - General", "Mining Enabled", true,
+        public static readonly SagaSetting<bool> MiningEnabled = T(Section, "Mining Enabled", true,
             "Mining experience, seams, veins, perks and finds.");
-        public static readonly SagaSetting<bool> ForagingEnabled = T("1 - General", "Foraging Enabled", true,
+        public static readonly SagaSetting<bool> ForagingEnabled = T(Section, "Foraging Enabled", true,
             "Foraging skill experience, yield and sweep picking.");
-        public static readonly SagaSetting<bool> DodgingEnabled = T("1 - General", "Dodging Enabled", true,
+        public static readonly SagaSetting<bool> DodgingEnabled = T(Section, "Dodging Enabled", true,
             "Dodge skill perks: longer dodge windows, Counter at Dodge 50 and Heavy Roll while over-encumbered at 75. Off: the game's dodge; levels are kept.");
-        public static readonly SagaSetting<bool> WeaponMasteryEnabled = T("1 - General", "Weapon Mastery Enabled", true,
+        public static readonly SagaSetting<bool> WeaponMasteryEnabled = T(Section, "Weapon Mastery Enabled", true,
             "Weapon Switch experience and weapon milestones. The saved Weapon Switch option still controls its experience boost separately.");
-        public static readonly SagaSetting<bool> SwimmingEnabled = T("1 - General", "Swimming Enabled", true,
+        public static readonly SagaSetting<bool> SwimmingEnabled = T(Section, "Swimming Enabled", true,
             "Shorter Wet, delayed and softer drowning, and farther body pickup while swimming. Off keeps skill levels.");
-        public static readonly SagaSetting<bool> RidingEnabled = T("1 - General", "Riding Enabled", true,
+        public static readonly SagaSetting<bool> RidingEnabled = T(Section, "Riding Enabled", true,
             "Riding skill perks: faster gallop and less damage to your mount. Off keeps skill levels.");
-        public static readonly SagaSetting<bool> JumpingEnabled = T("1 - General", "Jumping Enabled", true,
+        public static readonly SagaSetting<bool> JumpingEnabled = T(Section, "Jumping Enabled", true,
             "Cheaper jumps, safer falls and a forward landing roll at Jump 50. Off keeps skill levels.");
-        public static readonly SagaSetting<bool> RunningEnabled = T("1 - General", "Running Enabled", true,
+        public static readonly SagaSetting<bool> RunningEnabled = T(Section, "Running Enabled", true,
             "Running carry capacity, encumbered stamina savings and Second Wind. Off keeps skill levels.");
-        public static readonly SagaSetting<bool> FishingEnabled = T("1 - General", "Fishing Enabled", true,
+        public static readonly SagaSetting<bool> FishingEnabled = T(Section, "Fishing Enabled", true,
             "Fishing fight, bites, big fish, catch rewards and the angler's log.");
-        public static readonly SagaSetting<bool> CraftingEnabled = T("1 - General", "Crafting Enabled", true,
+        public static readonly SagaSetting<bool> CraftingEnabled = T(Section, "Crafting Enabled", true,
             "Maker's Mark, Sturdy Build, Thrifty and Journeyman. Off keeps skill levels.");
     }
 
@@ -312,49 +311,49 @@ public static class SagaSettings
     {
         public const string Section = "2 - Progression";
 
-        public static readonly SagaSetting<float> SkillLossOnDeath = N("2 - Progression", "Skill Loss On Death",
+        public static readonly SagaSetting<float> SkillLossOnDeath = N(Section, "Skill Loss On Death",
             5f, 0f, 100f,
             "Percent of every skill lost on death; the world's death penalty modifier still scales it.");
-        public static readonly SagaSetting<bool> LoseProgressOnDeath = T("2 - Progression", "Lose Progress On Death",
+        public static readonly SagaSetting<bool> LoseProgressOnDeath = T(Section, "Lose Progress On Death",
             true, "Death also clears the progress toward each next level. Off: that progress is kept.");
         /// <summary>
         /// The last argument normalizes the entered text through
         /// Progression.SkillLossOverrides.Normalize. An empty value means no overrides, so every
         /// skill uses Skill Loss On Death.
         /// </summary>
-        public static readonly SagaSetting<string> SkillLossOverrides = SagaSetting.Text("2 - Progression",
+        public static readonly SagaSetting<string> SkillLossOverrides = SagaSetting.Text(Section,
             "Skill Loss Overrides", "", SettingScope.ServerAuthoritative,
             "Per-skill exceptions to Skill Loss On Death, as Skill=Percent entries separated by commas, for example Swords=0, Run=10. A listed skill loses its own percent (0 to 100) on death; every other skill uses Skill Loss On Death. Empty: every skill uses it. Host or server; applies at the next death.",
             ZalraRia.Saga.Progression.SkillLossOverrides.Normalize);
-        public static readonly SagaSetting<bool> CatchUp = T("2 - Progression", "Catch Up", true,
+        public static readonly SagaSetting<bool> CatchUp = T(Section, "Catch Up", true,
             "Skills below their historical best base level train twice as fast. Character history survives death; explicit skill resets forget it.");
-        public static readonly SagaSetting<bool> WeaponSwitch = T("2 - Progression", "Weapon Switch", true,
+        public static readonly SagaSetting<bool> WeaponSwitch = T(Section, "Weapon Switch", true,
             "Weapon skills below the highest current base weapon level train 50% faster. With Catch Up, only the larger boost applies.");
-        public static readonly SagaSetting<bool> SkillBook = LocalToggle("2 - Progression", "Skill Book",
+        public static readonly SagaSetting<bool> SkillBook = LocalToggle(Section, "Skill Book",
             true, "The Skills window gets an info pane with each skill's page.");
         /// <summary>
         /// The enum type is qualified with Config. because this field has the same name as the
         /// type.
         /// </summary>
         public static readonly SagaSetting<SkillGainNotices> SkillGainNotices = SagaSetting.Choice(
-            "2 - Progression", "Skill Gain Notices", Config.SkillGainNotices.Off, SettingScope.Local,
+            Section, "Skill Gain Notices", Config.SkillGainNotices.Off, SettingScope.Local,
             "Show experience gains: Off, SagaSkills (Defense, Sneak, gathering) or All skills.");
-        public static readonly SagaSetting<SagaPreset> ExperiencePreset = Preset("2 - Progression",
+        public static readonly SagaSetting<SagaPreset> ExperiencePreset = Preset(Section,
             "Experience Preset",
             "Host or server. Takes effect immediately. Sets Defense, Woodcutting, Mining and Fishing experience multipliers, Foraging experience per pick, the Woodcutting and Foraging discovery multipliers, and the Mining, Fishing and new-size discovery bonuses. CyriBexDefault keeps Saga's rates. Vanilla uses multipliers 0.5, 1 experience per pick, discovery multipliers 1 and discovery bonuses 0. Relaxed uses multipliers 2, 6 experience per pick, discovery multipliers 5 and double the discovery bonuses. Custom keeps individual values; editing a member selects Custom. Loading never replaces saved values. Planted Pickable Foraging XP stays as configured.");
-        public static readonly SagaSetting<SagaPreset> PerkThresholds = Preset("2 - Progression",
+        public static readonly SagaSetting<SagaPreset> PerkThresholds = Preset(Section,
             "Perk Threshold Preset",
             "Host or server. Takes effect immediately. Sets the 14 perk unlock levels. CyriBexDefault keeps Saga's levels. Vanilla sets each level to 101, which turns that perk off. Relaxed opens each perk earlier: Defense 10, 25, 50 and 75; Unbroken 75; Read The Rock 10 and Echo 25; Sweep 10; Grace 50; Legendary and Double Bonus 25; Species Sense, Size Sense and Water Sense 10, 25 and 50. Custom keeps individual levels; editing one selects Custom. Loading never replaces saved levels.");
-        public static readonly SagaSetting<SagaPreset> PerkStrength = Preset("2 - Progression",
+        public static readonly SagaSetting<SagaPreset> PerkStrength = Preset(Section,
             "Perk Strength Preset",
             "Host or server. Takes effect immediately. Sets the At 100 perk strengths for Defense, Defense Guard, Felling, Chopping, Mining perks, Foraging, Fishing tackle and bite chance. CyriBexDefault keeps Saga's strengths. Vanilla sets each to 0. Relaxed raises each by half, up to its own maximum. Custom keeps individual values; editing one selects Custom. Loading never replaces saved values.");
-        public static readonly SagaSetting<SagaPreset> DeathPreset = Preset("2 - Progression", "Death Preset",
+        public static readonly SagaSetting<SagaPreset> DeathPreset = Preset(Section, "Death Preset",
             "Host or server. Takes effect immediately. Sets Skill Loss On Death, Lose Progress On Death and Catch Up. CyriBexDefault keeps 5 percent loss, lost progress and Catch Up. Vanilla keeps 5 percent loss and lost progress, and turns Catch Up off. Relaxed keeps skills and level progress, with Catch Up on. Custom keeps individual values; editing one selects Custom. Loading never replaces saved values. Skill Loss Overrides stays as configured.");
         /// <summary>
         /// By default the three vein shares total 25 + 11 + 4 = 40 percent of deposits; the Relaxed
         /// values 40 + 20 + 10 total 70.
         /// </summary>
-        public static readonly SagaSetting<SagaPreset> FindsPreset = Preset("2 - Progression", "Finds Preset",
+        public static readonly SagaSetting<SagaPreset> FindsPreset = Preset(Section, "Finds Preset",
             "Host or server. Takes effect immediately. Sets wood and mine find chances, snag chances, big-fish and legendary chances, and the three vein star shares. CyriBexDefault keeps Saga's chances. Vanilla sets them to 0. Relaxed raises wood finds to 5 and 30, mine finds to 1 and 3, snags to 5 and 12, big-fish chance to 50, the night bonus to 100, legendary chance to 2, and vein shares to 40, 20 and 10, which total 70. Custom keeps individual values; editing one selects Custom. Loading never replaces saved values.");
     }
 
@@ -369,43 +368,43 @@ public static class SagaSettings
         /// <summary>
         /// The range 1 to 8 means a character can always hold at least one power.
         /// </summary>
-        public static readonly SagaSetting<int> MaxAttunedPowers = I("3 - Powers", "Max Attuned Powers",
+        public static readonly SagaSetting<int> MaxAttunedPowers = I(Section, "Max Attuned Powers",
             1, 1, 8, "Powers a character can hold at once. Lowering it sets the oldest aside without forgetting them.");
         /// <summary>
         /// 0 is a special value meaning no distance limit, not a range of zero meters.
         /// </summary>
-        public static readonly SagaSetting<float> KillCreditRange = N("3 - Powers", "Kill Credit Range",
+        public static readonly SagaSetting<float> KillCreditRange = N(Section, "Kill Credit Range",
             200f, 0f, 1000f, "Players within this many meters of a boss when it dies get the kill. 0: unlimited.");
-        public static readonly SagaSetting<bool> BlockPowerActivation = T("3 - Powers", "Block Power Activation",
+        public static readonly SagaSetting<bool> BlockPowerActivation = T(Section, "Block Power Activation",
             true, "The powers cannot be activated. Off: vanilla activation works on top of the passives.");
-        public static readonly SagaSetting<bool> AdvancedPowerConfig = T("3 - Powers", "Advanced Power Config",
+        public static readonly SagaSetting<bool> AdvancedPowerConfig = T(Section, "Advanced Power Config",
             false, "Saga.Powers.yml replaces the feature settings for every power it lists.");
-        public static readonly SagaSetting<bool> ShowLockedFeatures = LocalToggle("3 - Powers",
+        public static readonly SagaSetting<bool> ShowLockedFeatures = LocalToggle(Section,
             "Show Locked Features", true, "Hovers and tooltips list locked features, grayed, with the kills still needed.");
-        public static readonly SagaSetting<bool> ShowPassiveInStatusBar = LocalToggle("3 - Powers",
+        public static readonly SagaSetting<bool> ShowPassiveInStatusBar = LocalToggle(Section,
             "Show Passive In Status Bar", true, "Each attuned power shows its passive as a status icon.");
-        public static readonly SagaSetting<PowerDisplayMode> DisplayMode = SagaSetting.Choice("3 - Powers",
+        public static readonly SagaSetting<PowerDisplayMode> DisplayMode = SagaSetting.Choice(Section,
             "Power Display Mode", PowerDisplayMode.Compact, SettingScope.Local,
             "How several attunements share the power HUD: Stacked, Mixed, Compact, Icons or NewestOnly.");
         /// <summary>
         /// Upper limit 8 matches the most attuned powers Max Attuned Powers allows.
         /// </summary>
-        public static readonly SagaSetting<int> FullPowerDisplays = SagaSetting.Integer("3 - Powers",
+        public static readonly SagaSetting<int> FullPowerDisplays = SagaSetting.Integer(Section,
             "Full Power Displays", 2, 1, 8, SettingScope.Local, "Attunements shown with the full power display.");
-        public static readonly SagaSetting<int> DisplaySpacing = SagaSetting.Integer("3 - Powers",
+        public static readonly SagaSetting<int> DisplaySpacing = SagaSetting.Integer(Section,
             "Power Display Spacing", 4, 0, 32, SettingScope.Local, "Pixels between power display rows.");
-        public static readonly SagaSetting<bool> ActivateAllAttuned = T("3 - Powers", "Activate All Attuned Powers", true,
+        public static readonly SagaSetting<bool> ActivateAllAttuned = T(Section, "Activate All Attuned Powers", true,
             "On: one activation runs every attuned power, and the power wheel stays hidden. Off: one activation runs only the power chosen on the wheel. Host or server. Takes effect immediately.");
         /// <summary>
         /// Key binding with no default, so nothing is bound until a player chooses a key.
         /// </summary>
-        public static readonly SagaSetting<string> PowerWheelKey = SagaSetting.Shortcut("3 - Powers",
+        public static readonly SagaSetting<string> PowerWheelKey = SagaSetting.Shortcut(Section,
             "Power Wheel Key",
             "Key held to show the wheel of your attuned powers. Unbound by default, so it does not take a game key or another CyriBex key. Bind one the game and your other CyriBex mods leave free. Almanac warns when that key is already used. Your own control. The wheel stays hidden while Activate All Attuned Powers is on.");
-        public static readonly SagaSetting<PowerWheelPad> PowerWheelGamepad = SagaSetting.Choice("3 - Powers",
+        public static readonly SagaSetting<PowerWheelPad> PowerWheelGamepad = SagaSetting.Choice(Section,
             "Power Wheel Gamepad", PowerWheelPad.Unbound, SettingScope.Local,
             "Gamepad button held to show the same wheel. Unbound by default. Aim with the right stick or the D-pad, release the button to choose, or press A. B or Escape cancels. Your own control. The wheel stays hidden while Activate All Attuned Powers is on.");
-        public static readonly SagaSetting<SagaPreset> PowerStrength = Preset("3 - Powers",
+        public static readonly SagaSetting<SagaPreset> PowerStrength = Preset(Section,
             "Power Strength Preset",
             "Host or server. Takes effect immediately. Sets every boss power feature. CyriBexDefault keeps Saga's feature values. Vanilla sets numbers to 0, switches off and resistances to Normal. Relaxed moves each number 50 percent further from 0, within its range, and raises each resistance one step. Switches stay as they are. Custom keeps individual values; editing one selects Custom. Loading never replaces saved values. While Advanced Power Config is on, Saga.Powers.yml replaces the features it lists.");
     }
@@ -711,15 +710,15 @@ public static class SagaSettings
         public const string Perks = "20 - Forage Perks";
 
         public static readonly SagaSetting<bool> ShowCallouts = LocalToggle(
-            "19 - Foraging", "Show Callouts", true,
+            Section, "Show Callouts", true,
             "Show floating words such as Discovered Thistle! above plants you pick. Your own display choice.");
-        public static readonly SagaSetting<float> ExperiencePerPick = N("19 - Foraging", "Experience Per Pick",
+        public static readonly SagaSetting<float> ExperiencePerPick = N(Section, "Experience Per Pick",
             3f, 0f, 50f, "Foraging experience per wild pick, before the item and biome factors.");
-        public static readonly SagaSetting<float> BiomeStep = N("19 - Foraging", "Experience Per Biome Step",
+        public static readonly SagaSetting<float> BiomeStep = N(Section, "Experience Per Biome Step",
             25f, 0f, 200f, "Percent more experience per biome step.");
-        public static readonly SagaSetting<float> DiscoveryMultiplier = N("19 - Foraging", "Discovery Multiplier",
+        public static readonly SagaSetting<float> DiscoveryMultiplier = N(Section, "Discovery Multiplier",
             3f, 1f, 20f, "The first pick of each kind earns this many times as much.");
-        public static readonly SagaSetting<float> PlantedExperience = N("19 - Foraging",
+        public static readonly SagaSetting<float> PlantedExperience = N(Section,
             "Planted Pickable Foraging XP", 10f, 0f, 100f,
             "Percent of the normal Foraging experience for picking a pickable a player planted, such as cultivator stones, berries or mushrooms. Wild plants give full experience; yields and crops are unchanged.");
         public static readonly SagaSetting<float> ExtraYieldChanceAt100 = N("20 - Forage Perks",
@@ -743,21 +742,21 @@ public static class SagaSettings
         public const string Tackle = "25 - Catch And Tackle";
 
         public static readonly SagaSetting<bool> ShowCallouts = LocalToggle(
-            "21 - Fishing", "Show Callouts", true,
+            Section, "Show Callouts", true,
             "Show floating words such as It's a big one! and finds above the water near you. Your own display choice.");
-        public static readonly SagaSetting<float> ExperienceMultiplier = N("21 - Fishing", "Experience Multiplier",
+        public static readonly SagaSetting<float> ExperienceMultiplier = N(Section, "Experience Multiplier",
             1f, 0f, 10f, "Multiplies all Fishing experience Saga gives.");
-        public static readonly SagaSetting<float> EmptyReelExperience = N("21 - Fishing", "Empty Reel Experience",
+        public static readonly SagaSetting<float> EmptyReelExperience = N(Section, "Empty Reel Experience",
             0f, 0f, 100f, "Percent of the game's reeling experience for an empty line.");
-        public static readonly SagaSetting<float> FightExperience = N("21 - Fishing", "Fight Experience",
+        public static readonly SagaSetting<float> FightExperience = N(Section, "Fight Experience",
             100f, 0f, 500f, "Percent of the game's reeling experience with a fish on the line.");
-        public static readonly SagaSetting<float> CatchExperience = N("21 - Fishing", "Catch Experience",
+        public static readonly SagaSetting<float> CatchExperience = N(Section, "Catch Experience",
             10f, 0f, 1000f, "Experience per catch, times the species factor.");
-        public static readonly SagaSetting<float> SizeBonus = N("21 - Fishing", "Size Experience Bonus",
+        public static readonly SagaSetting<float> SizeBonus = N(Section, "Size Experience Bonus",
             50f, 0f, 500f, "Percent more catch experience per fish level above 1.");
-        public static readonly SagaSetting<float> DiscoveryExperience = N("21 - Fishing", "Discovery Experience",
+        public static readonly SagaSetting<float> DiscoveryExperience = N(Section, "Discovery Experience",
             30f, 0f, 1000f, "Experience for the first catch of a species.");
-        public static readonly SagaSetting<float> NewSizeExperience = N("21 - Fishing", "New Size Experience",
+        public static readonly SagaSetting<float> NewSizeExperience = N(Section, "New Size Experience",
             10f, 0f, 1000f, "Experience for the first catch of a new size of a known species.");
 
         /// <summary>
