@@ -67,15 +67,15 @@ public sealed class PowerStatusLayout
             // gives max(28, 28) = 28, two lines give 46.
             var height = Math.Max(MinRow, 2f + textHeight + 2f);
             // Centers a one-line-high band in taller rows; a 46 row puts it 11 below the row top.
-            var textY = y + Math.Max(0f, (height - OneLineText) / 2f);
+            var iconY = y + Math.Max(0f, (height - OneLineText) / 2f);
             rows[i] = new PowerStatusRow(
-                8f,
+                Pad,
                 y,
                 RowWidth,
                 height,
-                8f,
-                textY,
-                OneLineText,
+                Pad,
+                iconY,
+                Icon,
                 40f,
                 y + 2f,
                 TextWidth,
