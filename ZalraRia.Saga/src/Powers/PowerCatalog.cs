@@ -118,12 +118,12 @@ public static class PowerCatalog
         FeatureKind.HealthTick => (-50f, 50f),
         _ => null
     };
-    private static PowerFeature Number(Boss p,int i,string name,FeatureKind kind,float value,PowerEffect effect,string target="") =>
-        new(p,i,name,kind,value,v=>[new EffectValue(effect,(float)v,target)]);
-    private static PowerFeature Resist(Boss p,int i,string type,Resistance value)
-        => new(p,i,type+" resistance",FeatureKind.Resistance,value,v=>[new EffectValue(PowerEffect.Resistance,0,type,(Resistance)v)]);
-    private static PowerFeature Toggle(Boss p,int i,string name,PowerEffect effect) =>
-        new(p,i,name,FeatureKind.Toggle,true,_=>[new EffectValue(effect,0,"",Resistance.Normal,true)]);
+    private static PowerFeature Number(Boss power,int index,string name,FeatureKind kind,float value,PowerEffect effect,string target="") =>
+        new(power,index,name,kind,value,v=>[new EffectValue(effect,(float)v,target)]);
+    private static PowerFeature Resist(Boss power,int index,string type,Resistance value)
+        => new(power,index,type+" resistance",FeatureKind.Resistance,value,v=>[new EffectValue(PowerEffect.Resistance,0,type,(Resistance)v)]);
+    private static PowerFeature Toggle(Boss power,int index,string name,PowerEffect effect) =>
+        new(power,index,name,FeatureKind.Toggle,true,_=>[new EffectValue(effect,0,"",Resistance.Normal,true)]);
 }
 
 public readonly struct PowerCommand
@@ -135,16 +135,16 @@ public readonly struct PowerCommand
     /// Layout is a version byte of 1, then the Int64 player, a length-prefixed UTF-8 boss, the
     /// Int32 count and a bool reset; Decode reads the same order.
     /// </summary>
-    public byte[] Encode() { using var m=new System.IO.MemoryStream(); using(var w=new System.IO.BinaryWriter(m,System.Text.Encoding.UTF8,true)){w.Write((byte)1);w.Write(Player);w.Write(Boss);w.Write(Count);w.Write(Reset);w.Flush();return m.ToArray();} }
+    public byte[] Encode() { using var stream=new System.IO.MemoryStream(); using(var writer=new System.IO.BinaryWriter(stream,System.Text.Encoding.UTF8,true)){writer.Write((byte)1);writer.Write(Player);writer.Write(Boss);writer.Write(Count);writer.Write(Reset);writer.Flush();return stream.ToArray();} }
     /// <summary>
     /// The 256-byte cap bounds input before reading; a boss of 64 characters can still fit when it
     /// is mostly ASCII.
     /// </summary>
     public static PowerCommand Decode(byte[]? bytes){ if(bytes==null||bytes.Length>256)throw new FormatException("Power command size");
-      using var m=new System.IO.MemoryStream(bytes,false); using var r=new System.IO.BinaryReader(m,System.Text.Encoding.UTF8,true);
+      using var stream=new System.IO.MemoryStream(bytes,false); using var reader=new System.IO.BinaryReader(stream,System.Text.Encoding.UTF8,true);
       // The constructor validates decoded fields as well, so a well-formed but invalid payload
       // throws ArgumentException rather than FormatException. Leftover bytes are rejected.
-      if(r.ReadByte()!=1)throw new FormatException("Power command version");var c=new PowerCommand(r.ReadInt64(),r.ReadString(),r.ReadInt32(),r.ReadBoolean());if(m.Position!=m.Length)throw new FormatException("Trailing power command bytes");return c;
+      if(reader.ReadByte()!=1)throw new FormatException("Power command version");var command=new PowerCommand(reader.ReadInt64(),reader.ReadString(),reader.ReadInt32(),reader.ReadBoolean());if(stream.Position!=stream.Length)throw new FormatException("Trailing power command bytes");return command;
     }
 }
 public static class PowerCommandRoute
@@ -253,12 +253,12 @@ public sealed class PowerDefinitions
                     }
                     if (effect==PowerEffect.ColdResistance||effect==PowerEffect.SailingPower||effect==PowerEffect.DoubleImpactDamage||effect==PowerEffect.TamingBoost)
                     {
-                        if(!bool.TryParse(item.Value.Scalar,out var flag)){errors.Add("Invalid toggle: "+item.Key);continue;}
-                        if(flag)values.Add(new EffectValue(effect,0,"",Resistance.Normal,true));
+                        if(!bool.TryParse(item.Value.Scalar,out var enabled)){errors.Add("Invalid toggle: "+item.Key);continue;}
+                        if(enabled)values.Add(new EffectValue(effect,0,"",Resistance.Normal,true));
                         continue;
                     }
-                    float value2; if(!Number(item.Value.Scalar,out value2)){errors.Add("Invalid number: "+item.Key);continue;}
-                    if(value2!=0)values.Add(new EffectValue(effect,value2));
+                    float amount; if(!Number(item.Value.Scalar,out amount)){errors.Add("Invalid number: "+item.Key);continue;}
+                    if(amount!=0)values.Add(new EffectValue(effect,amount));
                 }
             }
         }
