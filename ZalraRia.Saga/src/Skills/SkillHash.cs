@@ -4,8 +4,8 @@ namespace ZalraRia.Saga.Skills
 {
     /// <summary>
     /// The string hash that turns a skill identity into its numeric type, kept bit for bit: a pair of
-    /// unchecked 32-bit <c>num = ((num &lt;&lt; 5) + num) ^ ch</c> hashes over the even and odd chars,
-    /// combined as <c>num + num2 * 1566083941</c>.
+    /// unchecked 32-bit <c>hash = ((hash &lt;&lt; 5) + hash) ^ ch</c> hashes over the even and odd chars,
+    /// combined as <c>even + odd * 1566083941</c>.
     /// </summary>
     public static class SkillHash
     {
@@ -21,23 +21,23 @@ namespace ZalraRia.Saga.Skills
             }
 
             // Both halves start from the same seed.
-            int num = 5381;
-            int num2 = num;
+            int even = 5381;
+            int odd = even;
             // A NUL char ends the hash early, as it would in a C string.
             for (int i = 0; i < text.Length && text[i] != 0; i += 2)
             {
-                num = ((num << 5) + num) ^ text[i];
+                even = ((even << 5) + even) ^ text[i];
                 // On an odd-length text, the last char feeds only the first half.
                 if (i == text.Length - 1 || text[i + 1] == 0)
                 {
                     break;
                 }
 
-                num2 = ((num2 << 5) + num2) ^ text[i + 1];
+                odd = ((odd << 5) + odd) ^ text[i + 1];
             }
 
             // Overflow wraps, because the project default is unchecked arithmetic.
-            return num + num2 * 1566083941;
+            return even + odd * 1566083941;
         }
 
         /// <summary>
