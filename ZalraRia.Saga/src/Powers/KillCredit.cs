@@ -48,8 +48,8 @@ namespace ZalraRia.Saga.Powers
                 // Reject signs and whitespace from hand-edited saves; netting can never go below zero.
                 if (parts.Length == 2 && PowerCatalog.TryParse(parts[0], out Boss boss) &&
                     int.TryParse(parts[1], System.Globalization.NumberStyles.None,
-                        System.Globalization.CultureInfo.InvariantCulture, out int n) && n >= 0)
-                    result[boss] = n;
+                        System.Globalization.CultureInfo.InvariantCulture, out int count) && count >= 0)
+                    result[boss] = count;
             }
             return new KillCounts(result);
         }

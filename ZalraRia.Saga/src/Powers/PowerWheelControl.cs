@@ -540,7 +540,7 @@ public static class PowerWheelLayout
         {
             // One full turn like a clock face, first card straight up.
             var angle = count == 0
-                ? (double)0
+                ? 0d
                 : (2d * Math.PI * i) / count;
             var centerX = panel.CenterX + (Math.Sin(angle) * radius);
             var centerY = panel.CenterY - (Math.Cos(angle) * radius);
@@ -559,7 +559,7 @@ public static class PowerWheelLayout
     /// </summary>
     private static bool Clear(int count, double radius)
     {
-        var queue = new WheelBox[count];
+        var placed = new WheelBox[count];
         // Sizes the panel by the center's longer side, not its width as in Arrange. Both are 240
         // here, so the two agree.
         var side = Math.Max(
@@ -584,7 +584,7 @@ public static class PowerWheelLayout
             }
             for (var j = 0; j < i; j++)
             {
-                if (box.Hits(queue[j], Gap))
+                if (box.Hits(placed[j], Gap))
                 {
                     return false;
                 }
@@ -595,7 +595,7 @@ public static class PowerWheelLayout
             {
                 return false;
             }
-            queue[i] = box;
+            placed[i] = box;
         }
         return true;
     }

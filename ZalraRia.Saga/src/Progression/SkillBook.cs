@@ -374,8 +374,6 @@ namespace ZalraRia.Saga.Progression
         {
             List<PageLine> lines = new List<PageLine>();
             lines.Add(new PageLine(BreakdownBase, LineKind.Breakdown, 0, new[] { F(baseLevel) }));
-            // shown is an alias of lines; both add to the same list.
-            var shown = lines;
             float effective = baseLevel;
             // A null bonus list counts as empty.
             foreach (LevelBonus bonus in bonuses ?? Array.Empty<LevelBonus>())
@@ -389,7 +387,7 @@ namespace ZalraRia.Saga.Progression
 
                 effective += bonus.Levels;
                 // For example, a bonus of 2.5 prints as "+2.5" and -1 prints as "-1".
-                shown.Add(new PageLine(BreakdownBonus, LineKind.Breakdown, 0, new[] { bonus.Source, bonus.Levels.ToString("+0.##;-0.##", CultureInfo.InvariantCulture) }));
+                lines.Add(new PageLine(BreakdownBonus, LineKind.Breakdown, 0, new[] { bonus.Source, bonus.Levels.ToString("+0.##;-0.##", CultureInfo.InvariantCulture) }));
             }
 
             // The effective level never drops below zero.

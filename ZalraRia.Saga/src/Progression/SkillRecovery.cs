@@ -124,7 +124,7 @@ namespace ZalraRia.Saga.Progression
 
         public void Dispose()
         {
-            foreach (var p in owned.Values) p.Dispose();
+            foreach (var provider in owned.Values) provider.Dispose();
             owned.Clear();
         }
     }

@@ -84,12 +84,12 @@ public sealed class BackstabReceipt
             using var reader = new BinaryReader(stream, Utf8);
             if (reader.ReadByte() != 1) throw new FormatException("Backstab packet version.");
             long world = reader.ReadInt64();
-            int epochBytes = reader.ReadUInt16();
+            int epochLength = reader.ReadUInt16();
             // Checks the declared epoch length against the bytes left, so a forged length fails
             // here rather than reading past the end.
-            if (epochBytes < 1 || epochBytes > 512 || epochBytes > stream.Length - stream.Position)
+            if (epochLength < 1 || epochLength > 512 || epochLength > stream.Length - stream.Position)
                 throw new FormatException("Backstab epoch size.");
-            string epoch = Utf8.GetString(reader.ReadBytes(epochBytes));
+            string epoch = Utf8.GetString(reader.ReadBytes(epochLength));
             long victimUser = reader.ReadInt64(); uint victimId = reader.ReadUInt32();
             int prefab = reader.ReadInt32(); long owner = reader.ReadInt64();
             long attackerUser = reader.ReadInt64(); uint attackerId = reader.ReadUInt32();

@@ -45,8 +45,7 @@ public static class CraftingMarks
     public static float MaximumFromBase(float maximum, float level)
     {
         if (!Finite(maximum) || maximum <= 0f) return maximum;
-        float share = Share(level);
-        float result = maximum * (1f + share);
+        float result = maximum * (1f + Share(level));
         // An overflowing product falls back to the unscaled maximum.
         return Finite(result) ? result : maximum;
     }
