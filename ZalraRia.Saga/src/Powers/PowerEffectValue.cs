@@ -52,7 +52,7 @@ namespace ZalraRia.Saga.Powers
         public FeatureKind Kind { get; }
         public object Default { get; }
 
-        /// <summary>The exact Text Server key shown in YAML.</summary>
+        /// <summary>The exact key of the feature's setting.</summary>
         public string Key => "Feature " + Index + " - " + Name;
 
         /// <summary>Disabled features, including a disabled second token, produce no effect tokens.</summary>

@@ -127,7 +127,7 @@ namespace ZalraRia.Saga.Powers
         public static PowerRequirements Parse(string text, out List<string> errors)
             => Parse(text, Array.Empty<string>(), out errors);
 
-        // `registeredBosses` is the set of names The Wolf Saga
+        // `registeredBosses` is the set of names Saga
         // registered at startup. Those, and only those, are allowed as
         // common requirements without their own entry.
         public static PowerRequirements Parse(
@@ -231,7 +231,7 @@ namespace ZalraRia.Saga.Powers
             => table.TryGetValue(power, out var ladder) && ladder.TryGetValue(level, out var needs)
                 ? needs : (IReadOnlyList<(Boss Boss, int Kills)>)Array.Empty<(Boss Boss, int Kills)>();
 
-        // "Eikthyr 3, The Elder 2": one level's requirements, the
+        // "Eikthyr 3, TheElder 2": one level's requirements, the
         // named bosses first.
         public string Describe(Boss power, int level)
         {
@@ -313,7 +313,7 @@ namespace ZalraRia.Saga.Powers
                 .ToDictionary(p => p.boss, p => p.left);
         }
 
-        // "Eikthyr 2, The Elder 1".
+        // "Eikthyr 2, TheElder 1".
         public static string Format(IReadOnlyDictionary<Boss, int> counts)
             => string.Join(", ", (counts ?? new Dictionary<Boss, int>())
                 .Where(p => p.Value > 0)
