@@ -127,7 +127,7 @@ namespace ZalraRia.Saga.Powers
         public static PowerRequirements Parse(string text, out List<string> errors)
             => Parse(text, Array.Empty<string>(), out errors);
 
-        // `registeredBosses` is the set of names Saga
+        // `registeredBosses` is the set of names The Wolf Saga
         // registered at startup. Those, and only those, are allowed as
         // common requirements without their own entry.
         public static PowerRequirements Parse(
