@@ -721,12 +721,12 @@ public static class SagaSettings
         public static readonly SagaSetting<float> PlantedExperience = N(Section,
             "Planted Pickable Foraging XP", 10f, 0f, 100f,
             "Percent of the normal Foraging experience for picking a pickable a player planted, such as cultivator stones, berries or mushrooms. Wild plants give full experience; yields and crops are unchanged.");
-        public static readonly SagaSetting<float> ExtraYieldChanceAt100 = N("20 - Forage Perks",
+        public static readonly SagaSetting<float> ExtraYieldChanceAt100 = N(Perks,
             "Extra Yield Chance At 100", 50f, 0f, 100f,
             "Percent chance at level 100 of an extra item (replaces the game's 25 percent for these picks).");
-        public static readonly SagaSetting<int> SweepLevel = I("20 - Forage Perks", "Sweep Level",
+        public static readonly SagaSetting<int> SweepLevel = I(Perks, "Sweep Level",
             25, 0, 101, "Level that unlocks sweep picking around the plant." + LevelNote);
-        public static readonly SagaSetting<float> SweepRadiusAt100 = N("20 - Forage Perks", "Sweep Radius At 100",
+        public static readonly SagaSetting<float> SweepRadiusAt100 = N(Perks, "Sweep Radius At 100",
             4f, 0f, 10f, "Sweep radius in meters at level 100.");
     }
 
@@ -762,70 +762,70 @@ public static class SagaSettings
         /// <summary>
         /// The key is just "Preset"; the section tells it apart from the other presets.
         /// </summary>
-        public static readonly SagaSetting<SagaPreset> FightPreset = Preset("22 - Fishing Fight", "Preset",
+        public static readonly SagaSetting<SagaPreset> FightPreset = Preset(Fight, "Preset",
             "Host or server. Takes effect immediately. Sets the line tension bar, tension build and ease, strike windows, the perfect strike, tiring, thrashes, spent reel speed and grace seconds. CyriBexDefault keeps the bar and Saga's timing. Vanilla turns the bar off and keeps the timing numbers. Relaxed keeps the bar, builds tension at 40 and 20 percent, eases it at 80 percent, opens strike windows to 1 and 1.5 seconds with a 0.35 second perfect strike, tires 25 percent per thrash after 2 thrashes, reels a spent fish 80 percent faster and allows 8 seconds of grace. Custom keeps individual values; editing one selects Custom. Loading never replaces saved values. Grace Level stays on the perk threshold preset.");
-        public static readonly SagaSetting<bool> LineTension = T("22 - Fishing Fight", "Line Tension", true,
+        public static readonly SagaSetting<bool> LineTension = T(Fight, "Line Tension", true,
             "Fights have a line tension bar.");
         /// <summary>
         /// Tension build goes from 60 percent at level 0 to 30 percent at level 100, so higher
         /// levels build tension more slowly. The lower limit of 1 keeps the rate positive.
         /// </summary>
-        public static readonly SagaSetting<float> TensionBuildAt0 = N("22 - Fishing Fight", "Tension Build At 0",
+        public static readonly SagaSetting<float> TensionBuildAt0 = N(Fight, "Tension Build At 0",
             60f, 1f, 500f, "Percent tension build rate at level 0.");
-        public static readonly SagaSetting<float> TensionBuildAt100 = N("22 - Fishing Fight",
+        public static readonly SagaSetting<float> TensionBuildAt100 = N(Fight,
             "Tension Build At 100", 30f, 1f, 500f, "Percent tension build rate at level 100.");
-        public static readonly SagaSetting<float> TensionEase = N("22 - Fishing Fight", "Tension Ease",
+        public static readonly SagaSetting<float> TensionEase = N(Fight, "Tension Ease",
             50f, 1f, 500f, "Percent tension release rate while not reeling.");
         /// <summary>
         /// By default the strike window widens from 0.5 to 1 second with level. The perfect strike
         /// window of 0.2 seconds fits inside both.
         /// </summary>
-        public static readonly SagaSetting<float> StrikeWindowAt0 = N("22 - Fishing Fight", "Strike Window At 0",
+        public static readonly SagaSetting<float> StrikeWindowAt0 = N(Fight, "Strike Window At 0",
             0.5f, 0.1f, 5f, "Seconds to strike after a bite at level 0.");
-        public static readonly SagaSetting<float> StrikeWindowAt100 = N("22 - Fishing Fight", "Strike Window At 100",
+        public static readonly SagaSetting<float> StrikeWindowAt100 = N(Fight, "Strike Window At 100",
             1f, 0.1f, 5f, "Seconds to strike after a bite at level 100.");
-        public static readonly SagaSetting<float> PerfectStrikeWindow = N("22 - Fishing Fight",
+        public static readonly SagaSetting<float> PerfectStrikeWindow = N(Fight,
             "Perfect Strike Window", 0.2f, 0f, 2f, "Seconds after a bite that count as a perfect strike.");
-        public static readonly SagaSetting<float> TiringPerThrash = N("22 - Fishing Fight", "Tiring Per Thrash",
+        public static readonly SagaSetting<float> TiringPerThrash = N(Fight, "Tiring Per Thrash",
             15f, 0f, 50f, "Percent a fish tires per thrash it survives.");
-        public static readonly SagaSetting<int> ThrashesToTire = I("22 - Fishing Fight", "Thrashes To Tire",
+        public static readonly SagaSetting<int> ThrashesToTire = I(Fight, "Thrashes To Tire",
             4, 0, 50, "Thrashes before a fish is spent.");
-        public static readonly SagaSetting<float> SpentReelSpeed = N("22 - Fishing Fight", "Spent Reel Speed",
+        public static readonly SagaSetting<float> SpentReelSpeed = N(Fight, "Spent Reel Speed",
             50f, 0f, 300f, "Percent faster reeling of a spent fish.");
-        public static readonly SagaSetting<int> GraceLevel = I("22 - Fishing Fight", "Grace Level",
+        public static readonly SagaSetting<int> GraceLevel = I(Fight, "Grace Level",
             75, 0, 101, "Level that unlocks stamina grace while reeling." + LevelNote);
-        public static readonly SagaSetting<float> GraceSeconds = N("22 - Fishing Fight", "Grace Seconds",
+        public static readonly SagaSetting<float> GraceSeconds = N(Fight, "Grace Seconds",
             4f, 1f, 30f, "Seconds of reeling at zero stamina before the line drops.");
 
-        public static readonly SagaSetting<float> BigOneChanceAt100 = N("24 - Big Fish", "Big One Chance At 100",
+        public static readonly SagaSetting<float> BigOneChanceAt100 = N(BigFish, "Big One Chance At 100",
             25f, 0f, 100f, "Percent chance at level 100 that a catch is a big one.");
-        public static readonly SagaSetting<float> NightBigOneBonus = N("24 - Big Fish", "Night Big One Bonus",
+        public static readonly SagaSetting<float> NightBigOneBonus = N(BigFish, "Night Big One Bonus",
             50f, 0f, 500f, "Percent more big-one chance at night.");
-        public static readonly SagaSetting<float> LegendaryChance = N("24 - Big Fish", "Legendary Chance",
+        public static readonly SagaSetting<float> LegendaryChance = N(BigFish, "Legendary Chance",
             0.5f, 0f, 100f, "Percent chance of a legendary fish.");
-        public static readonly SagaSetting<int> LegendaryLevel = I("24 - Big Fish", "Legendary Level",
+        public static readonly SagaSetting<int> LegendaryLevel = I(BigFish, "Legendary Level",
             50, 0, 101, "Level that unlocks legendary fish." + LevelNote);
-        public static readonly SagaSetting<int> LegendaryThrashes = I("24 - Big Fish", "Legendary Thrashes",
+        public static readonly SagaSetting<int> LegendaryThrashes = I(BigFish, "Legendary Thrashes",
             8, 0, 50, "Thrashes before a legendary fish is spent.");
-        public static readonly SagaSetting<bool> AnnounceLegendaryCatches = T("24 - Big Fish",
+        public static readonly SagaSetting<bool> AnnounceLegendaryCatches = T(BigFish,
             "Announce Legendary Catches", true, "Tell every player when someone lands a legendary fish.");
 
         public static readonly SagaSetting<float> BonusItemChanceAt100 = N(
-            "25 - Catch And Tackle", "Bonus Item Chance At 100", 40f, 0f, 100f,
+            Tackle, "Bonus Item Chance At 100", 40f, 0f, 100f,
             "Percent chance at level 100 of a bonus item with a catch.");
-        public static readonly SagaSetting<int> DoubleBonusLevel = I("25 - Catch And Tackle", "Double Bonus Level",
+        public static readonly SagaSetting<int> DoubleBonusLevel = I(Tackle, "Double Bonus Level",
             50, 0, 101, "Level from which bonus items come in twos." + LevelNote);
-        public static readonly SagaSetting<float> BaitSaverAt100 = N("25 - Catch And Tackle", "Bait Saver At 100",
+        public static readonly SagaSetting<float> BaitSaverAt100 = N(Tackle, "Bait Saver At 100",
             30f, 0f, 100f, "Percent chance at level 100 that a cast keeps its bait.");
-        public static readonly SagaSetting<float> SnagChanceAt0 = N("25 - Catch And Tackle", "Snag Chance At 0",
+        public static readonly SagaSetting<float> SnagChanceAt0 = N(Tackle, "Snag Chance At 0",
             2f, 0f, 100f, "Percent chance of a snag at level 0.");
-        public static readonly SagaSetting<float> SnagChanceAt100 = N("25 - Catch And Tackle", "Snag Chance At 100",
+        public static readonly SagaSetting<float> SnagChanceAt100 = N(Tackle, "Snag Chance At 100",
             6f, 0f, 100f, "Percent chance of a snag at level 100.");
-        public static readonly SagaSetting<float> SnagWait = N("25 - Catch And Tackle", "Snag Wait",
+        public static readonly SagaSetting<float> SnagWait = N(Tackle, "Snag Wait",
             8f, 1f, 120f, "Seconds a line must rest before a snag can bite.");
-        public static readonly SagaSetting<float> CastDistanceAt100 = N("25 - Catch And Tackle", "Cast Distance At 100",
+        public static readonly SagaSetting<float> CastDistanceAt100 = N(Tackle, "Cast Distance At 100",
             30f, 0f, 200f, "Percent longer casts at level 100.");
-        public static readonly SagaSetting<float> LineLengthAt100 = N("25 - Catch And Tackle", "Line Length At 100",
+        public static readonly SagaSetting<float> LineLengthAt100 = N(Tackle, "Line Length At 100",
             50f, 0f, 200f, "Percent longer line at level 100.");
     }
 
